@@ -1,0 +1,100 @@
+using System.ComponentModel;
+using Xceed.Wpf.Toolkit;
+
+namespace Landezo.Controls
+{
+    /// <summary>
+    /// Busy overlay that runs one job at a time on a BackgroundWorker and shows the job's progress
+    /// UserState as its content.
+    /// </summary>
+    internal class BackgroundJobVisualizer : BusyIndicator
+    {
+        public BackgroundJobVisualizer()
+        {
+        }
+
+
+        private readonly BackgroundWorker _backgroundWorker = new BackgroundWorker {
+            WorkerReportsProgress = true,
+            WorkerSupportsCancellation = true
+        };
+
+
+        public void Run() => Run(null);
+        public void Run(object argument)
+        {
+            // A second call while a job runs is ignored; RunWorkerAsync would otherwise throw
+            // InvalidOperationException.
+            if (_backgroundWorker.IsBusy) return;
+
+            // ProgressChanged is raised on the thread that called RunWorkerAsync, so BusyContent
+            // can be set here from the UI thread.
+            _backgroundWorker.ProgressChanged += (o, ea) => { BusyContent = ea.UserState; };
+            // The handler fields are read at this moment, so handlers assigned to them after Run
+            // do not take part in this job.
+            _backgroundWorker.DoWork += Worker;
+            _backgroundWorker.RunWorkerCompleted += BackgroundWorkerRunWorkerCompleted;
+            _backgroundWorker.ProgressChanged += ProgressChanged;
+
+            _backgroundWorker.RunWorkerAsync(argument);
+            IsBusy = true;
+        }
+
+
+        private void BackgroundWorkerRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            // The overlay is hidden before the callbacks run, so they see IsBusy as false.
+            IsBusy = false;
+
+            // A cancelled job with no error is reported through Completed.
+            if (e.Error != null)
+            {
+                OnExceptionThrown(e);
+            }
+            else
+            {
+                OnCompleted(e);
+            }
+
+            // This runs after the callbacks, so the caller must assign the handlers again before
+            // every Run.
+            ClearEventHandlers();
+        }
+
+
+        public DoWorkEventHandler Worker;
+        public RunWorkerCompletedEventHandler ExceptionThrown;
+        public RunWorkerCompletedEventHandler Completed;
+        public ProgressChangedEventHandler ProgressChanged;
+
+
+        private void OnCompleted(RunWorkerCompletedEventArgs e) => Completed?.Invoke(this, e);
+        private void OnExceptionThrown(RunWorkerCompletedEventArgs e) => ExceptionThrown?.Invoke(this, e);
+
+
+        private void ClearEventHandlers()
+        {
+            _backgroundWorker.DoWork -= Worker;
+            _backgroundWorker.RunWorkerCompleted -= Completed;
+            _backgroundWorker.RunWorkerCompleted -= BackgroundWorkerRunWorkerCompleted;
+            _backgroundWorker.ProgressChanged -= ProgressChanged;
+
+            // Emptying the public fields means the next Run attaches none of this job's handlers.
+            if (Worker != null)
+                foreach (var d in Worker.GetInvocationList())
+                    Worker -= (DoWorkEventHandler)d;
+
+            if (Completed != null)
+                foreach (var d in Completed.GetInvocationList())
+                    Completed -= (RunWorkerCompletedEventHandler)d;
+
+            if (ProgressChanged != null)
+                foreach (var d in ProgressChanged.GetInvocationList())
+                    ProgressChanged -= (ProgressChangedEventHandler)d;
+
+            if (ExceptionThrown != null)
+                foreach (var d in ExceptionThrown.GetInvocationList())
+                    ExceptionThrown -= (RunWorkerCompletedEventHandler)d;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Diagnostics;
+
+namespace Landezo.Utils
+{
+    public class Dbg
+    {
+        public static void DebugHold(Exception ex)
+        {
+            if (ex != null)
+                Trace.TraceError(ex.Message);
+        }
+    }
+}
