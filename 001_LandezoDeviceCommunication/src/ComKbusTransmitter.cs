@@ -63,9 +63,9 @@ namespace Landezo.DeviceCommunication
             IsConnecting = true;
 
             var queueArgs = new KbusParms(Path, Handle,
-                (uint)(KbusTypes.KbusTelegramTypes.USB_ESSENTIAL),
+                (ushort)KbusTypes.KbusTelegramTypes.USB_ESSENTIAL,
                 KbusTypes.KbusCommands.USB_CMD_01_OPEN, 
-                KbusTypes.KbusCommands.USB_CMD_01_OPEN);
+                KbusTypes.KbusCommands.USB_CMD_01_OPEN, new byte[] { });
 
             var mre = TransmissionQueue.QueueForWork(queueArgs);
             // Waits with no timeout for the queued open.
@@ -112,9 +112,9 @@ namespace Landezo.DeviceCommunication
             TransmissionQueue.Clear();
 
             var queueArgs = new KbusParms(Path, Handle,
-                (uint)KbusTypes.KbusTelegramTypes.USB_ESSENTIAL,
+                (ushort)KbusTypes.KbusTelegramTypes.USB_ESSENTIAL,
                 KbusTypes.KbusCommands.USB_CMD_03_CLOSE, 
-                KbusTypes.KbusCommands.USB_CMD_03_CLOSE);
+                KbusTypes.KbusCommands.USB_CMD_03_CLOSE, new byte[] { });
 
             var mre = TransmissionQueue.QueueForWork(queueArgs);
             mre.WaitOne();

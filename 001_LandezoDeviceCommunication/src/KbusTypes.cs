@@ -32,6 +32,19 @@ namespace Landezo.DeviceCommunication
 
         public const byte KBUS_STARTUP_ADDRESS = 15;
 
+        /// <summary>Telegram type of the link commands of a COM connection: sent to the KBUS start address.</summary>
+        public enum KbusTelegramTypes : ushort
+        {
+            USB_ESSENTIAL = KBUS_STARTUP_ADDRESS
+        }
+
+        /// <summary>Slot/index pairs that KbusHidFactory.CommandHandler dispatches on: COM open (connect) and close (disconnect).</summary>
+        public static class KbusCommands
+        {
+            public const ushort USB_CMD_01_OPEN = KbusHidFactory.COM_CONNECT_KEY;
+            public const ushort USB_CMD_03_CLOSE = KbusHidFactory.DISCONNECT_KEY;
+        }
+
         public enum KbusSpeeds
         {
             /// <summary>

@@ -9,7 +9,11 @@ namespace DORRIRIO.KeyModul
     {
         public enum Target
         {
-            MemoSuite, Progalog
+            MemoSuite, Progalog,
+            // The one target of this program: the licence dialog checks a key as LANDEZO, the start
+            // (License.Load) as PARALYDIRECT, so both names stand for the same value.
+            LANDEZO,
+            PARALYDIRECT = LANDEZO
         }
 
         public const string VersionString = "1.0.4";
