@@ -1,5 +1,5 @@
-using Landezo.Types.MeasValueTypes;
-using Landezo.Types.PortavoDeviceTypes;
+using static Landezo.Types.MeasValueTypes;
+using static Landezo.Types.PortavoDeviceTypes;
 using System;
 using System.Windows.Data;
 

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Data;
-using Landezo.Types.PortavoDeviceTypes;
+using static Landezo.Types.PortavoDeviceTypes;
 
 namespace Landezo.BindingConverter
 {

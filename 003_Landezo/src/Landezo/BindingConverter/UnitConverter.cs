@@ -1,4 +1,4 @@
-using Landezo.Types.MeasValueTypes;
+using static Landezo.Types.MeasValueTypes;
 using Landezo.Utils;
 using System;
 using System.Windows.Data;

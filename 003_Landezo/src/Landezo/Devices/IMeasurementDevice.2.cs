@@ -1,6 +1,6 @@
 using Landezo.Configuration;
 using Landezo.DeviceCommunication;
-using Landezo.Types.PortavoDeviceTypes;
+using static Landezo.Types.PortavoDeviceTypes;
 using Landezo.Utils;
 using ParamData;
 using System;

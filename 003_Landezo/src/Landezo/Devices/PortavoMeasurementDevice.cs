@@ -16,7 +16,7 @@ using Landezo.Configuration;
 using Landezo.DeviceCommunication;
 using Landezo.Models;
 using Landezo.Types;
-using Landezo.Types.PortavoDeviceTypes;
+using static Landezo.Types.PortavoDeviceTypes;
 using Landezo.Utils;
 using Landezo.ViewModel;
 using Localization;

@@ -1,4 +1,4 @@
-using Landezo.Types.PortavoDeviceTypes;
+using static Landezo.Types.PortavoDeviceTypes;
 using Landezo.ViewModel;
 using System;
 

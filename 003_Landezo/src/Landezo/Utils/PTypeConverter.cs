@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Landezo.Configuration;
+using Landezo.Models;
 using System.Globalization;
 
 namespace Landezo.Utils
 {
-    using static Landezo.Configuration.PModbusItem;
 
     /// <summary>
     /// Converts between hex strings (two digits per byte, four digits per 16-bit register),
