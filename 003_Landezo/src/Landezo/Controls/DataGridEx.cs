@@ -1,8 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Windows.Controls.Primitives;
-using Microsoft.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Collections;
 using System.Data;
 using System.Diagnostics;
@@ -11,9 +10,9 @@ using System.Windows.Media;
 using System.Collections.Specialized;
 using System.Collections.ObjectModel;
 using Landezo.Utils;
-using DataGrid = Microsoft.Windows.Controls.DataGrid;
-using DataGridColumn = Microsoft.Windows.Controls.DataGridColumn;
-using DataGridRow = Microsoft.Windows.Controls.DataGridRow;
+using DataGrid = System.Windows.Controls.DataGrid;
+using DataGridColumn = System.Windows.Controls.DataGridColumn;
+using DataGridRow = System.Windows.Controls.DataGridRow;
 
 namespace Landezo.Controls
 {

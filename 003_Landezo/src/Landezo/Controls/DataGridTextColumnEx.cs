@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
-using Microsoft.Windows.Controls;
+using System.Windows.Controls;
 using Landezo.BindingConverter;
 using System.Windows.Data;
 

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Markup;
 using System.Windows.Automation.Peers;
-using Microsoft.Windows.Controls;
 using System.Data;
 using System.Diagnostics;
 using System.Reflection;
@@ -41,7 +40,7 @@ namespace Landezo.Controls
         {
             // Without a constructor argument the control expects its hosting DataGridCell in Tag.
             // Any other Tag leaves it without a parameter.
-            Microsoft.Windows.Controls.DataGridCell dataGridCell = this.Tag as Microsoft.Windows.Controls.DataGridCell;
+            System.Windows.Controls.DataGridCell dataGridCell = this.Tag as System.Windows.Controls.DataGridCell;
             if (dataGridCell == null) return;
 
             DataRowView dataRowView = dataGridCell.DataContext as DataRowView;

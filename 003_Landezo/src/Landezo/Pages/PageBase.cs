@@ -360,7 +360,7 @@ namespace Landezo.Pages
                    }
                    
                    // retrieve binding format
-                   var colBound = colFull as Microsoft.Windows.Controls.DataGridBoundColumn;
+                   var colBound = colFull as System.Windows.Controls.DataGridBoundColumn;
                    string path = null;
                    IValueConverter converter = null;
                    object converterParameter = null;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Landezo.Models;
-using Microsoft.Windows.Controls;
 using Landezo.DeviceCommunication;
 using Landezo.Devices;
 using Localization;
@@ -110,7 +109,7 @@ namespace Landezo.Panels
                 // the value stored in the model above.
                 DeviceManager.Instance.CurrentDevice.SetDeviceTime(DateTime.Now);
                 // The confirmation is shown only if SetDeviceTime returns without throwing.
-                Microsoft.Windows.Controls.MessageBox.Show(Translate.Get("MSG_TIME_SET_SUCCESSFUL"), Translate.Get("INFO"), MessageBoxButton.OK, MessageBoxImage.Information);
+                Xceed.Wpf.Toolkit.MessageBox.Show(Translate.Get("MSG_TIME_SET_SUCCESSFUL"), Translate.Get("INFO"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (CommandException ex)
             {

@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Windows.Data;
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Windows.Controls;
+using System.Windows.Controls;
 using Landezo.Controls;
 using TextBlock = System.Windows.Controls.TextBlock;
 using Visibility = System.Windows.Visibility;

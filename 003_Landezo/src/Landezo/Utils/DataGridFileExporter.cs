@@ -8,7 +8,7 @@ using System.IO;
 using System.Text;
 using System.Windows.Input;
 using System.Globalization;
-using Microsoft.Windows.Controls;
+using System.Windows.Controls;
 using Landezo.Controls;
 using Landezo.XLS;
 

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Globalization;
 using System.IO;
-using Microsoft.Windows.Controls;
+using System.Windows.Controls;
 
 namespace Landezo.Utils
 {

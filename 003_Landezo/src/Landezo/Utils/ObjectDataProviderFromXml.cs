@@ -10,7 +10,6 @@ using System.Xml;
 using System.Reflection;
 using System.Windows;
 
-using Microsoft.Windows.Controls;
 
 using Landezo.Controls;
 using Landezo.Controls.TimingDiagram;

@@ -229,7 +229,7 @@ namespace Landezo.Windows
 
         private void BufferGrid_CurrentCellChanged(object sender, EventArgs e)
         {
-            var grid = sender as Microsoft.Windows.Controls.DataGrid;
+            var grid = sender as System.Windows.Controls.DataGrid;
             if (grid == null) return;
             if (BufferGrid.CurrentCell.Column == null)
                 return;
@@ -455,7 +455,7 @@ namespace Landezo.Windows
                 var r0 = row < 20 ? row + 1 : 0;
                 var c0 = r0 == 0 ? col + 1 : col;
                 c0 = c0 < MvUnitController.MvUnit.BufferSetsCount ? c0 : 0;
-                var cell = new Microsoft.Windows.Controls.DataGridCellInfo(BufferGrid.Items[r0], BufferGrid.Columns[c0]);
+                var cell = new System.Windows.Controls.DataGridCellInfo(BufferGrid.Items[r0], BufferGrid.Columns[c0]);
                 BufferGrid.SelectedCells.Clear();
                 BufferGrid.SelectedCells.Add(cell);
                 BufferGrid.CurrentCell = cell;
@@ -469,7 +469,7 @@ namespace Landezo.Windows
                 var r0 = row > 0 ? row - 1 : 20;
                 var c0 = r0 == 20 ? col - 1 : col;
                 c0 = c0 >= 0 ? c0 : MvUnitController.MvUnit.BufferSetsCount - 1;
-                var cell = new Microsoft.Windows.Controls.DataGridCellInfo(BufferGrid.Items[r0], BufferGrid.Columns[c0]);
+                var cell = new System.Windows.Controls.DataGridCellInfo(BufferGrid.Items[r0], BufferGrid.Columns[c0]);
                 BufferGrid.SelectedCells.Clear();
                 BufferGrid.SelectedCells.Add(cell);
                 BufferGrid.CurrentCell = cell;
