@@ -1,0 +1,19 @@
+// Stand-in for the Localization library's BindingDecoratorBase, which no package registry serves: a markup
+// extension that wraps a Binding (Path, Converter, ... are set on it) and hands ProvideValue on to it.
+// It keeps the namespace of its one subclass, Landezo.BindingConverter.LocalizedBinding, which names it without a using.
+using System;
+using System.Windows.Data;
+using System.Windows.Markup;
+
+namespace Landezo.BindingConverter
+{
+    public abstract class BindingDecoratorBase : MarkupExtension
+    {
+        public Binding Binding { get; set; } = new Binding();
+
+        public override object ProvideValue(IServiceProvider serviceProvider)
+        {
+            return Binding.ProvideValue(serviceProvider);
+        }
+    }
+}
