@@ -1,0 +1,90 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Localization;
+using Localization.Dictionary;
+using Xunit;
+
+namespace Landezo.Tests
+{
+    /// <summary>
+    /// The program's texts: App registers Languages/&lt;culture&gt;.xml for each culture and sets LanguageContext.Culture;
+    /// every part then translates with Translate.Get (the device layer too, so this runs WPF-free).
+    /// </summary>
+    public class LocalizationTests : IDisposable
+    {
+        private static readonly string LanguagesDir = Path.Combine(AppContext.BaseDirectory, "Languages");
+        private readonly CultureInfo _culture = LanguageContext.Instance.Culture;
+
+        public LocalizationTests()
+        {
+            // As App.LoadDictionary does with the shipped files.
+            LoadDictionary("de-DE");
+            LoadDictionary("en-US");
+        }
+
+        public void Dispose()
+        {
+            LanguageContext.Instance.Culture = _culture;
+        }
+
+        private static void LoadDictionary(string cultureTag, string fileName = null)
+        {
+            LanguageDictionary.RegisterDictionary(CultureInfo.GetCultureInfo(cultureTag),
+                new XmlLanguageDictionary(fileName ?? Path.Combine(LanguagesDir, cultureTag + ".xml")));
+        }
+
+        [Fact]
+        public void TranslateGet_GivesTheTextOfTheSelectedLanguage()
+        {
+            LanguageContext.Instance.Culture = CultureInfo.GetCultureInfoByIetfLanguageTag("en-US");
+            Assert.Equal("Error", Translate.Get("ERROR"));
+            Assert.Equal("Automatic calibration", Translate.Get("CAL_AUTOMATIC", "Content"));
+            Assert.Equal("English", LanguageContext.Instance.Dictionary.EnglishName);
+
+            LanguageContext.Instance.Culture = CultureInfo.GetCultureInfoByIetfLanguageTag("de-DE");
+            Assert.Equal("de-DE", CultureInfo.CurrentCulture.Name);
+            Assert.Equal("Fehler", Translate.Get("ERROR"));
+            Assert.Equal("Kein Sensor", Translate.Get("NO_SENSOR"));
+            // DeviceLanguage picks its column of the device texts by this name.
+            Assert.Equal("German", LanguageContext.Instance.Dictionary.EnglishName);
+        }
+
+        [Fact]
+        public void MissingKey_GivesTheKeyToTranslateGetAndNullToTheDictionary()
+        {
+            LanguageContext.Instance.Culture = CultureInfo.GetCultureInfoByIetfLanguageTag("de-DE");
+            Assert.Equal("NO_SUCH_KEY", Translate.Get("NO_SUCH_KEY"));
+            Assert.Equal("NO_SUCH_KEY", TranslationManager.Instance.Translate("NO_SUCH_KEY", "Text"));
+            // LocalizationConverter falls back to the value itself on null; a key lacking the property is missing too.
+            Assert.Null(LanguageDictionary.Current.Translate<string>("NO_SUCH_KEY", "Text"));
+            Assert.Null(LanguageDictionary.Current.Translate<string>("CAL_AUTOMATIC", "Text"));
+            // A culture without a dictionary gets Null, so App falls back to en-US.
+            Assert.Same(LanguageDictionary.Null, LanguageDictionary.GetDictionary(CultureInfo.GetCultureInfo("ja-JP")));
+        }
+
+        [Fact]
+        public void ValidateLanguages_ReportsTheKeysAnotherLanguageLacks()
+        {
+            // The shipped languages hold the same keys.
+            Assert.Empty(TranslationManager.Instance.ValidateLanguages("de-DE"));
+
+            var doc = XDocument.Load(Path.Combine(LanguagesDir, "en-US.xml"));
+            doc.Root.Elements("Value").First(v => (string)v.Attribute("Id") == "ERROR").Remove();
+            var file = Path.Combine(Path.GetTempPath(), "loc-test-en-US.xml");
+            doc.Save(file);
+            try
+            {
+                LoadDictionary("en-US", file);
+                Assert.Equal(new[] { "en-US: ERROR (Text)" }, TranslationManager.Instance.ValidateLanguages("de-DE"));
+            }
+            finally
+            {
+                LoadDictionary("en-US");
+                File.Delete(file);
+            }
+        }
+    }
+}
