@@ -1,4 +1,4 @@
-using HCDC;
+using static ParamData.HCDC;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

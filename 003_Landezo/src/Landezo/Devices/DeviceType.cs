@@ -6,7 +6,6 @@ using System.Xml.Schema;
 using Landezo.Types;
 using System.Runtime.Serialization.Formatters.Binary;
 using Landezo.ViewModel;
-using Landezo.Pcl;
 using System.Collections.Specialized;
 
 namespace Landezo.Devices

@@ -4,7 +4,6 @@ using System.Xml.Schema;
 using Landezo.Types;
 using System.Runtime.Serialization.Formatters.Binary;
 using Landezo.ViewModel;
-using Landezo.Pcl;
 using Landezo.Utils;
 
 namespace Landezo.Devices

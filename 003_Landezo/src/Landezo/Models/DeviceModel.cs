@@ -1,6 +1,5 @@
 using Landezo.Configuration;
 using Landezo.Devices;
-using Landezo.Resources;
 using Landezo.Types;
 using Landezo.Utils;
 using Landezo.ViewModel;

@@ -1,5 +1,4 @@
 using Landezo.Configuration;
-using PLib.KeyModul;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Controls;
