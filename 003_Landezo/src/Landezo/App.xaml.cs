@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Markup;
@@ -39,6 +40,11 @@ namespace Landezo
                 Current.Dispatcher.Invoke(method);
         }
 
+        public static void GuiInvoke(Action method)
+        {
+            GuiInvoke((Delegate)method);
+        }
+
         public static string Version
         {
             get
@@ -68,9 +74,8 @@ namespace Landezo
         {
             get
             {
-                // Takes the company text up to the first newline. If the company attribute has no
-                // newline, IndexOf returns -1 and Substring throws.
-                return Company.Substring(0, Company.IndexOf("\n"));
+                // Takes the company text up to the first newline, or all of it.
+                return Company.IndexOf("\n") < 0 ? Company : Company.Substring(0, Company.IndexOf("\n"));
             }
         }
 
@@ -134,6 +139,9 @@ namespace Landezo
 
         protected override void OnStartup(StartupEventArgs sea)
         {
+            // XmlHelper reads windows-1252; the switches (TcpScan, TrcCom) come from App.config.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            TraceConfiguration.Register();
             try
             {
                 ResourceDictionary messageBoxDictionary = new ResourceDictionary();
