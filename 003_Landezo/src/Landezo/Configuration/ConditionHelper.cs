@@ -8,7 +8,8 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Data;
-using Microsoft.CSharp;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Landezo.Models;
 using Landezo.Utils;
 using Landezo.ViewModel;
@@ -100,8 +101,6 @@ using Landezo.Utils;
         #endregion Code Compile Template
 
         #region Compiler Parameter 
-
-        private static readonly CSharpCodeProvider csProvider = new CSharpCodeProvider();
 
         private static readonly CompilerParameters compParms = new CompilerParameters
                                                                    {
@@ -195,10 +194,16 @@ using Landezo.Utils;
                 }
 
                 Trace.TraceInformation("Compile Conditions.");
-                // Compile errors do not throw here. They are stored in CompilerResults, and
-                // reading CompiledAssembly later will fail if the build failed.
-                CompilerResults results = csProvider.CompileAssemblyFromSource(compParms, new[] { ConditionHolder.Code });
-                ConditionHolder.CompilerResults = results;
+                // CodeDom cannot compile on .NET: Roslyn compiles the same source against the same
+                // references. A failed build leaves CompilerResults unset, so every condition stays true.
+                var stream = new MemoryStream();
+                var emitted = CSharpCompilation.Create("ConditionClass", new[] { CSharpSyntaxTree.ParseText(ConditionHolder.Code) },
+                    compParms.ReferencedAssemblies.Cast<string>().Select(r => MetadataReference.CreateFromFile(r)),
+                    new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary)).Emit(stream);
+                foreach (var diagnostic in emitted.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error))
+                    Trace.TraceError(diagnostic.ToString());
+                if (emitted.Success)
+                    ConditionHolder.CompilerResults = new CompilerResults(null) { CompiledAssembly = Assembly.Load(stream.ToArray()) };
 
                 Trace.TraceInformation("Compile Conditions ready.");
 

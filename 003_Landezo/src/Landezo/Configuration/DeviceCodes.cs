@@ -4,7 +4,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Xml;
 
-using ModbusRelay;
+using Landezo.DeviceCommunication;
 using Landezo.Utils;
 
 namespace Landezo.Configuration

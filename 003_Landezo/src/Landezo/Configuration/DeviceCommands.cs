@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 
-using ModbusRelay;
+using Landezo.DeviceCommunication;
 using Landezo.Utils;
 
 namespace Landezo.Configuration

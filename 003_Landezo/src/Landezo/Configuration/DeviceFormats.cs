@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 
-using ModbusRelay;
+using Landezo.DeviceCommunication;
 using Landezo.Utils;
 
 namespace Landezo.Configuration

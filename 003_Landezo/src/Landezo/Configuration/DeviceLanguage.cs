@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Text.RegularExpressions;
 
-using ModbusRelay;
+using Landezo.DeviceCommunication;
 using Landezo.Utils;
 
 namespace Landezo.Configuration

@@ -6,9 +6,8 @@ using System.Windows.Threading;
 using System.Xml;
 using Localization;
 using xGenerator;
-using Landezo.Views.Controls;
+using Landezo.Controls;
 using Landezo.Devices;
-using Landezo.Commands;
 using Landezo.Models;
 using Landezo.ViewModel;
 

@@ -1,9 +1,8 @@
-using Landezo.Configuration.Conversion;
+using Landezo.ParamConverter;
 using Landezo.Controls;
 using Landezo.Devices;
 using Landezo.Models;
 using Landezo.Utils;
-using Landezo.Utils.LanguageFile;
 using Landezo.ViewModel;
 using ParamConverter;
 using ParamData;
@@ -448,10 +447,10 @@ namespace Landezo.Configuration
 
                     string value = paramList.PmvParam[param].Default;
 
-                    if (HCDC.GeneratedCodesHardEntries.ContainsKey(value))
+                    if (ParamData.HCDC.GeneratedCodesHardEntries.ContainsKey(value))
                     {
-                        pa.DefaultValue = HCDC.GeneratedCodesHardEntries[value].ToObjectArray();
-                        pa.ParameterSetValue = HCDC.GeneratedCodesHardEntries[value].ToObjectArray();
+                        pa.DefaultValue = PTypeConverter.ToObjectArray(ParamData.HCDC.GeneratedCodesHardEntries[value]);
+                        pa.ParameterSetValue = PTypeConverter.ToObjectArray(ParamData.HCDC.GeneratedCodesHardEntries[value]);
                     }
 
                     paramList.Add(param, pa);
@@ -1007,15 +1006,14 @@ namespace Landezo.Configuration
                 if (param.ParameterSetValue is byte[])
                 {
                     //array reference stays the same. so no update was sent to gui
-                    Array.Copy(param.DefaultValue.ToByteArray(), (byte[])param.ParameterSetValue, ((byte[])param.ParameterSetValue).Length);
+                    Array.Copy(PTypeConverter.ToByteArray(param.DefaultValue), (byte[])param.ParameterSetValue, ((byte[])param.ParameterSetValue).Length);
                     param.Refresh();
                 }
                 else if (param.ParameterSetValue is object[])
                 {
                     int byteCount = ((object[])param.ParameterSetValue).Length;
-                    // ToByteArray on an object[] probably returns a new array; if so, the copy
-                    // does not reach ParameterSetValue.
-                    Array.Copy(param.DefaultValue.ToByteArray(), param.ParameterSetValue.ToByteArray(), byteCount);
+                    // The default is copied into the object[] itself, which keeps its reference.
+                    Array.Copy(PTypeConverter.ToObjectArray(PTypeConverter.ToByteArray(param.DefaultValue)), (object[])param.ParameterSetValue, byteCount);
                     param.Refresh();
                 }
                 else param.ParameterSetValue = param.DefaultValue;

@@ -1,4 +1,4 @@
-using KeyModul;
+using DORRIRIO.KeyModul;
 
 using Landezo.Models;
 using System;
@@ -6,8 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Data;
-using Landezo.Utility;
-using Landezo.Controls.SingleDataControls;
+using Landezo.Utils;
+using Landezo.Controls;
 
 namespace Landezo.Configuration
 {

@@ -1,9 +1,9 @@
-using KeyModul;
+using DORRIRIO.KeyModul;
 
-using Landezo.Controls.SingleDataControls;
-using Landezo.Converter;
+using Landezo.Controls;
+using Landezo.BindingConverter;
 using Landezo.Models;
-using Landezo.Utility;
+using Landezo.Utils;
 using System;
 using System.Windows;
 using xGenerator;

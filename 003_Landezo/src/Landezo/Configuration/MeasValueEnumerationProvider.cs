@@ -4,7 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using KeyModul;
+using DORRIRIO.KeyModul;
 
 using Landezo.Devices;
 using Landezo.Models;

@@ -1,5 +1,5 @@
 using Landezo.Configuration;
-using PLib.KeyModul;
+using DORRIRIO.KeyModul;
 using System;
 using System.Globalization;
 using System.Text;
