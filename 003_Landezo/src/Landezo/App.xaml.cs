@@ -133,7 +133,7 @@ namespace Landezo
         {
             get
             {
-                return Properties.Settings.Default.Debug;
+                return Landezo.Properties.Settings.Default.Debug;
             }
         }
 

@@ -116,6 +116,9 @@ namespace Landezo.Devices
 
         public bool HasNoMessages { get; private set; }
 
+        /// <summary>The device whose messages the list holds.</summary>
+        public object Owner { get; set; }
+
 
         /// <summary>
         /// Aligns the overall message list to the passed message list.

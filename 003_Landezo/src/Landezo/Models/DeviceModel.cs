@@ -26,6 +26,15 @@ namespace Landezo.Models
             get { return _instance ?? (_instance = new DeviceModel()); }
         }
 
+        /// <summary>
+        /// Resets the state of the device before a connect: every property reads its unset
+        /// default again, so nothing of a previous device (Is907, IsInBootloader, ...) remains.
+        /// </summary>
+        public void InitializeProperties()
+        {
+            ClearValues();
+        }
+
         public DeviceComposition DeviceComposition
         {
             get { return GetValue() as DeviceComposition; }

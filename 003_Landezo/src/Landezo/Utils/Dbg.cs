@@ -5,7 +5,7 @@ namespace Landezo.Utils
 {
     public class Dbg
     {
-        public static void DebugHold(Exception ex)
+        public static void DebugHold(Exception ex = null)
         {
             if (ex != null)
                 Trace.TraceError(ex.Message);

@@ -38,6 +38,14 @@ namespace Landezo.ViewModel
             OnPropertyChanged(propertyName);
         }
 
+        /// <summary>Forgets every stored value, so each property reads as unset, and tells the listeners.</summary>
+        protected void ClearValues()
+        {
+            lock (_values)
+                _values.Clear();
+            OnPropertyChanged(null);
+        }
+
         protected virtual void OnPropertyChanged(string propertyName)
         {
             var handler = PropertyChanged;
