@@ -216,6 +216,7 @@ namespace Landezo
                 // A failure here is shown to the user, unlike a styling failure above, which is
                 // only traced.
                 SetStartupLanguage();
+                License.Instance.Load();
             }
             catch (Exception e)
             {

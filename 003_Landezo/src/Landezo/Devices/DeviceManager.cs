@@ -428,7 +428,9 @@ namespace Landezo.Devices
                         {
                         }
 
-                        // Search for new devices
+                        // Search for new devices; as after a USB scan, new devices raise
+                        // FOUND_DEVICES once per pass, which starts the connect or the chooser.
+                        bool hasDeviceChanged = false;
                         foreach (TcpTransmitter remoteAddress in _tcpCollection)
                         {
                             // A new connection is tried only for ports not already listed. A
@@ -445,9 +447,12 @@ namespace Landezo.Devices
                                     OnPropertyChanged("DiscoveredDevicesCount");
                                     OnDeviceConnectionStateChanged(new DeviceConnectionEventArgs(DeviceConnectionState.DISCOVERED, mDevice));
                                     Trace.WriteLine("Tcp device added to DiscoveredDevices: " + mDevice.Id);
+                                    hasDeviceChanged = true;
                                 }
                             }
                         }
+                        if (hasDeviceChanged)
+                            OnDeviceConnectionStateChanged(new DeviceConnectionEventArgs(DeviceConnectionState.FOUND_DEVICES, null));
                     }
                     catch (ThreadInterruptedException)
                     {
