@@ -39,7 +39,7 @@ namespace Landezo.DeviceCommunication
                 if (kbusCommandFilePath != null)
                     KbusCommandFilePath = kbusCommandFilePath;
                 else
-                    KbusCommandFilePath = AppDomain.CurrentDomain.BaseDirectory + @"\KbusCommands.xml";
+                    KbusCommandFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KbusCommands.xml");
                 var x = new XmlSerializer(KBusCommandList.GetType());
                 var reader = new StreamReader(KbusCommandFilePath);
                 KBusCommandList = (KbusCommand[]) x.Deserialize(reader);
