@@ -91,6 +91,7 @@ namespace Landezo.DeviceCommunication
     {
       lock (_workQueue)
       {
+        foreach (var trigger in _triggerQueue) trigger.Set(); // release callers waiting on dropped items
         _workQueue.Clear();
         _triggerQueue.Clear();
       }
