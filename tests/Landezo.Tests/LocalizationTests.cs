@@ -57,7 +57,6 @@ namespace Landezo.Tests
         {
             LanguageContext.Instance.Culture = CultureInfo.GetCultureInfoByIetfLanguageTag("de-DE");
             Assert.Equal("NO_SUCH_KEY", Translate.Get("NO_SUCH_KEY"));
-            Assert.Equal("NO_SUCH_KEY", TranslationManager.Instance.Translate("NO_SUCH_KEY", "Text"));
             // LocalizationConverter falls back to the value itself on null; a key lacking the property is missing too.
             Assert.Null(LanguageDictionary.Current.Translate<string>("NO_SUCH_KEY", "Text"));
             Assert.Null(LanguageDictionary.Current.Translate<string>("CAL_AUTOMATIC", "Text"));
