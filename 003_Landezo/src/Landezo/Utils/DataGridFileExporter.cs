@@ -326,10 +326,8 @@ namespace Landezo.Utils
             }
 
             // save the xls file
-            FileStream oFile;
-            // The stream is not closed or disposed here.
-            oFile = new FileStream(fileName, System.IO.FileMode.Create);
-            doc.Save(oFile);
+            using (var oFile = new FileStream(fileName, System.IO.FileMode.Create))
+                doc.Save(oFile);
             MainWindow.Wnd.Cursor = null;
         }
     }
