@@ -326,8 +326,10 @@ namespace Landezo.Utils
             }
 
             // save the xls file
-            using (var oFile = new FileStream(fileName, System.IO.FileMode.Create))
-                doc.Save(oFile);
+            FileStream oFile;
+            // The stream is not closed or disposed here.
+            oFile = new FileStream(fileName, System.IO.FileMode.Create);
+            doc.Save(oFile);
             MainWindow.Wnd.Cursor = null;
         }
     }
