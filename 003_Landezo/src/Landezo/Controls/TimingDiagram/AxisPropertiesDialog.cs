@@ -150,7 +150,7 @@ namespace Landezo.Controls.TimingDiagram
 
             // Equal values fail too: a minimum of 5 with a maximum of 5 is rejected. The check
             // reads the text boxes, not MinValue and MaxValue.
-            if (MinimumTb.Value >= MaximumTb.Value)
+            if (Convert.ToDouble(MinimumTb.Value) >= Convert.ToDouble(MaximumTb.Value))
             {
                 ErrorMessage.Content = Localization.Translate.Get("MIN") + ">=" + Localization.Translate.Get("MAX");
                 ErrorMessagePanel.Visibility = Visibility.Visible;

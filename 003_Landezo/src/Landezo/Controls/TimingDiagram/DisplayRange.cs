@@ -14,7 +14,7 @@ namespace Landezo.Controls.TimingDiagram
         public string DbgDiagramName { get; set; }
         public bool IsEnabled { get; set; }
 
-        public DisplayRange(double start, double end, double span, string diagramName)
+        public DisplayRange(double start, double end, double span, string diagramName = null)
         {
             Start = start;
             End = end;
