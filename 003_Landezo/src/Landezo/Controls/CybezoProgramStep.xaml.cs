@@ -74,7 +74,7 @@ namespace Landezo.Controls
 
         // Repeat uses byte 2, which is also the high byte of the duration.
         me.RepeatTb.Parameter = new Parameter() { ParameterId = me.Parameter.ParameterId, ByteIndex = me.ByteIndex + 2, ByteCount = 1, ValueRawType = typeof(Byte), ValueType = typeof(Byte) };
-        me.RepeatTb.Parameter.Formatter = new MeasValueParameterFormatter(me.LineTb.Parameter, arFormat.FormatString, arFormat.UnitKey, arFormat.ConverterName, (ConverterConfig)null);
+        me.RepeatTb.Parameter.Formatter = new MeasValueParameterFormatter(me.RepeatTb.Parameter, arFormat.FormatString, arFormat.UnitKey, arFormat.ConverterName, (ConverterConfig)null);
 
         me.FunctionCb.Tag = member.MemberEnumerations["UniProgFunc"];
         me.FunctionCb.ItemsSource = member.MemberEnumerations["UniProgFunc"].VisibleItems;
