@@ -39,7 +39,7 @@ namespace Landezo.Configuration
         public void LoadFromFile(string xmlSpecFilePath)
         {
             // Datei liegt im selben Verzeichnis wie die Spec-Datei drin
-            string codesFilePath = Path.GetDirectoryName(xmlSpecFilePath) + @"\GeneratedCodes.xml";
+            string codesFilePath = Path.Combine(Path.GetDirectoryName(xmlSpecFilePath), "GeneratedCodes.xml");
             // The codes file must sit beside the spec file; the path is built with a backslash, so
             // this assumes Windows paths.
             _xmlCodes = xGenerator.XmlHelper.LoadXmlFile(codesFilePath).DocumentElement;
