@@ -74,6 +74,8 @@ namespace Landezo.Configuration
 
 using Landezo.Configuration;
 using Landezo.Utils;
+using U8 = System.Byte; using U16 = System.UInt16; using DUR16 = System.UInt16; using U32 = System.UInt32; using UINT = System.UInt32;
+using DUR32 = System.UInt32; using I16 = System.Int16; using I32 = System.Int32; using INT = System.Int32; using FLOAT = System.Single; using BOOL = System.Boolean;
 
     public class ConditionClass : ConditionBasics
     {              
@@ -385,8 +387,8 @@ using Landezo.Utils;
                     }
                     else
                     {
-                        // Other parameters are cast to their declared type name, so that name must
-                        // be a valid C# type in the generated code.
+                        // Other parameters are cast to their declared type name; the class header
+                        // aliases the spec's type names to the types DeviceParameters stores.
                         src = "(" + type +
                               ") Config.GetParameterSetValue(\"" + part + "\")";
                     }
