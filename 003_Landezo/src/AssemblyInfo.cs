@@ -19,6 +19,7 @@ using System.Windows;
 // to COM components. If you need to access a type in this assembly from
 // COM, set the ComVisible attribute to true on that type.
 [assembly: ComVisible(false)]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Landezo.Tests")]
 
 [assembly: ThemeInfo(ResourceDictionaryLocation.None,
     //where theme specific resource dictionaries are located

@@ -123,7 +123,7 @@ namespace Landezo.Configuration
             {"GG_DIGI", "PSEL_OPERATION_MODE_DIGITAL"},
             {"GG_ISM", "PSEL_OPERATION_MODE_ISM"},
             {"GG_ANALOG", "PSEL_OPERATION_MODE_ANALOG"},
-            {"GG_AUTO ", "PSEL_MEASURE_AUTO"},
+            {"GG_AUTO", "PSEL_MEASURE_AUTO"},
             {"GG_PH", "PSEL_MEASURE_PH"},
             {"GG_COND", "PSEL_MEASURE_CC"},
             {"GG_CC", "PSEL_MEASURE_CC"},
