@@ -8,7 +8,8 @@
 // - A request without payload reads. A payload writes: the command's record takes it, and the reply is the record
 //   afterwards. The indexed reads (tag and annotation lists, sensor history, memo log, logger retrieve) take an index.
 // - 0x0A inside a request: the client sends one request and waits for the reply, so bytes already waiting after a 0x0A
-//   belong to the same request, and reading goes on to the next 0x0A.
+//   belong to the same request, and reading goes on to the next 0x0A. A request ending in a data 0x0A gets no extra end
+//   byte: a write one byte shorter than its record gets that 0x0A back (a one-byte write of 0x0A reads as a read).
 // - 0x0A inside a reply cannot be carried: every such byte is sent as 0x0B (that byte of a value reads one step higher).
 //   The state the emulator starts with holds no such byte.
 // - A slot/index missing from the table closes the connection: the framing has no error code, and TcpTransmitter turns a
@@ -219,6 +220,7 @@ namespace DeviceEmulator
                 catch (ObjectDisposedException)
                 {
                 }
+                lock (_clients) _clients.Remove(client);
             }
         }
 
@@ -231,6 +233,8 @@ namespace DeviceEmulator
             var address = request[0];
             var name = command.Name;
             var payload = request.Skip(3).ToArray();
+            if (payload.Length > 0 && payload.Length == Length(command) - 1)
+                payload = payload.Concat(new byte[] {0x0A}).ToArray();
             var index = payload.Length >= 2 ? BitConverter.ToUInt16(payload, 0) : 0;
 
             switch (name)
