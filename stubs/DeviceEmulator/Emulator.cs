@@ -290,10 +290,10 @@ namespace DeviceEmulator
                     break;
                 case "LoggerFilterSet":
                     var filter = Record(command, payload);
-                    var tag = BitConverter.ToUInt16(filter, 0);
-                    var measType = BitConverter.ToUInt16(filter, 2);
-                    var start = BitConverter.ToUInt32(filter, 4);
-                    var end = BitConverter.ToUInt32(filter, 8);
+                    var tag = (int) Number(command, filter, "TagIndex");
+                    var measType = (int) Number(command, filter, "MeasType");
+                    var start = Number(command, filter, "StartTime");
+                    var end = Number(command, filter, "EndTime");
                     _filtered = _logger.Where(e => (tag == 0 || (int) e["Tag"] == tag)
                                                    && (measType == 0xFFFF || (int) e["MeasTypePrimary"] == measType || (int) e["MeasTypeSecondary"] == measType)
                                                    && (uint) e["Timestamp"] >= start && (uint) e["Timestamp"] <= end).ToList();
@@ -359,6 +359,14 @@ namespace DeviceEmulator
         {
             var row = command.Args.First(r => (string) r[2] == field);
             return Encoding.ASCII.GetString(record, Convert.ToInt32(row[0]), Convert.ToInt32(row[1])).TrimEnd('\0');
+        }
+
+        private static uint Number(KbusCommand command, byte[] record, string field)
+        {
+            var row = command.Args.First(r => (string) r[2] == field);
+            var bytes = new byte[4];
+            Array.Copy(record, Convert.ToInt32(row[0]), bytes, 0, Math.Min(4, Convert.ToInt32(row[1])));
+            return BitConverter.ToUInt32(bytes, 0);
         }
 
         private static byte[] Encode(KbusCommand command, Dictionary<string, object> values)
