@@ -182,7 +182,7 @@ namespace DeviceEmulator
                     new Thread(() => Serve(client)) {IsBackground = true}.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is InvalidOperationException)
             {
                 // Stop closed the listener.
             }
@@ -213,12 +213,9 @@ namespace DeviceEmulator
                         stream.Write(reply, 0, reply.Length);
                     }
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
                 {
-                    // The client went away.
-                }
-                catch (ObjectDisposedException)
-                {
+                    // The client went away, or Stop closed it.
                 }
                 lock (_clients) _clients.Remove(client);
             }
