@@ -1,6 +1,73 @@
-// Stand-in for Microsoft.Office.Interop.Excel: Excel is a host program that cannot be had here.
-// A plain stand-in with the members the program calls; the program asks DataBinder.IsExcelAvailable first.
+// Stand-in for Microsoft.Office.Interop.Excel: Excel is a host program that cannot be had here, so this is a plain
+// stand-in with the members DataGridExcelPresenter and ParameterReport call. Starting Excel fails as it does on a
+// machine where Excel is not installed (class not registered); the program asks DataBinder.IsExcelAvailable first
+// and takes its own XLS writer instead.
+using System.Collections;
+using System.Runtime.InteropServices;
+
 namespace Microsoft.Office.Interop.Excel
 {
-    public class Application { }
+    public class Application
+    {
+        public Application()
+        {
+            throw new COMException("Excel is not installed (stand-in of the Excel interop).", unchecked((int)0x80040154));
+        }
+
+        public bool Visible { get; set; }
+        public bool UserControl { get; set; }
+        public bool EditDirectlyInCell { get; set; }
+        public object ActiveWindow { get; set; }
+        public Workbooks Workbooks { get; }
+    }
+
+    // The types below are reached only through an Application, which cannot be created here.
+    public class Workbooks
+    {
+        public Workbook Add(object template = null) => null;
+    }
+
+    public class Workbook
+    {
+        public Sheets Sheets { get; }
+        public object ActiveSheet { get; }
+    }
+
+    public class Sheets : IEnumerable
+    {
+        public int Count { get; }
+        public dynamic this[object index] => null;
+        public object Add(object Before = null, object After = null) => null;
+        public IEnumerator GetEnumerator() => null;
+    }
+
+    public interface _Worksheet
+    {
+        Range Cells { get; }
+        Range Range { get; }
+        Range Columns { get; }
+        dynamic this[object cell1, object cell2] { get; }
+    }
+
+    public class Worksheet : _Worksheet
+    {
+        public string Name { get; set; }
+        public Range Cells { get; }
+        public Range Range { get; }
+        public Range Columns { get; }
+        public dynamic this[object cell1, object cell2] => null;
+        public void Delete() { }
+        public void Activate() { }
+    }
+
+    public class Range
+    {
+        public dynamic this[object row, object column = null] { get => null; set { } }
+        public void AutoFit() { }
+    }
+
+    public enum XlVAlign
+    {
+        xlVAlignCenter = -4108
+    }
 }

@@ -7,6 +7,7 @@ using iText.Layout;
 using iText.Layout.Borders;
 using iText.Layout.Element;
 using Microsoft.Office.Interop.Excel;
+using Tab = iText.Layout.Element.Tab; // Excel also has a Tab
 using System;
 using System.Collections.Generic;
 using System.IO;
