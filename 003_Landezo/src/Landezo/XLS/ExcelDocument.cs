@@ -79,7 +79,8 @@ namespace Landezo.XLS
             foreach (var height in _rowHeights)
                 (sheet.GetRow(height.Key) ?? sheet.CreateRow(height.Key)).HeightInPoints = height.Value * 0.75f;
 
-            workbook.Write(stream, false);
+            workbook.Write(stream);
+            stream.Close();
         }
 
         private static HorizontalAlignment Align(Alignment alignment)
