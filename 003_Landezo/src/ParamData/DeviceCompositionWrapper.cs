@@ -77,8 +77,8 @@ namespace ParamData
             dcw._to = TanOptionsWrapper.LoadFromFile(doc, directoryPath, deviceLabel);
             dcw._parameterIdValues = new ParameterIdValues();
             // Pmv and Wrv files feed one shared table used by DefineStringFromParameterId.
-            dcw._parameterIdValues.AddFromDirectory(directoryPath + @"\Pmv");
-            dcw._parameterIdValues.AddFromDirectory(directoryPath + @"\Wrv");
+            dcw._parameterIdValues.AddFromDirectory(Path.Combine(directoryPath, "Pmv"));
+            dcw._parameterIdValues.AddFromDirectory(Path.Combine(directoryPath, "Wrv"));
             dcw.ExtractEntries(doc, directoryPath, false, deviceLabel);
             return dcw;
         }

@@ -39,7 +39,7 @@ namespace Landezo.Configuration
         public void LoadFromFile(string xmlSpecFilePath)
         {
             // Datei liegt im selben Verzeichnis wie die Spec-Datei drin
-            string codesFilePath = Path.GetDirectoryName(xmlSpecFilePath) + @"\GeneratedCodes.xml";
+            string codesFilePath = Path.Combine(Path.GetDirectoryName(xmlSpecFilePath), "GeneratedCodes.xml");
             // The codes file must sit beside the spec file; the path is built with a backslash, so
             // this assumes Windows paths.
             _xmlCodes = xGenerator.XmlHelper.LoadXmlFile(codesFilePath).DocumentElement;
@@ -123,7 +123,7 @@ namespace Landezo.Configuration
             {"GG_DIGI", "PSEL_OPERATION_MODE_DIGITAL"},
             {"GG_ISM", "PSEL_OPERATION_MODE_ISM"},
             {"GG_ANALOG", "PSEL_OPERATION_MODE_ANALOG"},
-            {"GG_AUTO ", "PSEL_MEASURE_AUTO"},
+            {"GG_AUTO", "PSEL_MEASURE_AUTO"},
             {"GG_PH", "PSEL_MEASURE_PH"},
             {"GG_COND", "PSEL_MEASURE_CC"},
             {"GG_CC", "PSEL_MEASURE_CC"},

@@ -27,7 +27,7 @@ namespace Landezo.Configuration
 
         public void LoadFromFile(string xmlSpecFilePath)
         {
-            string filePath = Path.GetDirectoryName(xmlSpecFilePath) + @"\FormatTypes.xml";
+            string filePath = Path.Combine(Path.GetDirectoryName(xmlSpecFilePath), "FormatTypes.xml");
             _xmlFormats = xGenerator.XmlHelper.LoadXmlFile(filePath).DocumentElement;
             InitializeFormats();
         }

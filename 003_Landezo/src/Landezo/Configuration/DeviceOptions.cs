@@ -21,7 +21,7 @@ namespace Landezo.Configuration
 
         public void LoadFromFile(string xmlSpecFilePath, string deviceClass)
         {
-            string xmlTanOptionsFilePath = Path.GetDirectoryName(xmlSpecFilePath) + "\\" + "TanOptions.xml";
+            string xmlTanOptionsFilePath = Path.Combine(Path.GetDirectoryName(xmlSpecFilePath), "TanOptions.xml");
 
             _xmlTanOptions = XmlHelper.LoadXmlFile(xmlTanOptionsFilePath).DocumentElement;
             Initialize(deviceClass);

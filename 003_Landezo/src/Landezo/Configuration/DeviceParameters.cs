@@ -468,7 +468,7 @@ namespace Landezo.Configuration
         {
             XmlDocument xmlPMV = null;
             if (loadFromDir != null)
-                xmlPMV = XmlHelper.LoadCachedXmlFile(loadFromDir + "\\" + memberInfo.PmvFile);
+                xmlPMV = XmlHelper.LoadCachedXmlFile(Path.Combine(loadFromDir, memberInfo.PmvFile));
             else if (loadFromRes != null)
                 xmlPMV = XmlHelper.LoadXmlRessource(loadFromRes + "\\" + memberInfo.PmvFile);
             if (xmlPMV == null)

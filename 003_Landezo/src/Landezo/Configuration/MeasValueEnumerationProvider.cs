@@ -482,8 +482,8 @@ namespace Landezo.Configuration
             
             // The id mappings are added to, not cleared, so loading a second specification keeps
             // earlier entries.
-            _ParamIdMappings.AddFromDirectory(Path.GetDirectoryName(xmlSpecFilePath) + "\\Pmv");
-            _ParamIdMappings.AddFromDirectory(Path.GetDirectoryName(xmlSpecFilePath) + "\\Wrv");
+            _ParamIdMappings.AddFromDirectory(Path.Combine(Path.GetDirectoryName(xmlSpecFilePath), "Pmv"));
+            _ParamIdMappings.AddFromDirectory(Path.Combine(Path.GetDirectoryName(xmlSpecFilePath), "Wrv"));
 
             List<string> possibilities = new List<string>();
             foreach (XmlNode possibility in XmlHelper.SelectNodes(xml, "ns0:Globals/ns0:Structure/ns0:OZ"))

@@ -7,7 +7,7 @@ using System.Text;
 using Landezo.Configuration;
 using Landezo.DeviceCommunication;
 using Landezo.Models;
-using Landezo.Types.PortavoDeviceTypes;
+using static Landezo.Types.PortavoDeviceTypes;
 using Landezo.Utils;
 using Landezo.ViewModel;
 using ParamData;
@@ -522,7 +522,7 @@ namespace Landezo.Devices
             var values = ident.ParameterList.ToDictionary(p => p.ParameterId, p => Decode(data, p).ToString().Trim('\0', ' '));
             var deviceType = new DeviceTypeIndex().GetByProjectId(values["ProjektID"], false, DeviceType.STRATOS_IF4000);
             if (deviceType == null)
-                throw new UnsupportedDeviceException("Unknown project " + values["ProjektID"]);
+                throw new UnsupportedDeviceException("Unknown project " + values["ProjektID"], values["ProjektID"]);
             string fwVersion = values["FirmwareVersion"];
             NewDevice(deviceType, DeviceTypeIndex.GetModelVersion(deviceType, PTypeConverter.VersionToVersionNumber(fwVersion)) ?? "", fwVersion);
             ReadConfiguration();
@@ -661,7 +661,7 @@ namespace Landezo.Devices
 
         public DateTime GetDeviceTime()
         {
-            return DateTime.Now;
+            return DateTime.MinValue;
         }
 
         public LogEntry[] LogggerGetEntries(int index, int currLoggerTagIndex)
