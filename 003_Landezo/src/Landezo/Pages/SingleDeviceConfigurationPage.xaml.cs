@@ -1,5 +1,3 @@
-using DevCom;
-using KeyModul.DimsCamModul;
 using Landezo.Controls;
 using Landezo.Devices;
 using Landezo.Models;

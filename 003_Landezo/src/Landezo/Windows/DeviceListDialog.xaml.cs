@@ -1,6 +1,5 @@
 using Landezo.DeviceCommunication;
 using Landezo.Devices;
-using Landezo.Helpers;
 using System;
 using System.ComponentModel;
 using System.Configuration;
