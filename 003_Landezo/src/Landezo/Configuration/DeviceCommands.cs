@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 
-using ModbusRelay;
+using Landezo.DeviceCommunication;
 using Landezo.Utils;
 
 namespace Landezo.Configuration
@@ -65,7 +65,7 @@ namespace Landezo.Configuration
                     // An unparsable byte count leaves byteCount at 0, so the next parameter shares
                     // this one's byte index.
                     if (!int.TryParse(strByteCount, out byteCount))
-                        Utils.Dbg.DebugHold();
+                        Utils.Dbg.DebugHold(null);
                     Type valueRawType = null;
                     // Throws if ParamType is missing. Unknown types other than ASCII... leave
                     // ValueRawType null.

@@ -6,9 +6,8 @@ using System.Windows.Threading;
 using System.Xml;
 using Localization;
 using xGenerator;
-using Landezo.Views.Controls;
+using Landezo.Controls;
 using Landezo.Devices;
-using Landezo.Commands;
 using Landezo.Models;
 using Landezo.ViewModel;
 
@@ -511,6 +510,13 @@ namespace Landezo.Configuration
                     if (guip.IsEnabled != null)
                         GuiParam[guip.ObjId].IsEnabled = guip.IsEnabled;
                 }
+            }
+            // The conditions are registered under the keys their readers ask for
+            // ("<ObjectId>_IsVisible", "<ObjectId>_IsEnabled") before any menu is built.
+            foreach (var guip in GuiParam.Values)
+            {
+                ConditionHelper.AddConditionString(guip.ObjId + "_IsVisible", guip.ObjId, guip.IsVisible);
+                ConditionHelper.AddConditionString(guip.ObjId + "_IsEnabled", guip.ObjId, guip.IsEnabled);
             }
             return hash;
         }
