@@ -124,9 +124,19 @@ namespace Landezo.Windows
                     // The serial link is attached to whatever device is current, which may be the
                     // null device after a disconnect.
                     var mt = new ModbusTransmitter(ComPort, BaudRate);
-                    DeviceManager.Instance.CurrentDevice.Communication = mt;
-                    mt.Connect();
-                    DeviceManager.Instance.CurrentDevice.IsActive = true;
+                    // The Modbus link belongs to a Protos/Stratos device: any other current device
+                    // is replaced by one, which the device manager connects and reads.
+                    if (!(DeviceManager.Instance.CurrentDevice is MatmosDevice))
+                    {
+                        MainWindow.SuppressMessage = true;
+                        DeviceManager.Instance.CurrentDevice = new MatmosDevice { Communication = mt };
+                    }
+                    else
+                    {
+                        DeviceManager.Instance.CurrentDevice.Communication = mt;
+                        mt.Connect();
+                        DeviceManager.Instance.CurrentDevice.IsActive = true;
+                    }
                 }
                 Landezo.Properties.Settings.Default.IsUsbSelected = IsUsbSelected;
                 if (!Landezo.Properties.Settings.Default.IsUsbSelected)
