@@ -121,8 +121,6 @@ namespace Landezo.Windows
                 }
                 else
                 {
-                    // The serial link is attached to whatever device is current, which may be the
-                    // null device after a disconnect.
                     var mt = new ModbusTransmitter(ComPort, BaudRate);
                     // The Modbus link belongs to a Protos/Stratos device: any other current device
                     // is replaced by one, which the device manager connects and reads.
