@@ -19,7 +19,7 @@ namespace xGenerator
         /// mapping.
         /// </summary>
         public static XmlNamespaceManager Nsmgr;
-        private static readonly Encoding TargetEncoding = CodePagesEncodingProvider.Instance.GetEncoding("windows-1252");
+        private static readonly Encoding TargetEncoding = Encoding.GetEncoding("windows-1252");
         /// <summary>
         /// Keyed by the exact path string, so two spellings of the same file give two cache
         /// entries.
