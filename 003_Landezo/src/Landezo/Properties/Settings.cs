@@ -106,7 +106,7 @@ namespace Landezo.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue(@"<?xml version=""1.0"" encoding=""utf-16""?><ArrayOfString xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" />")]
+        [DefaultSettingValue(@"<?xml version=""1.0"" encoding=""utf-16""?><ArrayOfString xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><string>02.01.00,1</string><string>02.02.00,2</string></ArrayOfString>")]
         public StringCollection AddProtosVersions
         {
             get { return (StringCollection)this["AddProtosVersions"]; }
@@ -114,7 +114,7 @@ namespace Landezo.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue(@"<?xml version=""1.0"" encoding=""utf-16""?><ArrayOfString xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" />")]
+        [DefaultSettingValue(@"<?xml version=""1.0"" encoding=""utf-16""?><ArrayOfString xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><string>01.00.00,1</string><string>01.01.00,2</string></ArrayOfString>")]
         public StringCollection AddStratosIfVersions
         {
             get { return (StringCollection)this["AddStratosIfVersions"]; }
@@ -122,7 +122,7 @@ namespace Landezo.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue(@"<?xml version=""1.0"" encoding=""utf-16""?><ArrayOfString xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" />")]
+        [DefaultSettingValue(@"<?xml version=""1.0"" encoding=""utf-16""?><ArrayOfString xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><string>01.00.00,1</string></ArrayOfString>")]
         public StringCollection AddStratosEipVersions
         {
             get { return (StringCollection)this["AddStratosEipVersions"]; }
@@ -130,7 +130,7 @@ namespace Landezo.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue(@"<?xml version=""1.0"" encoding=""utf-16""?><ArrayOfString xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" />")]
+        [DefaultSettingValue(@"<?xml version=""1.0"" encoding=""utf-16""?><ArrayOfString xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><string>01.00.00,1</string></ArrayOfString>")]
         public StringCollection AddStratosPnVersions
         {
             get { return (StringCollection)this["AddStratosPnVersions"]; }
