@@ -108,6 +108,21 @@ namespace Landezo.Tests
         }
 
         [Fact]
+        public void RemoveMember_RemovesTheModuleWithItsSensor()
+        {
+            var device = LoadType("Protos");
+            var module = AddModel(device, 0x103, 0x100, 0xFFFFFF01);
+            AddModel(device, 0x10000103, 0x101, 0xFFFF0101);      // the sensor channel of module I
+            Assert.Equal(1, device.MemberCountByClassId(0x103));
+            Assert.Equal(1, device.MemberCountByClassId(0x10000103));
+
+            device.RemoveMember(module.InstanceId);
+
+            Assert.Equal(0, device.MemberCountByClassId(0x103));
+            Assert.Equal(0, device.MemberCountByClassId(0x10000103));
+        }
+
+        [Fact]
         public void CopyParset_CopiesEverySetValueOntoTheOtherSet()
         {
             var device = LoadType("Stratos");
