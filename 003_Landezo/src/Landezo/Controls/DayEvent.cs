@@ -24,6 +24,7 @@ namespace Landezo.Controls
                 OnPropertyChanged("ProgramNumber");
                 // Program number 0 marks a free entry, which hides the row's other fields.
                 OnPropertyChanged("IsLastEntryVisibility");
+                OnPropertyChanged("IntervalVisibility");
             }
         }
 
