@@ -50,6 +50,13 @@ namespace Landezo
             DeviceManager.Instance.DeviceConnectionStateChanged +=
                 (o, e) => App.GuiInvoke(delegate { DeviceConnectionStateChanged(e); });
             Resources["NO_DEVICE"] = Translate.Get("NO_DEVICE");
+            // The universal configuration page and the tabs share one grid row: a universal
+            // (Matmos) device shows the page, every other device the tabs.
+            DeviceManager.Instance.PropertyChanged += (o, e) =>
+            {
+                if (e.PropertyName == "CurrentDevice") App.GuiInvoke((Action)ShowDevicePages);
+            };
+            ShowDevicePages();
 
             // For this vendor the information tab is preselected and given zero width, so its
             // header is hidden while its content stays shown.
@@ -599,6 +606,13 @@ namespace Landezo
                     ((MeasValueBoxWindow) window).Owner = Wnd;
                 }
             }
+        }
+
+        private void ShowDevicePages()
+        {
+            var universal = DeviceManager.Instance.CurrentDevice is MatmosDevice;
+            SingleDeviceConfigurationPage.Visibility = universal ? Visibility.Visible : Visibility.Collapsed;
+            MainPanelTabControl.Visibility = universal ? Visibility.Collapsed : Visibility.Visible;
         }
 
         private void DeviceChooser_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
