@@ -65,7 +65,6 @@ namespace Microsoft.Research.DynamicDataDisplay
             _horizontalHost.Children.Add(HorizontalAxisNavigation);
             _verticalHost.Children.Add(VerticalAxisNavigation);
             HorizontalAxisNavigation.Viewport = VerticalAxisNavigation.Viewport = Viewport;
-            AxisGrid.Axes = new AxisBase[] { _horizontalAxis, _verticalAxis };
 
             Children = new ObservableCollection<IPlotterElement>();
             Children.CollectionChanged += (o, e) =>
@@ -146,13 +145,11 @@ namespace Microsoft.Research.DynamicDataDisplay
 
     public class ExtendedPropertyChangedEventArgs : PropertyChangedEventArgs
     {
-        public ExtendedPropertyChangedEventArgs(string propertyName, object oldValue, object newValue) : base(propertyName)
+        public ExtendedPropertyChangedEventArgs(string propertyName, object newValue) : base(propertyName)
         {
-            OldValue = oldValue;
             NewValue = newValue;
         }
 
-        public object OldValue { get; }
         public object NewValue { get; }
     }
 

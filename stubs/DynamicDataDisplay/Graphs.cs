@@ -79,7 +79,7 @@ namespace Microsoft.Research.DynamicDataDisplay
 
     public class LineGraph : PointsGraphBase
     {
-        public Pen LinePen { get; set; }
+        internal Pen LinePen { get; set; }
 
         /// <summary>The number of points inside the visible X range.</summary>
         public int VisiblePoints
@@ -125,7 +125,7 @@ namespace Microsoft.Research.DynamicDataDisplay
 
     public class MarkerPointsGraph : PointsGraphBase
     {
-        public PointMarker Marker { get; set; }
+        internal PointMarker Marker { get; set; }
 
         protected override void OnRender(DrawingContext drawingContext)
         {

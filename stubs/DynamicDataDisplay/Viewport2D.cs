@@ -45,7 +45,7 @@ namespace Microsoft.Research.DynamicDataDisplay
                 if (value == old)
                     return;
                 _visible = value;
-                Changed("Visible", old, value);
+                Changed("Visible", value);
             }
         }
 
@@ -55,9 +55,8 @@ namespace Microsoft.Research.DynamicDataDisplay
             get => _output;
             private set
             {
-                var old = _output;
                 _output = value;
-                Changed("Output", old, value);
+                Changed("Output", value);
             }
         }
 
@@ -84,10 +83,10 @@ namespace Microsoft.Research.DynamicDataDisplay
             Redraw();
         }
 
-        private void Changed(string name, Rect oldValue, Rect newValue)
+        private void Changed(string name, Rect newValue)
         {
             Redraw();
-            PropertyChanged?.Invoke(this, new ExtendedPropertyChangedEventArgs(name, oldValue, newValue));
+            PropertyChanged?.Invoke(this, new ExtendedPropertyChangedEventArgs(name, newValue));
         }
 
         private void Redraw()
