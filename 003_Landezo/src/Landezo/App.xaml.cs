@@ -133,7 +133,7 @@ namespace Landezo
         {
             get
             {
-                return Properties.Settings.Default.Debug;
+                return Landezo.Properties.Settings.Default.Debug;
             }
         }
 
@@ -216,6 +216,7 @@ namespace Landezo
                 // A failure here is shown to the user, unlike a styling failure above, which is
                 // only traced.
                 SetStartupLanguage();
+                License.Instance.Load();
             }
             catch (Exception e)
             {
