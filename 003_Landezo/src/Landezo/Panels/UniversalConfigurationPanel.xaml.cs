@@ -27,6 +27,12 @@ namespace Landezo.Panels
 
             MenuTree.Tag = false;
             DeviceManager.Instance.CurrentDevice.InitializeModel();
+            // New, load and firmware change replace DeviceParameters: the tree then shows the new root.
+            DeviceModel.Instance.PropertyChanged += (o, e) =>
+            {
+                if (e.PropertyName == "DeviceParameters")
+                    App.GuiInvoke((Action)(() => BindingOperations.GetBindingExpression(MenuTree, ItemsControl.ItemsSourceProperty)?.UpdateTarget()));
+            };
         }
         /// <summary>
         /// A new TreeViewItem is made on each read, so the tree gets a one-item collection holding
