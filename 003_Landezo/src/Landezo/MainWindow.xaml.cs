@@ -545,7 +545,7 @@ namespace Landezo
 
             //To get the resolution right, just restart the app
             Application.Current.Exit +=
-                delegate { Process.Start(Application.ResourceAssembly.Location); };
+                delegate { Process.Start(Environment.ProcessPath); };
             Application.Current.Shutdown();
         }
 
@@ -648,10 +648,10 @@ namespace Landezo
                 var fileName = Translate.Get("USER_GUIDE_FILE"); 
                 // The guide file name comes from the translation table, so each language can open
                 // its own document.
-                var filePath = FileUtil.BaseDir + "\\Languages\\" + fileName;
+                var filePath = Path.Combine(FileUtil.BaseDir, "Languages", fileName);
                 if (File.Exists(filePath))
                 {
-                    Process.Start(filePath);
+                    Process.Start(new ProcessStartInfo(filePath) { UseShellExecute = true });
                 }
                 else
                 {
