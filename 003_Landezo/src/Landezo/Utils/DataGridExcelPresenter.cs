@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using Landezo.Controls;
 using TextBlock = System.Windows.Controls.TextBlock;
 using Visibility = System.Windows.Visibility;
+using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace Landezo.Utils
 {
