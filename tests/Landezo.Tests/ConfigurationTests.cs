@@ -153,7 +153,7 @@ namespace Landezo.Tests
         {
             var composition = LoadComposition();
 
-            Assert.Equal(2, composition["Modul"].Count);
+            Assert.Equal(2, ((List<DeviceMemberInfo>)composition["Modul"]).Count);
             Assert.Equal("MOD_PH", composition.GetMember(0x0102).LabelKey);
             Assert.Null(composition.GetMember(0x0999));
 
