@@ -173,8 +173,7 @@ namespace Landezo.Tests
             Assert.Equal(new object[] { 3u, 9u }, modes.Select(i => i.Value).ToArray());  // code name and number
             Assert.Equal("ModeEnum_PSEL_MEASURE_PH", modes[0].LabelKey);
             Assert.Same(modes, _parameters.DeviceEnumerations.GetMember(4)["ModeEnum"]);
-            // The item's condition is registered under the key AddParamObject asks for.
-            Assert.Equal("ParamCount > 2", ConditionHelper.XmlConditionStrings["Condition_ModeEnum_9_IsVisible"]);
+            Assert.Equal("ParamCount > 2", modes[1].IsVisibleString);
         }
 
         [Fact]
@@ -249,7 +248,10 @@ namespace Landezo.Tests
             member.Add("ParamMode", mode);
             member.Add("ParamCount", count);
 
-            ConditionHelper.Compile(null);
+            // As MatmosDevice registers the menu's conditions and compiles them once per description.
+            foreach (GuiParameter guiParam in _parameters.DeviceMenu.GuiParam.Values)
+                ConditionHelper.AddConditionString(guiParam.ObjId + "_IsVisible", guiParam.ObjId, guiParam.IsVisible);
+            ConditionHelper.Compile(Spec);
             ConditionHelper.Instantiate(member);
             var conditions = (ConditionBasics)member.ConditionsInstance;
             conditions.Config = member;

@@ -98,8 +98,6 @@ namespace Landezo.Configuration
                     strLabel = key + "_" + strValue; // bequemere Zuordnung in DeviceLanguage
 
                     enumer.Add(new EnumItem((object)value, strLabel, strIsVisible, enumList.MemberInstance));
-                    // Key as the readers build it: "<DefineId>_<value>_IsVisible".
-                    ConditionHelper.AddConditionString(key + "_" + value + "_IsVisible", null, strIsVisible);
                 }
             }
         }

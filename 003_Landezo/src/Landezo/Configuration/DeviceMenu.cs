@@ -511,13 +511,6 @@ namespace Landezo.Configuration
                         GuiParam[guip.ObjId].IsEnabled = guip.IsEnabled;
                 }
             }
-            // The conditions are registered under the keys their readers ask for
-            // ("<ObjectId>_IsVisible", "<ObjectId>_IsEnabled") before any menu is built.
-            foreach (var guip in GuiParam.Values)
-            {
-                ConditionHelper.AddConditionString(guip.ObjId + "_IsVisible", guip.ObjId, guip.IsVisible);
-                ConditionHelper.AddConditionString(guip.ObjId + "_IsEnabled", guip.ObjId, guip.IsEnabled);
-            }
             return hash;
         }
         public enum GuiObjectType { Menu, Parameter, Label, Button, Group };
