@@ -135,7 +135,7 @@ namespace Landezo.Configuration
                                     {"❼", "[III]"},
                                     {"❽", "[IIIA]"},
                                     {"❾", "[IIIB]"},
-                                    {"③", "[IIC]"},
+                                    {"③", "[IIIC]"},
 									{"⓮", "[X]"}, 
 									{"⓰", "[?]"}
                                     };

@@ -579,7 +579,7 @@ namespace Landezo.Configuration
                                 if (ch2 != null)
                                 {
                                     // Memosens-Child nicht löschen, wenn dieser wegen Modulwechsel eingefügt wird.
-                                    if (ch2.Get("ChMode").ParameterSetValue != chMode) DeviceManager.Instance.CurrentDevice.RemoveMember(ch2.InstanceId);
+                                    if (Convert.ToUInt32(ch2.Get("ChMode").ParameterSetValue) != Convert.ToUInt32(chMode)) DeviceManager.Instance.CurrentDevice.RemoveMember(ch2.InstanceId);
                                 }
                                 if (devComSet != null)
                                     DeviceManager.Instance.CurrentDevice.RemoveMember(devComSet.InstanceId);
@@ -828,7 +828,7 @@ namespace Landezo.Configuration
                         // If the existing child already has the selected mode it is kept and
                         // nothing more is done. Otherwise it is removed, and a new one is created
                         // only for ISM or analog mode.
-                        if (phChild.Get("ChMode").ParameterSetValue != phMode)
+                        if (Convert.ToUInt32(phChild.Get("ChMode").ParameterSetValue) != Convert.ToUInt32(phMode))
                             DeviceManager.Instance.CurrentDevice.RemoveMember(phChild.InstanceId);
                         else
                             break;
@@ -859,7 +859,7 @@ namespace Landezo.Configuration
                     {
                         // If the existing child already has the selected mode it is kept.
                         // Otherwise it is removed and recreated only for ISM or analog mode.
-                        if (oxyChild.Get("ChMode").ParameterSetValue != oxyMode)
+                        if (Convert.ToUInt32(oxyChild.Get("ChMode").ParameterSetValue) != Convert.ToUInt32(oxyMode))
                             DeviceManager.Instance.CurrentDevice.RemoveMember(oxyChild.InstanceId);
                         else
                             break;
