@@ -425,11 +425,10 @@ namespace Landezo.Utils
 
 
                 case "Int16":
-                    // Int16 is parsed as UInt16, so a sign is rejected, and values above 32767
-                    // throw OverflowException in ChangeType.
-                    UInt16 shortValue = 0;
+                    // As the other integers: no sign; hex "0xFFF6" gives -10.
+                    Int16 shortValue = 0;
 
-                    if (UInt16.TryParse(valueStr, numberStlyes, null, out shortValue))
+                    if (Int16.TryParse(valueStr, numberStlyes, null, out shortValue))
                     {
                         value = (T)Convert.ChangeType(shortValue, typeof(T));
                         return true;
