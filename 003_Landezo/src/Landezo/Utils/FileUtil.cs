@@ -86,7 +86,8 @@ namespace Landezo.Utils
             var bytes = File.ReadAllBytes(inputFileName);
             var decoder = Encoding.UTF8.GetDecoder();
             // With the exception fallback, any invalid UTF-8 sequence throws instead of being
-            // replaced. That exception is the signal to fall back to the system ANSI code page.
+            // replaced. That exception is the signal to fall back to the ANSI code page of the culture
+            // (Encoding.Default is UTF-8 on .NET; the start registers the code pages).
             decoder.Fallback = new DecoderExceptionFallback();
             try
             {
@@ -96,7 +97,7 @@ namespace Landezo.Utils
             }
             catch (DecoderFallbackException ex)
             {
-                var decoder2 = Encoding.Default.GetDecoder();
+                var decoder2 = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage).GetDecoder();
                 decoder2.Fallback = new DecoderExceptionFallback();
                 try
                 {
