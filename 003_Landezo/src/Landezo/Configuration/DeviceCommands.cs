@@ -65,7 +65,7 @@ namespace Landezo.Configuration
                     // An unparsable byte count leaves byteCount at 0, so the next parameter shares
                     // this one's byte index.
                     if (!int.TryParse(strByteCount, out byteCount))
-                        Utils.Dbg.DebugHold(null);
+                        Utils.Dbg.DebugHold();
                     Type valueRawType = null;
                     // Throws if ParamType is missing. Unknown types other than ASCII... leave
                     // ValueRawType null.
