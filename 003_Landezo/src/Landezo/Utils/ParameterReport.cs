@@ -339,7 +339,7 @@ namespace Landezo.Utils
                     // is closed.
                     _xlsFooter.WriteTotal(_document.GetPdfDocument());
                     _document.Close();
-                    System.Diagnostics.Process.Start(_outFile);
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_outFile) { UseShellExecute = true });
                     break;
                 case DocType.Xls:
                 case DocType.Xls_Debug:
