@@ -5,6 +5,7 @@ using System.Text;
 using Landezo.Configuration;
 using Landezo.Devices;
 using Landezo.Models;
+using Landezo.Utils;
 using ParamData;
 using Xunit;
 
@@ -134,6 +135,21 @@ namespace Landezo.Tests
 
             Assert.Equal(valueA, herz.Value[ParameterSet.B]);
             Assert.NotSame(valueA, herz.Value[ParameterSet.B]);   // editing one set leaves the other
+        }
+
+        [Theory]
+        [InlineData(".txt", "TAN_OPT_PID")]
+        [InlineData(".pdf", "%PDF")]
+        public void ExportConfiguration_WritesTheReportOfTheDevice(string extension, string expected)
+        {
+            var device = LoadType("Stratos");
+            DeviceModel.Instance.DeviceModelName = "Stratos " + Path.GetFileName(_dir);
+            string report = Path.Combine(Path.GetTempPath(), DeviceModel.Instance.DeviceModelName + "_config" + extension);
+
+            device.ExportConfiguration(extension == ".txt" ? ParameterReport.DocType.Txt : ParameterReport.DocType.Pdf);   // false here: no program opens it
+
+            Assert.Contains(expected, File.ReadAllText(report));
+            File.Delete(report);
         }
 
         [Theory]

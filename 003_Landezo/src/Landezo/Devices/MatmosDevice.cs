@@ -462,7 +462,8 @@ namespace Landezo.Devices
         }
 
         /// <summary>
-        /// Writes the configuration as a report into the temporary folder and opens it.
+        /// Writes the configuration as a report into the temporary folder and opens it. A PDF report
+        /// is printed on the background page Spec/ReportBackground.pdf.
         /// </summary>
         public bool ExportConfiguration(ParameterReport.DocType docType)
         {
@@ -470,7 +471,7 @@ namespace Landezo.Devices
             string outFile = Path.Combine(Path.GetTempPath(), (_model.DeviceModelName ?? "") + "_config" + extension);
             try
             {
-                var report = new ParameterReport(docType, Parameters.FileLoaded, outFile);
+                var report = new ParameterReport(docType, Path.Combine(Path.GetDirectoryName(SpecFilePath), "ReportBackground.pdf"), outFile);
                 report.AddGlobalParameter(_model.DeviceModelName, _model.FirmwareVersion);
                 report.AddGlobalParameter(_model.ProjectId, Parameters.FileLoaded);
                 foreach (var option in DeviceGlobalParameters.GetParameters().Where(p => p.IsValid))
