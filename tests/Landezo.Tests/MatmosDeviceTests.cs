@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Landezo.Configuration;
+using Landezo.DeviceCommunication;
 using Landezo.Devices;
 using Landezo.Models;
 using Landezo.Utils;
@@ -106,6 +108,53 @@ namespace Landezo.Tests
             Assert.Equal((byte)50, savedFront.ParaSetA["P_FRO_CONTRAST"]);                    // PMV default of Protos
             Assert.Equal(0x103u, file.MemberFromNodeAddr(0xFFFFFF01).Header["ClassID"]);
             Assert.Equal(1.0f, file.MemberFromNodeAddr(0xFFFFFF01).ParaSetB["P_MOD_CELL_CONST"]);
+        }
+
+        /// <summary>
+        /// The device end of the Modbus link: keeps the register blocks written and answers reads from them.
+        /// </summary>
+        private class RegisterLink : ITransmitter
+        {
+            public readonly Dictionary<ushort, byte[]> Registers = new Dictionary<ushort, byte[]>();
+            public bool IsConnected => true;
+            public bool IsConnecting => false;
+            public string Id => "COM9";
+            public bool Connect() => true;
+            public bool Disconnect() => false;
+            public void Cleanup() { }
+
+            public byte[] Command(byte[] args, bool writeAccess)
+            {
+                ushort register = BitConverter.ToUInt16(args, 1);
+                if (args.Length > 5)
+                    Registers[register] = args.Skip(5).ToArray();
+                return Registers.TryGetValue(register, out var data) ? data : new byte[BitConverter.ToUInt16(args, 3) * 2];
+            }
+        }
+
+        [Fact]
+        public void WriteConfiguration_OfANode_FillsItsRegisterBlockAndReadsBack()
+        {
+            var device = LoadType("Protos");
+            var link = new RegisterLink();
+            device.Communication = link;
+            var front = AddModel(device, 0x10, 0x10, 0xFFFFFF00);
+            // The GUI parameters of the register block FrontSettings, as the menu creates them.
+            var contrast = new Parameter { ParameterId = "P_FRO_CONTRAST", ObjectId = "ParamFroContrast", ValueType = typeof(byte), ValueRawType = typeof(byte) };
+            var timeout = new Parameter { ParameterId = "P_FRO_TIMEOUT", ObjectId = "ParamFroTimeout", ValueType = typeof(uint), ValueRawType = typeof(uint) };
+            front.Add(contrast.ObjectId, contrast);
+            front.Add(timeout.ObjectId, timeout);
+            contrast.ParameterSetValue = (byte)70;
+            timeout.ParameterSetValue = 900u;
+
+            device.WriteConfiguration(0xFFFFFF00);
+
+            Assert.Equal(new byte[] { 70, 0, 0x84, 0x03, 0, 0 }, link.Registers[100]);   // registers 101..103
+            contrast.ParameterSetValue = (byte)0;
+            timeout.ParameterSetValue = 0u;
+            device.ReadConfiguration();
+            Assert.Equal((byte)70, contrast.ParameterSetValue);
+            Assert.Equal(900u, timeout.ParameterSetValue);
         }
 
         [Fact]
