@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using DeviceEmulator;
 using Landezo.Configuration;
@@ -86,24 +89,41 @@ namespace Landezo.Tests
             }
         }
 
+        /// <summary>
+        /// Sets the current device as DeviceListDialog does and waits for the connect worker; returns
+        /// the states it raised.
+        /// </summary>
+        private static List<DeviceConnectionState> Connect(IMeasurementDevice device)
+        {
+            var previous = SynchronizationContext.Current;
+            var context = new PostedWork();
+            var states = new List<DeviceConnectionState>();
+            EventHandler<DeviceConnectionEventArgs> handler = (s, e) => { lock (states) states.Add(e.State); };
+            SynchronizationContext.SetSynchronizationContext(context);
+            DeviceManager.Instance.DeviceConnectionStateChanged += handler;
+            try
+            {
+                DeviceManager.Instance.CurrentDevice = device;
+                Assert.True(context.Posted.Wait(TimeSpan.FromSeconds(30)));
+                return states;
+            }
+            finally
+            {
+                DeviceManager.Instance.DeviceConnectionStateChanged -= handler;
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
         [Fact]
         public void Connect_OverTcpToTheMeter_ReadsItsIdentity()
         {
             var emulator = new Emulator(Path.Combine(AppContext.BaseDirectory, "KbusCommands.xml")).Start(0);
-            var previous = SynchronizationContext.Current;
-            var context = new PostedWork();
-            SynchronizationContext.SetSynchronizationContext(context);
-            var states = new List<DeviceConnectionState>();
-            EventHandler<DeviceConnectionEventArgs> handler = (s, e) => { lock (states) states.Add(e.State); };
-            var manager = DeviceManager.Instance;
-            manager.DeviceConnectionStateChanged += handler;
             try
             {
                 var device = new PortavoMeasurementDevice { Communication = new TcpTransmitter("localhost:" + emulator.Port) };
-                manager.CurrentDevice = device;
-                Assert.True(context.Posted.Wait(TimeSpan.FromSeconds(30)));
+                var states = Connect(device);
 
-                Assert.Same(device, manager.CurrentDevice);
+                Assert.Same(device, DeviceManager.Instance.CurrentDevice);
                 Assert.True(device.Communication.IsConnected);
                 Assert.Contains(DeviceConnectionState.CONNECTING, states);
                 Assert.DoesNotContain(DeviceConnectionState.FAILED, states);
@@ -114,15 +134,55 @@ namespace Landezo.Tests
                 Assert.True(DeviceModel.Instance.IsMultiChannel);
                 Assert.NotNull(DeviceModel.Instance.Configuration.Second);
 
-                manager.CurrentDevice = manager.NullDevice;
-                Assert.True(context.Posted.Wait(TimeSpan.FromSeconds(30)));
+                Connect(DeviceManager.Instance.NullDevice);
                 Assert.False(device.Communication.IsConnected);
             }
             finally
             {
-                manager.DeviceConnectionStateChanged -= handler;
-                SynchronizationContext.SetSynchronizationContext(previous);
                 emulator.Stop();
+            }
+        }
+
+        [Fact]
+        public void Connect_ToAMeterOfAnotherType_Fails()
+        {
+            // A peer that answers every request with the type code 000300 (neither 907 nor 904).
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var client = listener.AcceptTcpClient();
+                        new Thread(() =>
+                        {
+                            try
+                            {
+                                var stream = client.GetStream();
+                                var reply = Encoding.ASCII.GetBytes("000300000000000000000000\n");
+                                for (int b; (b = stream.ReadByte()) >= 0;)
+                                    if (b == '\n') stream.Write(reply, 0, reply.Length);
+                            }
+                            catch (IOException) { }
+                        }) { IsBackground = true }.Start();
+                    }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                DeviceModel.Instance.Is907 = true;  // as left by an earlier meter
+                var states = Connect(new PortavoMeasurementDevice { Communication = new TcpTransmitter("localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port) });
+
+                Assert.Contains(DeviceConnectionState.FAILED, states);
+                Assert.Same(DeviceManager.Instance.NullDevice, DeviceManager.Instance.CurrentDevice);
+                Assert.False(DeviceModel.Instance.Is907);
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }

@@ -788,6 +788,9 @@ namespace Landezo.Devices
             // raised without touching it, so they are never dropped as repeats by the check above.
             if (!(e.State != DeviceConnectionState.CONNECTING && e.State != DeviceConnectionState.CONNECTED && e.State != DeviceConnectionState.DISCONNECTED) || e.State == DeviceConnectionState.IDLE)
                 _lastConnectionState = e.State;
+            // A failed connect ends the connecting, so the CONNECTING of a retry is raised again.
+            if (e.State == DeviceConnectionState.FAILED || e.State == DeviceConnectionState.UNSUPPORTED)
+                _lastConnectionState = DeviceConnectionState.IDLE;
             var tempHandler = DeviceConnectionStateChanged;
             if (tempHandler != null) tempHandler(this, e);
         }
