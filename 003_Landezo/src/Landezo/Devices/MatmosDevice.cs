@@ -88,6 +88,10 @@ namespace Landezo.Devices
         private readonly DeviceModel _model = DeviceModel.Instance;
         private readonly DeviceCommands _commands = new DeviceCommands();
         private DeviceCompositionWrapper _dcw;
+        /// <summary>
+        /// The .par file last read: it keeps the values of the parameters that no menu shows.
+        /// </summary>
+        private ParamDataFile _loadedFile;
         private int _nextInstanceId = FirstFreeInstanceId;
 
         /// <summary>
@@ -145,6 +149,7 @@ namespace Landezo.Devices
             DeviceMenu.MemberRootMenus.Clear();
             DeviceGlobalParameters = new Member();
             _nextInstanceId = FirstFreeInstanceId;
+            _loadedFile = null;
         }
 
         /// <summary>
@@ -304,10 +309,12 @@ namespace Landezo.Devices
                 foreach (var parameter in member.GetParameters().Where(p => !p.IsAlias))
                     values[member.NodeAddress + "/" + parameter.ObjectId] = parameter;
             uint tanOptions = _model.TanOptions;
+            var loadedFile = _loadedFile;
 
             NewDevice(new DeviceTypeIndex().GetByProjectId(_model.ProjectId, _model.IsEx, _model.DeviceVariant), modelVersion, targetFwVersion);
 
             _model.TanOptions = tanOptions;
+            _loadedFile = loadedFile;
             foreach (var old in members)
             {
                 var memberInfo = _model.DeviceComposition.GetMember(old.MemberInfo.ClassId);
@@ -363,7 +370,7 @@ namespace Landezo.Devices
                 throw new InvalidDeviceTypeException("Unknown firmware " + fwVersion) { Reason = InvalidDeviceTypeException.ReasonType.WrongModelVersion, FirmwareVersion = fwVersion };
 
             NewDevice(deviceType, modelVersion, fwVersion);
-            var file = ParamDataFile.Load(filePath, _dcw);
+            var file = _loadedFile = ParamDataFile.Load(filePath, _dcw);
             _model.TanOptions = (uint)file.Header["Optionen"];
             foreach (var fileMember in file.MemberList)
             {
@@ -408,6 +415,12 @@ namespace Landezo.Devices
                 fileMember.Header["InstID"] = (ushort)member.InstanceId;
                 fileMember.Header["NodeAddr"] = member.NodeAddress;
                 fileMember.Header["VCard"] = new VCard(member.MemberInfo.VCard).ToObjectArray();
+                var loaded = _loadedFile?.MemberFromNodeAddr(member.NodeAddress);
+                if (loaded != null && (uint)loaded.Header["ClassID"] == member.MemberInfo.ClassId && (uint)loaded.Header["Size"] == (uint)fileMember.Header["Size"])
+                {
+                    loaded.ParaSetA?.Bytes.CopyTo(fileMember.ParaSetA.Bytes, 0);
+                    loaded.ParaSetB?.Bytes.CopyTo(fileMember.ParaSetB.Bytes, 0);
+                }
                 foreach (var parameter in member.GetParameters().Where(p => !p.IsAlias))
                 {
                     WriteValue(fileMember.ParaSetA, parameter, ParameterSet.A);
