@@ -220,6 +220,7 @@ namespace Landezo.Devices
             _model.FirmwareVersionNumber = PTypeConverter.VersionToVersionNumber(fwVersion);
 
             InitializeDeviceType();
+            Parameters.DeviceMenu.RootMenu.Label = selectedDeviceType.DeviceModelName;
 
             var composition = _model.DeviceComposition;
             foreach (var memberInfo in composition.Values.SelectMany(list => list))
