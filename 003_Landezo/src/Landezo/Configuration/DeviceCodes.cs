@@ -40,8 +40,7 @@ namespace Landezo.Configuration
         {
             // Datei liegt im selben Verzeichnis wie die Spec-Datei drin
             string codesFilePath = Path.Combine(Path.GetDirectoryName(xmlSpecFilePath), "GeneratedCodes.xml");
-            // The codes file must sit beside the spec file; the path is built with a backslash, so
-            // this assumes Windows paths.
+            // The codes file must sit beside the spec file.
             _xmlCodes = xGenerator.XmlHelper.LoadXmlFile(codesFilePath).DocumentElement;
 
             // Aliases resolve against codes already read, so InitializeCodes has to run before
