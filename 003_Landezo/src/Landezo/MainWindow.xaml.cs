@@ -217,7 +217,9 @@ namespace Landezo
                     else if (DeviceManager.Instance.DiscoveredDevicesCount > 0)
                     {
                         // With more than one discovered device, the user picks one in the chooser;
-                        // a count of zero does nothing.
+                        // a count of zero does nothing. A chooser closed before cannot be shown again.
+                        if (!_deviceChooser.IsLoaded)
+                            _deviceChooser = new DeviceListDialog {Owner = this, Icon = Icon};
                         _deviceChooser.Show();
                         _deviceChooser.Activate();
                     }
