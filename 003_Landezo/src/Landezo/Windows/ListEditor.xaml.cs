@@ -222,6 +222,7 @@ namespace Landezo.Windows
         private void BuildIndexes()
         {
             // remove previous indexes so we can reassign during insertions
+            _deleteIndexList.Clear();
             foreach (var indexEntry in _origIndexList)
             {
                 // An original number counts as deleted only when neither its text nor its number
