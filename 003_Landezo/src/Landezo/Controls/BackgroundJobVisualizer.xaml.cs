@@ -74,7 +74,11 @@ namespace Landezo.Controls
 
         private void ClearEventHandlers()
         {
-            _backgroundWorker.DoWork -= Worker;
+            // One by one: handlers added by a Run ignored while busy are in Worker too, and removing
+            // the whole list at once would then leave this job's worker attached for every later job.
+            if (Worker != null)
+                foreach (var d in Worker.GetInvocationList())
+                    _backgroundWorker.DoWork -= (DoWorkEventHandler)d;
             _backgroundWorker.RunWorkerCompleted -= Completed;
             _backgroundWorker.RunWorkerCompleted -= BackgroundWorkerRunWorkerCompleted;
             _backgroundWorker.ProgressChanged -= ProgressChanged;
