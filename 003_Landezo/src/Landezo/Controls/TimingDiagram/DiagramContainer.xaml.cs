@@ -462,7 +462,8 @@ namespace Landezo.Controls.TimingDiagram
             foreach (var series in _diagrams)
             {
                 series.KeysPanel.Visibility = Visibility.Visible;
-                series.AxisPropertiesBtBackground.Visibility = Visibility.Visible;
+                // The empty top diagram keeps its axis button hidden, as the constructor set it.
+                series.AxisPropertiesBtBackground.Visibility = series == EmptyDiagram ? Visibility.Hidden : Visibility.Visible;
             }
 
             Clipboard.Clear();
