@@ -17,6 +17,13 @@ namespace Landezo.Pages
         public DeviceInformationPage()
         {
             InitializeComponent();
+            // The device's update thread replaces and fills the message list the grid shows; WPF
+            // refuses such changes from another thread unless the list is synchronized.
+            System.Windows.Data.BindingOperations.CollectionRegistering += (o, e) =>
+            {
+                if (e.Collection is Devices.DeviceMessageList)
+                    System.Windows.Data.BindingOperations.EnableCollectionSynchronization(e.Collection, e.Collection);
+            };
         }
 
         private void MemoData_Click(object sender, RoutedEventArgs e)
