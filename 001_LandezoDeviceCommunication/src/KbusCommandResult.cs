@@ -221,7 +221,7 @@ namespace Landezo.DeviceCommunication
 
         /// <summary>
         /// Always 5 rows of up to 21 signed 16-bit values divided by 1000: {0xE8,0x03} gives 1.0. A
-        /// row stops at a 0xFF first byte or the end of data. At 0xFF the index does not move, so
+        /// row stops at 0xFFFF or the end of data. At 0xFFFF the index does not move, so
         /// every later row is empty.
         /// </summary>
         public double[][] GetValueAsBufferSetArray(string key)
@@ -240,7 +240,7 @@ namespace Landezo.DeviceCommunication
                     if (dataIndex + 1 >= rawData.Length) break;
 
                     var raw = new[] {rawData[dataIndex], rawData[dataIndex + 1]};
-                    if (raw[0] == 0xFF) break; // invalid result
+                    if (raw[0] == 0xFF && raw[1] == 0xFF) break; // invalid result (end mark 0xFFFF; a value such as 9.215 has a low byte 0xFF)
 
                     short signedShort = BitConverter.ToInt16(raw, 0);
                     var result = ((double) signedShort/1000.0);

@@ -93,7 +93,7 @@ namespace Landezo.Tests
         /// Sets the current device as DeviceListDialog does and waits for the connect worker; returns
         /// the states it raised.
         /// </summary>
-        private static List<DeviceConnectionState> Connect(IMeasurementDevice device)
+        internal static List<DeviceConnectionState> Connect(IMeasurementDevice device)
         {
             var previous = SynchronizationContext.Current;
             var context = new PostedWork();
