@@ -163,7 +163,7 @@ namespace Landezo
                     BusyIndicator.IsBusy = false;
 
                     // Every disconnect resets this unit flag to true.
-                    UnitConverter.IsWelnevannceCm = true;
+                    UnitConverter.IsConductanceCm = true;
 
                     if (PcLoggerModel.Instance.IsRunning)
                     {

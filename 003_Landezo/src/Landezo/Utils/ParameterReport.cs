@@ -14,7 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Media;
-using Landezo.Views;
 
 namespace Landezo.Utils
 {
