@@ -126,11 +126,11 @@ namespace DeviceEmulator
                 Set(address, "CondMemosensSip", "Sip", 2);
                 Set(address, "CondMemosensCip", "Cip", 1);
                 Set(address, "CondMemosensOperationTime", "OperationTime", 800f);
-                Set(address, "SensoFace", "Smiley", 1);
+                Set(address, "SensoFace", "Smiley", 0); // SensoFace.Good
             }
             _initialRecords = Copy(_records);
 
-            // Logger: six entries of both channels, ten minutes apart, under tags 1 and 2.
+            // Logger: six entries of both channels (LoggerTypes 2 = pH, mV, °C; 7 = conductance, salinity, °C), ten minutes apart, under tags 1 and 2.
             _tags[1] = "Line A";
             _tags[2] = "Line B";
             _annotations[1] = "Sample taken";
@@ -143,7 +143,7 @@ namespace DeviceEmulator
                     {"Annotation", i == 3 ? _annotations[1] : ""}, {"AnnotationIndex", i == 3 ? 1 : 0}
                 };
                 LogBlock(entry, "Primary", 2, 1, 7f + i / 100f, -1.2f * i, 24.8f);
-                LogBlock(entry, "Secondary", 3, 2, 1400f + i, 0.7f, 25.1f);
+                LogBlock(entry, "Secondary", 7, 2, 1400f + i, 0.7f, 25.1f);
                 _logger.Add(entry);
             }
 
@@ -405,10 +405,19 @@ namespace DeviceEmulator
             {
                 Set(address, value.Key, value.Key, value.Value);
                 Set(address, value.Key, "DecimalPlaces", value.Key == "PhPh" ? 2 : 1);
-                Set(address, value.Key, "Unit", 1);
+                Set(address, value.Key, "Unit", Units[value.Key]);
             }
             _sensorHistory.Add(new Dictionary<string, object> {{"OrderCode", orderCode}, {"SerialCode", serial}});
         }
+
+        // The program's MeasValueTypes.UnitCodes of each measured value: DEG_C 1, DEG_F 2, US_CM 3, MG_L 8, MV 10, PH 12,
+        // RH 13, G_KG 17, MOHM_CM 21, GEW_PROZ 22.
+        private static readonly Dictionary<string, int> Units = new Dictionary<string, int>
+        {
+            {"PhPh", 12}, {"PhVoltage", 10}, {"OrpVoltage", 10}, {"PhRh", 13}, {"CondConductance", 3}, {"CondConductanceTk", 3},
+            {"CondSalinity", 17}, {"CondTds", 8}, {"CondConcentration", 22}, {"CondPsi", 21}, {"TemperatureCelsius", 1},
+            {"TemperatureFahrenheit", 2}
+        };
 
         private static void LogBlock(Dictionary<string, object> entry, string block, int measType, int sensor, float v1, float v2, float v3)
         {

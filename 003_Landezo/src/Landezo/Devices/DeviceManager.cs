@@ -177,6 +177,7 @@ namespace Landezo.Devices
                 workerConnect.DoWork += (object o, DoWorkEventArgs ea) =>
                 {
                     IMeasurementDevice newDevice = value;
+                    IMeasurementDevice oldDevice = _currentDevice;
                     // raise connect event
                     this.OnDeviceConnectionStateChanged(new DeviceConnectionEventArgs(DeviceConnectionState.CHANGED, newDevice));
 
@@ -195,7 +196,11 @@ namespace Landezo.Devices
                     // the null device.
                     _currentDevice = value ?? NullDevice;
                     if (_currentDevice == NullDevice)
+                    {
+                        // A manual disconnect reports the old device as DISCONNECTED (its message is suppressed by the caller).
+                        OnDeviceConnectionStateChanged(new DeviceConnectionEventArgs(DeviceConnectionState.DISCONNECTED, oldDevice));
                         return;
+                    }
 
                     // now handle new device
                     if (newDevice.Communication != null)
@@ -224,6 +229,7 @@ namespace Landezo.Devices
                                     newDevice = NullDevice;
                                     SuppressedDisconnected = true;
                                     Trace.TraceError("ReadMasterData returned with false.");
+                                    failedDevice.Communication.Disconnect();
                                     OnDeviceConnectionStateChanged(new DeviceConnectionEventArgs(DeviceConnectionState.FAILED, failedDevice));
                                 }
                             }
@@ -234,6 +240,7 @@ namespace Landezo.Devices
                                 newDevice = NullDevice;
                                 SuppressedDisconnected = true;
                                 Trace.TraceError("ReadMasterData command failed: " + deviceReadEx.Message);
+                                tmpDevice.Communication.Disconnect();
                                 OnDeviceConnectionStateChanged(new DeviceConnectionEventArgs(DeviceConnectionState.FAILED, tmpDevice));
                             }
                             // initialize measurement settings for device

@@ -1,0 +1,344 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DeviceEmulator;
+using Landezo.DeviceCommunication;
+using Landezo.Devices;
+using Landezo.Models;
+using Landezo.Types;
+using Landezo.Utils;
+using Xunit;
+
+namespace Landezo.Tests
+{
+    /// <summary>
+    /// The meter's jobs against the device emulator, each through the classes its handler calls. Every test connects a
+    /// fresh emulator through DeviceManager.CurrentDevice, as MainWindow and the chooser do; the setter's completion
+    /// (RunWorkerCompleted) touches MainWindow, so it cannot run here and CONNECTED is not raised: the tests check what
+    /// the connect itself did. DeviceManager and DeviceModel are singletons, so this runs in the DeviceModel collection.
+    /// </summary>
+    [Collection("DeviceModel")]
+    public class MeterJobTests : IDisposable
+    {
+        private readonly Emulator _emulator;
+        private readonly List<DeviceConnectionState> _states = new List<DeviceConnectionState>();
+        private readonly PortavoMeasurementDevice _device;
+
+        public MeterJobTests()
+        {
+            DeviceManager.Instance.DeviceConnectionStateChanged += Record;
+            _emulator = new Emulator(Path.Combine(AppContext.BaseDirectory, "KbusCommands.xml")).Start(0);
+            _device = Connect("localhost:" + _emulator.Port);
+        }
+
+        public void Dispose()
+        {
+            SetCurrentDevice(DeviceManager.Instance.NullDevice);
+            DeviceManager.Instance.DeviceConnectionStateChanged -= Record;
+            _emulator.Stop();
+        }
+
+        private void Record(object sender, DeviceConnectionEventArgs e)
+        {
+            lock (_states) _states.Add(e.State);
+        }
+
+        /// <summary>
+        /// The setter's BackgroundWorker posts its completion to the current context; the completion needs WPF, and
+        /// its exception is dropped here instead of failing the test.
+        /// </summary>
+        private sealed class WithoutWpfContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try { d(state); }
+                    catch (FileNotFoundException) { }
+                });
+            }
+        }
+
+        private static PortavoMeasurementDevice Connect(string address)
+        {
+            var device = new PortavoMeasurementDevice { Communication = new TcpTransmitter(address) };
+            SetCurrentDevice(device);
+            return device;
+        }
+
+        private static void Switch(IMeasurementDevice device)
+        {
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WithoutWpfContext());
+            DeviceManager.Instance.CurrentDevice = device;
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+
+        /// <summary>Sets CurrentDevice and waits for the switch: the connect ends with the battery type read.</summary>
+        private static void SetCurrentDevice(IMeasurementDevice device)
+        {
+            using (var done = new ManualResetEventSlim())
+            {
+                PropertyChangedEventHandler handler = (o, e) => { if (e.PropertyName == "BatteryType") done.Set(); };
+                DeviceModel.Instance.PropertyChanged += handler;
+                Switch(device);
+                if (device == DeviceManager.Instance.NullDevice)
+                    SpinWait.SpinUntil(() => DeviceManager.Instance.CurrentDevice == device, 5000);
+                else
+                    done.Wait(5000);
+                DeviceModel.Instance.PropertyChanged -= handler;
+                Thread.Sleep(100);
+            }
+        }
+
+        [Fact]
+        public void ConnectOverTcpReadsMasterDataAndStopGivesDisconnected()
+        {
+            var model = DeviceModel.Instance;
+            Assert.Same(_device, DeviceManager.Instance.CurrentDevice);
+            Assert.True(DeviceManager.Instance.HasConnection);
+            Assert.Equal("Portavo 907", model.DeviceType);
+            Assert.Equal("1.10.0", model.FirmwareVersion);
+            Assert.Equal("EMU0001", model.SerialNumber);
+            Assert.True(model.IsMultiChannel && model.CanSop);
+            Assert.DoesNotContain(DeviceConnectionState.FAILED, _states);
+
+            // The emulator going away: the next command fails and the transmitter reports the loss that the update
+            // loop turns into DISCONNECTED.
+            _emulator.Stop();
+            Assert.True(KbusCommandExecutor.Exec(_device.Communication, 0x0F, "Ident").IsErrorResult);
+            Assert.False(_device.Communication.IsConnected);
+        }
+
+        [Fact]
+        public void FailedConnectDisconnectsTheDevice()
+        {
+            // A peer that answers every request with nothing: the connect succeeds, ReadMasterData finds no device type.
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        int b;
+                        while ((b = stream.ReadByte()) >= 0)
+                            if (b == 0x0A) stream.WriteByte(0x0A);
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is System.Net.Sockets.SocketException) { }
+            }) { IsBackground = true }.Start();
+
+            var device = new PortavoMeasurementDevice { Communication = new TcpTransmitter("localhost:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port) };
+            Switch(device);
+            Assert.True(SpinWait.SpinUntil(() => { lock (_states) return _states.Contains(DeviceConnectionState.FAILED); }, 5000));
+            Thread.Sleep(100);
+            listener.Stop();
+
+            Assert.Same(DeviceManager.Instance.NullDevice, DeviceManager.Instance.CurrentDevice);
+            Assert.False(device.Communication.IsConnected);
+        }
+
+        [Fact]
+        public void DeviceTimeSetReadsBack()
+        {
+            var time = new DateTime(2025, 6, 1, 8, 30, 0);
+            _device.SetDeviceTime(time);
+            Assert.InRange((_device.GetDeviceTime() - time).TotalSeconds, 0, 2);
+        }
+
+        [Fact]
+        public void ConfigurationWriteReadResetAndFile()
+        {
+            var configuration = DeviceModel.Instance.Configuration;
+            _device.ReadConfiguration();
+            Assert.Equal((ushort)60, configuration["LoggerInterval"].Value);
+
+            configuration["LoggerInterval"].Value = (ushort)120;
+            _device.WriteConfiguration();
+            configuration["LoggerInterval"].Value = (ushort)0;
+            _device.ReadConfiguration();
+            Assert.Equal((ushort)120, configuration["LoggerInterval"].Value);
+
+            var file = Path.GetTempFileName();
+            try
+            {
+                configuration.WriteConfigurationToFile(file);
+                _device.ResetConfiguration();
+                Assert.Equal(60, KbusCommandExecutor.Exec(_device.Communication, 0x0F, "LoggerInterval").GetValueAsInt32("Time"));
+
+                configuration.ReadConfigurationFromFile(file);
+                Assert.Equal((ushort)120, configuration["LoggerInterval"].Value);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        private int LoggerUsed()
+        {
+            return KbusCommandExecutor.Exec(_device.Communication, 0x0F, "MeasurementLoggerSpace").GetValueAsInt32("Used");
+        }
+
+        [Fact]
+        public void TagListWriteWithDeletedTagDeletesItsEntries()
+        {
+            var tags = _device.ReadIndexList("ReadLoggerTag");
+            Assert.Equal(new[] { "0 Line A", "1 Line B" }, tags.Select(t => t.Index + " " + t.Value));
+
+            // What ListEditor hands on when "Line B" is deleted and "Line C" added; then ModifyList's write worker.
+            var delList = new IndexList(100) { new IndexEntry { Index = 1, Value = "" } };
+            var newList = new IndexList(100) { tags[0], new IndexEntry { Index = 2, Value = "Line C" } };
+            DeviceLoggerModel.Instance.LoggerMeasType = DeviceConstants.LoggerType.ALL;
+            DeviceLoggerModel.Instance.UseTimeFilter = false;
+            DeviceLoggerModel.Instance.SelectedLoggerTagList = delList;
+            DeviceLoggerModel.Instance.FilterAndGo(FilterAction.FilteredDelete);
+            _device.WriteIndexList(delList, "WriteLoggerTag");
+            _device.WriteIndexList(newList, "WriteLoggerTag");
+
+            Assert.Equal(new[] { "0 Line A", "2 Line C" }, _device.ReadIndexList("ReadLoggerTag").Select(t => t.Index + " " + t.Value));
+            Assert.Equal(3, LoggerUsed());
+        }
+
+        [Fact]
+        public void DeviceLoggerRetrievesFilteredDeletesFilteredAndAll()
+        {
+            var logger = DeviceLoggerModel.Instance;
+            var entries = new List<LogEntry>();
+            EventHandler<LoggerRetrievalEventArgs> add = (o, e) => entries.Add(e.LogEntry);
+            logger.LoggerValueRetrieved += add;
+            try
+            {
+                // As DeviceLoggerPage after LogFilterDialog: tag "Line A" (device tag 1), pH entries, no time filter.
+                logger.LoggerMeasType = (int)PortavoDeviceTypes.LoggerTypes.PH__Ph_Voltage_TemperatureCelsius;
+                logger.UseTimeFilter = false;
+                logger.SelectedLoggerTagList = new IndexList(100) { new IndexEntry { Index = 0, Value = "Line A" } };
+                logger.FilterAndGo(FilterAction.FilteredRetrieve);
+            }
+            finally
+            {
+                logger.LoggerValueRetrieved -= add;
+            }
+
+            Assert.Equal(new[] { 1, 2, 3 }, entries.Select(e => e.LogNumber));
+            Assert.Equal(3, _device.LoggerGetFilterStatus().GetValueAsInt32("FilteredItems"));
+            var third = entries[2];
+            Assert.Equal("Line A", third.LoggerTagName);
+            Assert.Equal("Sample taken", third.AnnotationText);
+            Assert.Equal(PortavoDeviceTypes.SensoFace.Good, third.SensoFaceSensor1);
+            Assert.Equal(7.03, third.MeasValues.Single(v => v.Name == "I-PhPh").Value, 3);
+            Assert.Equal(1403.0, third.MeasValues.Single(v => v.Name == "II-CondConductance").Value, 3);
+
+            logger.FilterAndGo(FilterAction.FilteredDelete);
+            Assert.Equal(3, LoggerUsed());
+            _device.LoggerDeleteAll();
+            Assert.Equal(0, LoggerUsed());
+        }
+
+        [Fact]
+        public void MemoLogReadsAndDeletesAll()
+        {
+            // The update cycle reads the memo log's size into the model; MemoLogDialog sizes its array from it.
+            DeviceModel.Instance.MemoLogSpaceUsed = KbusCommandExecutor.Exec(_device.Communication, 0x0F, "MemoLogSpace").GetValueAsInt32("Used");
+            var entries = new object[DeviceModel.Instance.MemoLogSpaceUsed];
+            _device.MemoLogReadData(entries);
+
+            var memos = entries.Cast<MemoLogEntry>().ToList();
+            Assert.Equal(new[] { "P100231", "P100232", "P100233" }, memos.Select(m => m.SensorSerialNumber));
+            Assert.Equal("TANK-2", memos[1].SensorTag);
+            Assert.Equal(7.1f, memos[1].Value1, 3);
+
+            _device.MemoLogDeleteAll();
+            Assert.Equal(0, KbusCommandExecutor.Exec(_device.Communication, 0x0F, "MemoLogSpace").GetValueAsInt32("Used"));
+        }
+
+        [Fact]
+        public void Login907ChecksUserAndPin()
+        {
+            var model = DeviceModel.Instance;
+            Assert.False(_device.CheckLogin("Admin", 4321, false));
+            Assert.True(_device.CheckLogin("Service", 4321, false));
+            Assert.False(model.AccessRightConf);
+            Assert.True(model.AccessRightLog);
+            Assert.True(_device.CheckLogin("Admin", 1234, false));
+            Assert.True(model.AccessRightConf);
+        }
+
+        [Fact]
+        public void Login904ReadsThePins()
+        {
+            // The emulator made a 904 (firmware 1.04) with a configuration PIN and no logging PIN, then connected anew.
+            var communication = _device.Communication;
+            KbusCommandExecutor.Exec(communication, 0x0F, "Ident", new object[] { "000200", "010400", "0017" }, true);
+            KbusCommandExecutor.Exec(communication, 0x0F, "PinConfiguration", new object[] { (ushort)2468 }, true);
+            Connect("localhost:" + _emulator.Port);
+
+            var model = DeviceModel.Instance;
+            Assert.True(model.Is904);
+            Assert.Equal((ushort)2468, model.Configuration["PinConfiguration"].Value);
+            Assert.True(model.IsSecureConf);
+            Assert.False(model.IsSecureLog);
+            Assert.False(model.AccessRightConf);
+            Assert.True(model.AccessRightLog);
+        }
+
+        /// <summary>What the update cycle (ReadMeasurementValues) makes of a value command of the meter.</summary>
+        private MeasValue Measured(byte address, string name, string channel)
+        {
+            var result = KbusCommandExecutor.Exec(_device.Communication, address, name);
+            return new MeasValue
+            {
+                Name = name, Channel = channel, IsPresent = true, Value = result.GetValueAsFloat(name),
+                Unit = (MeasValueTypes.UnitCodes)result.GetValueAsInt32("Unit")
+            };
+        }
+
+        [Fact]
+        public void PcLoggerRaisesByIntervalThresholdAndDifference()
+        {
+            var conductance = Measured(0x0E, "CondConductance", "II");
+            DeviceModel.Instance.MeasValueCollection = new MeasValueCollection { Measured(0x0F, "PhPh", "I"), conductance };
+            var logger = PcLoggerModel.Instance;
+            logger.IntervalSec = 1;
+            logger.SelectedMeasType = conductance;
+            Func<bool> raised = () => SpinWait.SpinUntil(() => logger.RaiseCount > 0, 3000);
+            try
+            {
+                logger.Reset();
+                logger.LoggerMode = 0;
+                logger.Start();
+                Assert.True(raised());
+                logger.Stop();
+
+                // 1413 µS/cm is over the maximum.
+                logger.Reset();
+                logger.LoggerMode = 1;
+                logger.MaxThreshold = 1000;
+                logger.Start();
+                Assert.True(raised());
+                logger.Stop();
+
+                // The first value is the baseline; a change by more than Diff raises.
+                logger.Reset();
+                logger.LoggerMode = 2;
+                logger.Diff = 100;
+                logger.Start();
+                Thread.Sleep(1300);
+                Assert.Equal(0, logger.RaiseCount);
+                conductance.Value += 200;
+                Assert.True(raised());
+            }
+            finally
+            {
+                logger.Stop();
+                logger.Reset();
+            }
+        }
+    }
+}
