@@ -50,6 +50,13 @@ namespace Landezo
             DeviceManager.Instance.DeviceConnectionStateChanged +=
                 (o, e) => App.GuiInvoke(delegate { DeviceConnectionStateChanged(e); });
             Resources["NO_DEVICE"] = Translate.Get("NO_DEVICE");
+            // The universal configuration page and the tabs share one grid row: a universal
+            // (Matmos) device shows the page, every other device the tabs.
+            DeviceManager.Instance.PropertyChanged += (o, e) =>
+            {
+                if (e.PropertyName == "CurrentDevice") App.GuiInvoke((Action)ShowDevicePages);
+            };
+            ShowDevicePages();
 
             // For this vendor the information tab is preselected and given zero width, so its
             // header is hidden while its content stays shown.
@@ -538,7 +545,7 @@ namespace Landezo
 
             //To get the resolution right, just restart the app
             Application.Current.Exit +=
-                delegate { Process.Start(Application.ResourceAssembly.Location); };
+                delegate { Process.Start(Environment.ProcessPath); };
             Application.Current.Shutdown();
         }
 
@@ -601,6 +608,13 @@ namespace Landezo
             }
         }
 
+        private void ShowDevicePages()
+        {
+            var universal = DeviceManager.Instance.CurrentDevice is MatmosDevice;
+            SingleDeviceConfigurationPage.Visibility = universal ? Visibility.Visible : Visibility.Collapsed;
+            MainPanelTabControl.Visibility = universal ? Visibility.Collapsed : Visibility.Visible;
+        }
+
         private void DeviceChooser_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // A closed dialog cannot be shown again, so a new one is created once the old instance
@@ -634,10 +648,10 @@ namespace Landezo
                 var fileName = Translate.Get("USER_GUIDE_FILE"); 
                 // The guide file name comes from the translation table, so each language can open
                 // its own document.
-                var filePath = FileUtil.BaseDir + "\\Languages\\" + fileName;
+                var filePath = Path.Combine(FileUtil.BaseDir, "Languages", fileName);
                 if (File.Exists(filePath))
                 {
-                    Process.Start(filePath);
+                    Process.Start(new ProcessStartInfo(filePath) { UseShellExecute = true });
                 }
                 else
                 {
