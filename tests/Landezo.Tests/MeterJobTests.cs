@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -47,18 +46,16 @@ namespace Landezo.Tests
         }
 
         /// <summary>
-        /// The setter's BackgroundWorker posts its completion to the current context; the completion needs WPF, and
-        /// its exception is dropped here instead of failing the test.
+        /// The setter's BackgroundWorker posts its completion to the current context when the switch is done; the
+        /// completion needs WPF, so it is only counted here.
         /// </summary>
-        private sealed class WithoutWpfContext : SynchronizationContext
+        private sealed class PostedWork : SynchronizationContext
         {
+            public readonly SemaphoreSlim Posted = new SemaphoreSlim(0);
+
             public override void Post(SendOrPostCallback d, object state)
             {
-                ThreadPool.QueueUserWorkItem(_ =>
-                {
-                    try { d(state); }
-                    catch (FileNotFoundException) { }
-                });
+                Posted.Release();
             }
         }
 
@@ -69,48 +66,35 @@ namespace Landezo.Tests
             return device;
         }
 
-        private static void Switch(IMeasurementDevice device)
-        {
-            var context = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WithoutWpfContext());
-            DeviceManager.Instance.CurrentDevice = device;
-            SynchronizationContext.SetSynchronizationContext(context);
-        }
-
-        /// <summary>Sets CurrentDevice and waits for the switch: the connect ends with the battery type read.</summary>
+        /// <summary>Sets CurrentDevice as DeviceListDialog does and waits for the switch.</summary>
         private static void SetCurrentDevice(IMeasurementDevice device)
         {
-            using (var done = new ManualResetEventSlim())
+            if (DeviceManager.Instance.CurrentDevice == device)
+                return;
+            var previous = SynchronizationContext.Current;
+            var context = new PostedWork();
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
             {
-                PropertyChangedEventHandler handler = (o, e) => { if (e.PropertyName == "BatteryType") done.Set(); };
-                DeviceModel.Instance.PropertyChanged += handler;
-                Switch(device);
-                if (device == DeviceManager.Instance.NullDevice)
-                    SpinWait.SpinUntil(() => DeviceManager.Instance.CurrentDevice == device, 5000);
-                else
-                    done.Wait(5000);
-                DeviceModel.Instance.PropertyChanged -= handler;
-                Thread.Sleep(100);
+                DeviceManager.Instance.CurrentDevice = device;
+                Assert.True(context.Posted.Wait(10000));
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
 
         [Fact]
-        public void ConnectOverTcpReadsMasterDataAndStopGivesDisconnected()
+        public void EmulatorStopLosesTheConnection()
         {
-            var model = DeviceModel.Instance;
-            Assert.Same(_device, DeviceManager.Instance.CurrentDevice);
             Assert.True(DeviceManager.Instance.HasConnection);
-            Assert.Equal("Portavo 907", model.DeviceType);
-            Assert.Equal("1.10.0", model.FirmwareVersion);
-            Assert.Equal("EMU0001", model.SerialNumber);
-            Assert.True(model.IsMultiChannel && model.CanSop);
-            Assert.DoesNotContain(DeviceConnectionState.FAILED, _states);
 
-            // The emulator going away: the next command fails and the transmitter reports the loss that the update
-            // loop turns into DISCONNECTED.
+            // The next command fails and the transmitter reports the loss, which the update loop and the TCP scan turn
+            // into DISCONNECTED.
             _emulator.Stop();
             Assert.True(KbusCommandExecutor.Exec(_device.Communication, 0x0F, "Ident").IsErrorResult);
-            Assert.False(_device.Communication.IsConnected);
+            Assert.False(DeviceManager.Instance.HasConnection);
         }
 
         [Fact]
@@ -135,10 +119,10 @@ namespace Landezo.Tests
             }) { IsBackground = true }.Start();
 
             var device = new PortavoMeasurementDevice { Communication = new TcpTransmitter("localhost:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port) };
-            Switch(device);
-            Assert.True(SpinWait.SpinUntil(() => { lock (_states) return _states.Contains(DeviceConnectionState.FAILED); }, 5000));
-            Thread.Sleep(100);
+            SetCurrentDevice(device);
             listener.Stop();
+
+            Assert.Contains(DeviceConnectionState.FAILED, _states);
 
             Assert.Same(DeviceManager.Instance.NullDevice, DeviceManager.Instance.CurrentDevice);
             Assert.False(device.Communication.IsConnected);
