@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using DeviceEmulator;
 using Landezo.DeviceCommunication;
@@ -323,6 +324,28 @@ namespace Landezo.Tests
                 logger.Stop();
                 logger.Reset();
             }
+        }
+
+        [Fact]
+        public void SensorInformationExportTakesTheSensorsData()
+        {
+            // The update cycle on channel I's pH Memosens sensor (mode 4); Update itself calls App, so its WPF-free
+            // steps run here.
+            var sensor = DeviceModel.Instance.Sensor1;
+            sensor.OperatingMode = 4;
+            sensor.IsOperatingModePh = sensor.IsPhSensorGlas = true;
+            foreach (var step in new[] { "ReadSensorStaticData", "ReadSensorDynamicData" })
+                typeof(PortavoMeasurementDevice).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_device, new object[] { sensor });
+
+            // SensorInformationPanel's save: the exporter takes its text from these tables (ExportTxt adds the
+            // program's title from App and resets MainWindow's cursor).
+            SensorInfoFileExporter._sensor = sensor;
+            var exporter = new SensorInfoFileExporter();
+            Func<string, IEnumerable<string>> table = name => ((Dictionary<string, string>)typeof(SensorInfoFileExporter)
+                .GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(exporter)).Values;
+            Assert.Equal(new[] { "PH-MS-120", "P100231", "Emulator", "TANK-1" }, table("_SensorInfo").Skip(1));
+            Assert.Contains("7.05", table("_CalibrationInfoPh"));
+            Assert.Contains("EMU0001", table("_DeviceInfo"));
         }
     }
 }
