@@ -410,11 +410,11 @@ namespace DeviceEmulator
             _sensorHistory.Add(new Dictionary<string, object> {{"OrderCode", orderCode}, {"SerialCode", serial}});
         }
 
-        // The program's MeasValueTypes.UnitCodes of each measured value: DEG_C 1, DEG_F 2, US_CM 3, MG_L 8, MV 10, PH 12,
-        // RH 13, G_KG 17, MOHM_CM 21, GEW_PROZ 22.
+        // The program's MeasValueTypes.UnitCodes of each measured value: DEG_C 1, DEG_F 2, US_CM 3, MG_L 8, PH 12, RH 13,
+        // G_KG 17, MOHM_CM 21, GEW_PROZ 22. MV is 10, the end byte of the framing: the mV values start with NOTHING (0).
         private static readonly Dictionary<string, int> Units = new Dictionary<string, int>
         {
-            {"PhPh", 12}, {"PhVoltage", 10}, {"OrpVoltage", 10}, {"PhRh", 13}, {"CondConductance", 3}, {"CondConductanceTk", 3},
+            {"PhPh", 12}, {"PhVoltage", 0}, {"OrpVoltage", 0}, {"PhRh", 13}, {"CondConductance", 3}, {"CondConductanceTk", 3},
             {"CondSalinity", 17}, {"CondTds", 8}, {"CondConcentration", 22}, {"CondPsi", 21}, {"TemperatureCelsius", 1},
             {"TemperatureFahrenheit", 2}
         };
