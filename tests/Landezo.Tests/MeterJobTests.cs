@@ -99,6 +99,20 @@ namespace Landezo.Tests
         }
 
         [Fact]
+        public void ManualDisconnectRaisesDisconnected()
+        {
+            // CONNECTED as the connect's completion raises it on the UI thread (it touches MainWindow, so not here).
+            typeof(DeviceManager).GetMethod("OnDeviceConnectionStateChanged", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(DeviceManager.Instance, new object[] { new DeviceConnectionEventArgs(DeviceConnectionState.CONNECTED, _device) });
+
+            // DeviceListDialog's Disconnect.
+            SetCurrentDevice(DeviceManager.Instance.NullDevice);
+
+            Assert.Contains(DeviceConnectionState.DISCONNECTED, _states);
+            Assert.False(_device.Communication.IsConnected);
+        }
+
+        [Fact]
         public void FailedConnectDisconnectsTheDevice()
         {
             // A peer that answers every request with nothing: the connect succeeds, ReadMasterData finds no device type.
@@ -124,7 +138,6 @@ namespace Landezo.Tests
             listener.Stop();
 
             Assert.Contains(DeviceConnectionState.FAILED, _states);
-
             Assert.Same(DeviceManager.Instance.NullDevice, DeviceManager.Instance.CurrentDevice);
             Assert.False(device.Communication.IsConnected);
         }
