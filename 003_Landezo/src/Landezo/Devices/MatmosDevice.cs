@@ -88,6 +88,10 @@ namespace Landezo.Devices
         private readonly DeviceModel _model = DeviceModel.Instance;
         private readonly DeviceCommands _commands = new DeviceCommands();
         private DeviceCompositionWrapper _dcw;
+        /// <summary>
+        /// The .par file last read: it keeps the values of the parameters that no menu shows.
+        /// </summary>
+        private ParamDataFile _loadedFile;
         private int _nextInstanceId = FirstFreeInstanceId;
 
         /// <summary>
@@ -145,6 +149,7 @@ namespace Landezo.Devices
             DeviceMenu.MemberRootMenus.Clear();
             DeviceGlobalParameters = new Member();
             _nextInstanceId = FirstFreeInstanceId;
+            _loadedFile = null;
         }
 
         /// <summary>
@@ -215,6 +220,7 @@ namespace Landezo.Devices
             _model.FirmwareVersionNumber = PTypeConverter.VersionToVersionNumber(fwVersion);
 
             InitializeDeviceType();
+            Parameters.DeviceMenu.RootMenu.Label = selectedDeviceType.DeviceModelName;
 
             var composition = _model.DeviceComposition;
             foreach (var memberInfo in composition.Values.SelectMany(list => list))
@@ -304,10 +310,12 @@ namespace Landezo.Devices
                 foreach (var parameter in member.GetParameters().Where(p => !p.IsAlias))
                     values[member.NodeAddress + "/" + parameter.ObjectId] = parameter;
             uint tanOptions = _model.TanOptions;
+            var loadedFile = _loadedFile;
 
             NewDevice(new DeviceTypeIndex().GetByProjectId(_model.ProjectId, _model.IsEx, _model.DeviceVariant), modelVersion, targetFwVersion);
 
             _model.TanOptions = tanOptions;
+            _loadedFile = loadedFile;
             foreach (var old in members)
             {
                 var memberInfo = _model.DeviceComposition.GetMember(old.MemberInfo.ClassId);
@@ -363,7 +371,7 @@ namespace Landezo.Devices
                 throw new InvalidDeviceTypeException("Unknown firmware " + fwVersion) { Reason = InvalidDeviceTypeException.ReasonType.WrongModelVersion, FirmwareVersion = fwVersion };
 
             NewDevice(deviceType, modelVersion, fwVersion);
-            var file = ParamDataFile.Load(filePath, _dcw);
+            var file = _loadedFile = ParamDataFile.Load(filePath, _dcw);
             _model.TanOptions = (uint)file.Header["Optionen"];
             foreach (var fileMember in file.MemberList)
             {
@@ -408,6 +416,12 @@ namespace Landezo.Devices
                 fileMember.Header["InstID"] = (ushort)member.InstanceId;
                 fileMember.Header["NodeAddr"] = member.NodeAddress;
                 fileMember.Header["VCard"] = new VCard(member.MemberInfo.VCard).ToObjectArray();
+                var loaded = _loadedFile?.MemberFromNodeAddr(member.NodeAddress);
+                if (loaded != null && (uint)loaded.Header["ClassID"] == member.MemberInfo.ClassId && (uint)loaded.Header["Size"] == (uint)fileMember.Header["Size"])
+                {
+                    loaded.ParaSetA?.Bytes.CopyTo(fileMember.ParaSetA.Bytes, 0);
+                    loaded.ParaSetB?.Bytes.CopyTo(fileMember.ParaSetB.Bytes, 0);
+                }
                 foreach (var parameter in member.GetParameters().Where(p => !p.IsAlias))
                 {
                     WriteValue(fileMember.ParaSetA, parameter, ParameterSet.A);
@@ -462,7 +476,8 @@ namespace Landezo.Devices
         }
 
         /// <summary>
-        /// Writes the configuration as a report into the temporary folder and opens it.
+        /// Writes the configuration as a report into the temporary folder and opens it. A PDF report
+        /// is printed on the background page Spec/ReportBackground.pdf.
         /// </summary>
         public bool ExportConfiguration(ParameterReport.DocType docType)
         {
@@ -470,7 +485,7 @@ namespace Landezo.Devices
             string outFile = Path.Combine(Path.GetTempPath(), (_model.DeviceModelName ?? "") + "_config" + extension);
             try
             {
-                var report = new ParameterReport(docType, Parameters.FileLoaded, outFile);
+                var report = new ParameterReport(docType, Path.Combine(Path.GetDirectoryName(SpecFilePath), "ReportBackground.pdf"), outFile);
                 report.AddGlobalParameter(_model.DeviceModelName, _model.FirmwareVersion);
                 report.AddGlobalParameter(_model.ProjectId, Parameters.FileLoaded);
                 foreach (var option in DeviceGlobalParameters.GetParameters().Where(p => p.IsValid))
