@@ -96,7 +96,9 @@ namespace Landezo.DeviceCommunication
 
             try
             {
-                _tcpClient = new TcpClient(Host, Port);
+                // The frame and its end byte go out in two writes: without NoDelay the second waits
+                // for the peer's delayed acknowledgement, so every command would take 40-200 ms.
+                _tcpClient = new TcpClient(Host, Port) { NoDelay = true };
                 Trace.WriteLine("communication established.");
             }
             catch (SocketException e)

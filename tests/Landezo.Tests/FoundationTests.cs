@@ -174,11 +174,13 @@ namespace Landezo.Tests
             try
             {
                 DeviceModel.Instance.Is907 = true;  // as left by an earlier meter
-                var states = Connect(new PortavoMeasurementDevice { Communication = new TcpTransmitter("localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port) });
+                var device = new PortavoMeasurementDevice { Communication = new TcpTransmitter("localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port) };
+                var states = Connect(device);
 
                 Assert.Contains(DeviceConnectionState.FAILED, states);
                 Assert.Same(DeviceManager.Instance.NullDevice, DeviceManager.Instance.CurrentDevice);
                 Assert.False(DeviceModel.Instance.Is907);
+                Assert.False(device.Communication.IsConnected);  // a failed device is disconnected
             }
             finally
             {

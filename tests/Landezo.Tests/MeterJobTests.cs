@@ -113,36 +113,6 @@ namespace Landezo.Tests
         }
 
         [Fact]
-        public void FailedConnectDisconnectsTheDevice()
-        {
-            // A peer that answers every request with nothing: the connect succeeds, ReadMasterData finds no device type.
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    using (var client = listener.AcceptTcpClient())
-                    {
-                        var stream = client.GetStream();
-                        int b;
-                        while ((b = stream.ReadByte()) >= 0)
-                            if (b == 0x0A) stream.WriteByte(0x0A);
-                    }
-                }
-                catch (Exception e) when (e is IOException || e is System.Net.Sockets.SocketException) { }
-            }) { IsBackground = true }.Start();
-
-            var device = new PortavoMeasurementDevice { Communication = new TcpTransmitter("localhost:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port) };
-            SetCurrentDevice(device);
-            listener.Stop();
-
-            Assert.Contains(DeviceConnectionState.FAILED, _states);
-            Assert.Same(DeviceManager.Instance.NullDevice, DeviceManager.Instance.CurrentDevice);
-            Assert.False(device.Communication.IsConnected);
-        }
-
-        [Fact]
         public void DeviceTimeSetReadsBack()
         {
             var time = new DateTime(2025, 6, 1, 8, 30, 0);

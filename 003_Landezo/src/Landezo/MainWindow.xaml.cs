@@ -127,7 +127,7 @@ namespace Landezo
                         !FirmwareUpgradeModel.Instance.IsUpdated)
                         InformationPage.FirmwareUpgradeDialog.CloseWindow();
 
-                    if (PcLoggerModel.Instance.IsRunning && args.Device.Communication.IsConnected)
+                    if (PcLoggerModel.Instance.IsRunning && args.Device.Communication?.IsConnected == true)
                     {
                         //Stop loggin on device changed
                         PcLoggerModel.Instance.Stop();
