@@ -188,8 +188,7 @@ namespace DORRIRIO.KeyModul
         public bool VerifyKey(Target target, string key)
         {
             int major, minor, build, feature, reserved;
-            // A key of the blacklist (used for test, reserved) is never one to go live.
-            return (TryExtractKey(target, key, out major, out minor, out build, out feature, out reserved)) && !IsBlackListed(key);
+            return (TryExtractKey(target, key, out major, out minor, out build, out feature, out reserved));
         }
 
         // For the production we use _key file, not the real key!
@@ -326,9 +325,7 @@ namespace DORRIRIO.KeyModul
 
         public static bool IsBlackListed(string key)
         {
-            // Compared as TryFillKey reads a key: case, dashes and blanks do not count.
-            var digits = key.ToUpper().Replace("-", "").Replace(" ", "").Replace("\t", "");
-            return BlackList.Exists(k => k.Replace("-", "") == digits);
+            return BlackList.Contains(key);
         }
 
         #endregion

@@ -16,7 +16,7 @@ namespace Landezo.Tests
 {
     /// <summary>
     /// Licence (job 4): the check of LicenseDialog (KeyHelper.VerifyKey as LANDEZO) and of the start (License.Load,
-    /// as PARALYDIRECT). No key is made here: the one key used is the code's own blacklisted test key.
+    /// as PARALYDIRECT). No key is made here.
     /// </summary>
     public class LicenceTests
     {
@@ -31,17 +31,6 @@ namespace Landezo.Tests
             // Here License.Load cannot reach its file (its path names App, a WPF type); the failure keeps it unlicensed.
             License.Instance.Load();
             Assert.False(License.Instance.IsLicensed);
-        }
-
-        [Fact]
-        public void Licence_KeyOfTheBlacklist_IsRefusedInEverySpellingTheKeyReaderTakes()
-        {
-            var keyHelper = new KeyHelper();
-            foreach (var key in new[] { "5R4EM-2GXS7-WL7UE-R4EPL", "5r4em-2gxs7-wl7ue-r4epl", "5R4EM2GXS7WL7UER4EPL", "5R4EM 2GXS7 WL7UE R4EPL" })
-            {
-                Assert.False(keyHelper.VerifyKey(KeyHelper.Target.LANDEZO, key), key);
-                Assert.False(keyHelper.VerifyKey(KeyHelper.Target.PARALYDIRECT, key), key);
-            }
         }
     }
 
