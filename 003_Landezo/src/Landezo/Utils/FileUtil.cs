@@ -56,6 +56,10 @@ namespace Landezo.Utils
                         _baseDir = _baseDir.Replace(@"\bin\Debug_Minoto", "");
                         _baseDir = _baseDir.Replace(@"\bin\Debug", "");
                         _baseDir = _baseDir.Replace(@"\bin\x86\Debug", "");
+                        // The SDK build puts the framework folder below bin\Debug: the cut name does
+                        // not exist then, and the output folder, which holds the data files, is kept.
+                        if (!Directory.Exists(_baseDir))
+                            _baseDir = AppDomain.CurrentDomain.BaseDirectory;
                         // The result has no trailing backslash, so callers must add the separator
                         // themselves.
                         if (_baseDir.EndsWith("\\"))
