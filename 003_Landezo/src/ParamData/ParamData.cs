@@ -390,7 +390,7 @@ namespace ParamData
                     xDoc.Load(Xtr);
                     // Parse reads Nsmgr, so it has to be set for each document before Parse runs.
                     Nsmgr = new XmlNamespaceManager(xDoc.NameTable);
-                    Nsmgr.AddNamespace("ns0", "http://hr.com/ModbusLayout");
+                    Nsmgr.AddNamespace("ns0", "http://vendor.example/ModbusLayout");
                     Parse(xDoc.DocumentElement);
                 }
                 catch (Exception)
@@ -420,7 +420,7 @@ namespace ParamData
                     var sr = new System.IO.StreamReader(_assembly.GetManifestResourceStream(rn));
                     xDoc.Load(sr);
                     Nsmgr = new XmlNamespaceManager(xDoc.NameTable);
-                    Nsmgr.AddNamespace("ns0", "http://hr.com/ModbusLayout");
+                    Nsmgr.AddNamespace("ns0", "http://vendor.example/ModbusLayout");
                     Parse(xDoc.DocumentElement);
                 }
                 catch (Exception)
