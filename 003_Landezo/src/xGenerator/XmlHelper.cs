@@ -192,7 +192,9 @@ namespace xGenerator
             if (xml == null)
                 return;
 
-            XmlNode node = xml.SelectSingleNode(key, Nsmgr);
+            // The key is a plain name: the element is looked up in the description's namespace,
+            // where it is created too.
+            XmlNode node = xml.SelectSingleNode("ns0:" + key, Nsmgr);
             if (node == null)
             {
                 // The new element goes in the namespace of the document's second child, which is
