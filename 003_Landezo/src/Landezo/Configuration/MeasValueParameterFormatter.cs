@@ -75,10 +75,10 @@ namespace Landezo.Configuration {
     public bool IsAutoRanger { get; internal set; }
 
     public string GetRange() {
-      string parameterRangeString = ""; string tmpStr2 = "";
+      string parameterRangeString = _Parameter.Range; string tmpStr2 = "";
       if (_FormatFetcher != null) {
-        // Only these two function names are recognised; any other name leaves the range as the
-        // empty string.
+        // Only these two function names are recognised; any other name, or a derived value
+        // without a format, keeps the range, as Convert and ConvertBack do.
         if (_derivedFunc == "gg_bDerivedFormat")
           _FormatFetcher.gg_bDerivedFormat(_memberParam, _deviceFormats, ref _PrintFormatString, ref tmpStr2, ref _ConverterFunction, ref parameterRangeString);
         else if (_derivedFunc == "gl_bUniDerivedFormat")
