@@ -71,12 +71,13 @@ namespace Landezo.Utils
                 bold = _printFontLargeBold;
             }
 
-            float linesPerPage = (ev.MarginBounds.Height - 2 * y) / _printFont.GetHeight(ev.Graphics);
             if (UseCourierFont)
             {
                 fnt = _printCourierFont;
                 x = 0f;
             }
+            // Lines are counted in the font they are printed in.
+            float linesPerPage = (ev.MarginBounds.Height - 2 * y) / fnt.GetHeight(ev.Graphics);
 
             while (_lineCounter < _printOutLines.Length && c < linesPerPage)
             {
