@@ -91,7 +91,7 @@ namespace Landezo.Utils
                     var currentFont = fnt;
                     if (columns[i].StartsWith("\u0008") || columns[i].StartsWith("\u000C"))
                     {
-                        columns[i] = (columns[i]).Replace("\u0008", "");
+                        columns[i] = (columns[i]).Replace("\u0008", "").Replace("\u000C", "");
                         currentFont = bold;
                     }
 
