@@ -3,7 +3,6 @@
 // current culture (LanguageContext); a key without a text gives the key itself, so it shows up visibly.
 // No WPF type here: the device layer calls Translate.Get.
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using Localization.Dictionary;
@@ -34,23 +33,20 @@ namespace Localization
         }
     }
 
-    public class TranslationManager : INotifyPropertyChanged
+    public class TranslationManager
     {
         public static TranslationManager Instance { get; } = new TranslationManager();
 
         public TranslationProvider TranslationProvider { get; set; } = new TranslationProvider();
-
-        /// <summary>Raised by Refresh with the key as property name: whoever shows that key reads it again.</summary>
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public object Translate(string key, string property)
         {
             return TranslationProvider.Translate(key, property) ?? key;
         }
 
+        /// <summary>Texts are looked up in the current dictionary at every call, so there is nothing kept to renew.</summary>
         public void Refresh(string key, string property)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(key));
         }
 
         /// <summary>
