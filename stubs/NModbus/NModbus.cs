@@ -40,16 +40,11 @@ namespace NModbus
         public SlaveException(byte functionCode, byte exceptionCode)
             : base(string.Format("Modbus slave exception {0} on function {1}.", exceptionCode, functionCode))
         {
-            FunctionCode = functionCode;
-            SlaveExceptionCode = exceptionCode;
         }
-
-        public byte FunctionCode { get; }
-        public byte SlaveExceptionCode { get; }
     }
 
     /// <summary>A Modbus RTU master: each request is framed with the slave address and CRC-16, the reply checked the same way.</summary>
-    public class RtuMaster : IModbusSerialMaster, IModbusTransport
+    internal class RtuMaster : IModbusSerialMaster, IModbusTransport
     {
         private readonly Stream _stream;
 
@@ -150,7 +145,7 @@ namespace NModbus
         }
 
         /// <summary>Modbus CRC-16: polynomial 0xA001 (reflected 0x8005), start value 0xFFFF.</summary>
-        public static ushort Crc16(byte[] data, int count)
+        private static ushort Crc16(byte[] data, int count)
         {
             ushort crc = 0xFFFF;
             for (int i = 0; i < count; i++)
