@@ -442,8 +442,7 @@ namespace DeviceEmulator
         public static void Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 13118;
-            var file = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "KbusCommands.xml");
-            new Emulator(file).Start(port);
+            new Emulator(Path.Combine(AppContext.BaseDirectory, "KbusCommands.xml")).Start(port);
             Console.WriteLine("Device emulator (907, two channels) listening on 127.0.0.1:{0}. Ctrl+C ends it.", port);
             Thread.Sleep(Timeout.Infinite);
         }
