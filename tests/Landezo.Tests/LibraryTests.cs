@@ -157,11 +157,12 @@ namespace Landezo.Tests
         }
 
         [Fact]
-        public void NullReply_GivesErrorResult()
+        public void NullReply_AndUnknownCommand_GiveErrorResult()
         {
             var result = KbusCommandExecutor.BuildKbusCommandResult(null, "Ident");
             Assert.True(result.IsErrorResult);
             Assert.Empty(result);
+            Assert.True(KbusCommandExecutor.Exec(null, 0x0F, "NoSuchCommand", new object[0], false).IsErrorResult);
         }
 
         [Fact]
