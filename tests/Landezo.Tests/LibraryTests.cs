@@ -148,6 +148,7 @@ namespace Landezo.Tests
             Assert.Equal("2.11.5", result.GetValueAsVersion("v"));
             Assert.Equal(21105u, result.GetValueAsVersionNumber("v"));
             Assert.Equal("7", Result("v", 7).GetValueAsVersion("v"));
+            Assert.Equal("0042", Result("v", (byte)'0', (byte)'0', (byte)'4', (byte)'2').GetValueAsVersion("v"));
         }
 
         [Fact]

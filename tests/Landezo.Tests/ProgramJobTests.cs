@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using DeviceEmulator;
 using DORRIRIO.KeyModul;
 using Landezo.DeviceCommunication;
@@ -117,19 +116,6 @@ namespace Landezo.Tests
             model.LoadImageFile(_hexFile);
             Assert.False(model.IsImageLoaded);
             Assert.Null(model.FirmwareVersionNew);
-        }
-
-        [Fact]
-        public void FirmwareUpgrade_IdentBlockOfTheImage_GivesTheNewVersionAndBuild()
-        {
-            // The 80-byte buffer KBF_LoadHexFile fills, decoded as LoadImageFile decodes it.
-            var received = new byte[80];
-            Encoding.ASCII.GetBytes("000500" + "011203" + "0042").CopyTo(received, 0);
-
-            var ident = KbusCommandExecutor.BuildKbusCommandResult(received, "Ident");
-
-            Assert.Equal("1.12.3", ident.GetValueAsVersion("FirmwareVersion"));
-            Assert.Equal("0042", ident.GetValueAsVersion("Build").Trim());
         }
     }
 
