@@ -349,17 +349,6 @@ namespace Landezo.Tests
             Assert.False(helper.VerifyKey(KeyHelper.Target.LANDEZO, ""));
         }
 
-        [Fact]
-        public void VerifyKey_RefusesAWrongCrc_BeforeDecodingTheFields()
-        {
-            var helper = new KeyHelper();
-            const string key = "ABCDE-FGHJK-LMNPQ-RSTUW";
-            Assert.False(helper.VerifyKey(KeyHelper.Target.PARALYDIRECT, key));
-            // the CRC check fails first, so no field is decoded
-            Assert.False(helper.TryExtractKey(KeyHelper.Target.PARALYDIRECT, key, out var major, out _, out _, out _, out _));
-            Assert.Equal(-1, major);
-        }
-
         /// <summary>CRC-8, polynomial 0xD5, most significant bit first, bit by bit.</summary>
         private static byte ReferenceCrc8(byte start, byte[] data)
         {

@@ -26,6 +26,9 @@ namespace Landezo.Tests
             const string typed = "ABCDE-FGHJK-LMNPQ-RSTUW";
             Assert.False(keyHelper.VerifyKey(KeyHelper.Target.LANDEZO, typed));        // OK stores nothing
             Assert.False(keyHelper.VerifyKey(KeyHelper.Target.PARALYDIRECT, typed));   // a stored copy is refused at start
+            // the CRC check fails first, so no field is decoded
+            Assert.False(keyHelper.TryExtractKey(KeyHelper.Target.PARALYDIRECT, typed, out var major, out _, out _, out _, out _));
+            Assert.Equal(-1, major);
 
             // Here License.Load cannot reach its file (its path names App, a WPF type); the failure keeps it unlicensed.
             License.Instance.Load();
