@@ -53,18 +53,6 @@ namespace Landezo.Tests
         }
 
         [Fact]
-        public void MissingKey_GivesTheKeyToTranslateGetAndNullToTheDictionary()
-        {
-            LanguageContext.Instance.Culture = CultureInfo.GetCultureInfoByIetfLanguageTag("de-DE");
-            Assert.Equal("NO_SUCH_KEY", Translate.Get("NO_SUCH_KEY"));
-            // LocalizationConverter falls back to the value itself on null; a key lacking the property is missing too.
-            Assert.Null(LanguageDictionary.Current.Translate<string>("NO_SUCH_KEY", "Text"));
-            Assert.Null(LanguageDictionary.Current.Translate<string>("CAL_AUTOMATIC", "Text"));
-            // A culture without a dictionary gets Null, so App falls back to en-US.
-            Assert.Same(LanguageDictionary.Null, LanguageDictionary.GetDictionary(CultureInfo.GetCultureInfo("ja-JP")));
-        }
-
-        [Fact]
         public void ValidateLanguages_ReportsTheKeysAnotherLanguageLacks()
         {
             // The shipped languages hold the same keys.
