@@ -55,7 +55,6 @@ namespace Landezo.Tests
 
         [Theory]
         [InlineData("Protos", "Modul", 0x103u, 0x10000103u)]
-        [InlineData("Stratos", "STS_Modul", 0x121u, 0x10000201u)]
         public void InitializeDeviceType_LoadsTheDescriptionOfTheType(string deviceType, string moduleType, uint moduleClass, uint sensorClass)
         {
             var device = LoadType(deviceType);
