@@ -46,20 +46,6 @@ namespace Landezo.Tests
             lock (_states) _states.Add(e.State);
         }
 
-        /// <summary>
-        /// The setter's BackgroundWorker posts its completion to the current context when the switch is done; the
-        /// completion needs WPF, so it is only counted here.
-        /// </summary>
-        private sealed class PostedWork : SynchronizationContext
-        {
-            public readonly SemaphoreSlim Posted = new SemaphoreSlim(0);
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                Posted.Release();
-            }
-        }
-
         private static PortavoMeasurementDevice Connect(string address)
         {
             var device = new PortavoMeasurementDevice { Communication = new TcpTransmitter(address) };
@@ -70,20 +56,8 @@ namespace Landezo.Tests
         /// <summary>Sets CurrentDevice as DeviceListDialog does and waits for the switch.</summary>
         private static void SetCurrentDevice(IMeasurementDevice device)
         {
-            if (DeviceManager.Instance.CurrentDevice == device)
-                return;
-            var previous = SynchronizationContext.Current;
-            var context = new PostedWork();
-            SynchronizationContext.SetSynchronizationContext(context);
-            try
-            {
-                DeviceManager.Instance.CurrentDevice = device;
-                Assert.True(context.Posted.Wait(10000));
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(previous);
-            }
+            if (DeviceManager.Instance.CurrentDevice != device)
+                FoundationTests.Connect(device);
         }
 
         [Fact]
