@@ -123,7 +123,7 @@ namespace Landezo.Tests
     }
 
     /// <summary>
-    /// XLS export (job 6): DataGridFileExporter.ExportXls reads a WPF DataGrid and sets the main window's cursor;
+    /// XLS export (jobs 12 and 14): DataGridFileExporter.ExportXls reads a WPF DataGrid and sets the main window's cursor;
     /// below it, the workbook is written through ExcelDocument with the calls ExportXls makes.
     /// </summary>
     public class XlsExportTests
