@@ -1,7 +1,6 @@
 // Stand-in for the Localization library's BindingDecoratorBase, which no package registry serves: a markup
-// extension that wraps a Binding (Path, Converter, ... are set on it) and hands ProvideValue on to it.
+// extension that wraps a Binding (Path, Converter, ... are set on it); its subclass provides the value.
 // It keeps the namespace of its one subclass, Landezo.BindingConverter.LocalizedBinding, which names it without a using.
-using System;
 using System.Windows.Data;
 using System.Windows.Markup;
 
@@ -10,10 +9,5 @@ namespace Landezo.BindingConverter
     public abstract class BindingDecoratorBase : MarkupExtension
     {
         public Binding Binding { get; set; } = new Binding();
-
-        public override object ProvideValue(IServiceProvider serviceProvider)
-        {
-            return Binding.ProvideValue(serviceProvider);
-        }
     }
 }

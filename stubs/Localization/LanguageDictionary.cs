@@ -2,7 +2,6 @@
 // Written from the program's callers: App registers one dictionary per culture from Languages/<culture>.xml, and
 // LanguageContext.Culture picks the current one. A key or property without a text translates to null.
 // No WPF type here: the device layer reaches these classes through Translate.Get.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Xml.Linq;
@@ -81,7 +80,7 @@ namespace Localization.Dictionary
             if (key == null || property == null || !Entries.TryGetValue(key, out var properties)
                 || !properties.TryGetValue(property, out var text))
                 return default(T);
-            return text is T t ? t : (T)Convert.ChangeType(text, typeof(T), Culture);
+            return (T)(object)text;
         }
     }
 
