@@ -72,22 +72,17 @@ namespace iText.Kernel.Colors
 
 namespace iText.Kernel.Geom
 {
+    /// <summary>An area of a page; its width is all that is read of it.</summary>
     public class Rectangle
     {
+        private readonly float _width;
+
         public Rectangle(float x, float y, float width, float height)
         {
-            X = x;
-            Y = y;
-            Width = width;
-            Height = height;
+            _width = width;
         }
 
-        internal float X { get; }
-        internal float Y { get; }
-        internal float Width { get; }
-        internal float Height { get; }
-
-        public float GetWidth() => Width;
+        public float GetWidth() => _width;
     }
 }
 
