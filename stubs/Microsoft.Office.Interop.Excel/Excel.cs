@@ -17,7 +17,7 @@ namespace Microsoft.Office.Interop.Excel
         public bool Visible { get; set; }
         public bool UserControl { get; set; }
         public bool EditDirectlyInCell { get; set; }
-        public object ActiveWindow { get; set; }
+        public object ActiveWindow { get; }
         public Workbooks Workbooks { get; }
     }
 
