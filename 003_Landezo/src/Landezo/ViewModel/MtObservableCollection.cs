@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading;
 
@@ -13,14 +12,6 @@ namespace Landezo.ViewModel
     public class MtObservableCollection<T> : ObservableCollection<T>
     {
         private readonly SynchronizationContext _context = SynchronizationContext.Current;
-
-        public MtObservableCollection()
-        {
-        }
-
-        public MtObservableCollection(IEnumerable<T> collection) : base(collection)
-        {
-        }
 
         private void Run(Action change)
         {
