@@ -387,8 +387,8 @@ using DUR32 = System.UInt32; using I16 = System.Int16; using I32 = System.Int32;
                     }
                     else
                     {
-                        // Other parameters are cast to their declared type name; the class header
-                        // aliases the spec's type names to the types DeviceParameters stores.
+                        // Other parameters are cast to their declared type name, so that name must
+                        // be a valid C# type in the generated code.
                         src = "(" + type +
                               ") Config.GetParameterSetValue(\"" + part + "\")";
                     }
