@@ -449,8 +449,8 @@ namespace Landezo.Configuration
 
                     if (ParamData.HCDC.GeneratedCodesHardEntries.ContainsKey(value))
                     {
-                        pa.DefaultValue = PTypeConverter.ToObjectArray(ParamData.HCDC.GeneratedCodesHardEntries[value]);
-                        pa.ParameterSetValue = PTypeConverter.ToObjectArray(ParamData.HCDC.GeneratedCodesHardEntries[value]);
+                        pa.DefaultValue = ParamData.HCDC.GeneratedCodesHardEntries[value].ToObjectArray();
+                        pa.ParameterSetValue = ParamData.HCDC.GeneratedCodesHardEntries[value].ToObjectArray();
                     }
 
                     paramList.Add(param, pa);
@@ -1006,14 +1006,14 @@ namespace Landezo.Configuration
                 if (param.ParameterSetValue is byte[])
                 {
                     //array reference stays the same. so no update was sent to gui
-                    Array.Copy(PTypeConverter.ToByteArray(param.DefaultValue), (byte[])param.ParameterSetValue, ((byte[])param.ParameterSetValue).Length);
+                    Array.Copy(param.DefaultValue.ToByteArray(), (byte[])param.ParameterSetValue, ((byte[])param.ParameterSetValue).Length);
                     param.Refresh();
                 }
                 else if (param.ParameterSetValue is object[])
                 {
                     int byteCount = ((object[])param.ParameterSetValue).Length;
                     // The default is copied into the object[] itself, which keeps its reference.
-                    Array.Copy(PTypeConverter.ToObjectArray(PTypeConverter.ToByteArray(param.DefaultValue)), (object[])param.ParameterSetValue, byteCount);
+                    Array.Copy(param.DefaultValue.ToByteArray(), (object[])param.ParameterSetValue, byteCount);
                     param.Refresh();
                 }
                 else param.ParameterSetValue = param.DefaultValue;

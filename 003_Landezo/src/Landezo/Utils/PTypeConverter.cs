@@ -14,7 +14,7 @@ namespace Landezo.Utils
     /// register byte arrays and typed values. Multi-byte results follow the host byte order of
     /// BitConverter, which is little-endian on this platform.
     /// </summary>
-    public class PTypeConverter
+    public static class PTypeConverter
     {
         /// <summary>
         /// One record is 14 bytes: 4 for NodeAddress, 4 for ClassId, then three 2-byte fields.
@@ -112,7 +112,7 @@ namespace Landezo.Utils
         }
 
 
-        public static byte[] HexStringToByteArray(string input)
+        public static byte[] HexStringToByteArray(this string input)
         {
             // Every "0x" is removed, not just a leading one. The remaining length must be even, or
             // Substring throws.
@@ -596,7 +596,7 @@ namespace Landezo.Utils
             }
         }
 
-        public static byte[] ToByteArray(object value)
+        public static byte[] ToByteArray(this object value)
         {
             if (value == null) return null;
             return ToByteArray(value, value.GetType());
@@ -684,7 +684,7 @@ namespace Landezo.Utils
 
             }
         }
-        public static object[] ToObjectArray(byte[] bytes)
+        public static object[] ToObjectArray(this byte[] bytes)
         {
             object[] objArr = Array.ConvertAll(bytes, c => (object)c);
             return objArr;
