@@ -337,13 +337,12 @@ namespace Landezo.Devices
         }
 
         /// <summary>
-        /// Every parameter back to its default.
+        /// Every parameter of the menu tree back to its default (DeviceParameters.RecursedDefault:
+        /// the channel selections, which add and remove members, stay).
         /// </summary>
         public void ResetConfiguration()
         {
-            foreach (var member in Parameters.GetMembers())
-                foreach (var parameter in member.GetParameters().Where(p => !p.IsAlias))
-                    DeviceParameters.SetParameterDefault(parameter);
+            Parameters.RecursedDefault(Parameters.DeviceMenu.RootMenu);
             Parameters.ValidateAll();
         }
 
