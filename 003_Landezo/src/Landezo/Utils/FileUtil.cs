@@ -90,8 +90,8 @@ namespace Landezo.Utils
             var bytes = File.ReadAllBytes(inputFileName);
             var decoder = Encoding.UTF8.GetDecoder();
             // With the exception fallback, any invalid UTF-8 sequence throws instead of being
-            // replaced. That exception is the signal to fall back to the ANSI code page of the culture
-            // (Encoding.Default is UTF-8 on .NET; the start registers the code pages).
+            // replaced. That exception is the signal to fall back to the system ANSI code page.
+            // (Encoding.Default is UTF-8 on .NET; the start registers the code pages.)
             decoder.Fallback = new DecoderExceptionFallback();
             try
             {
