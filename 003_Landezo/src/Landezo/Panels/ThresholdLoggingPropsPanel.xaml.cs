@@ -33,6 +33,8 @@ namespace Landezo.Panels
             }
             else
             {
+                // As in the difference panel, the Tag of the selected ComboBoxItem is the watched MeasValue.
+                PcLoggerModel.Instance.SelectedMeasType = ((ComboBoxItem)MeasTypeSelectionCb.SelectedItem).Tag as MeasValue;
                 // Mode 1 selects threshold logging and must be set before Start.
                 PcLoggerModel.Instance.LoggerMode = 1;
                 PcLoggerModel.Instance.Start();
