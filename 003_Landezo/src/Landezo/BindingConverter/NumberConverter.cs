@@ -38,6 +38,8 @@ namespace Landezo.BindingConverter
                         return float.TryParse( value.ToString(), out float f) ? f : value;
                     case "uint":
                         return uint.TryParse(value.ToString(), out uint u) ? (object)u : value;
+                    case "ushort":
+                        return ushort.TryParse(value.ToString(), out ushort us) ? (object)us : value;
                 }
             }
             catch (Exception)
