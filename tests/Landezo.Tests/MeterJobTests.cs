@@ -101,11 +101,23 @@ namespace Landezo.Tests
             _device.ReadConfiguration();
             Assert.Equal((ushort)60, configuration["LoggerInterval"].Value);
 
-            configuration["LoggerInterval"].Value = (ushort)120;
+            // Values as the panels' bindings store them: an integer TextBox's text, a SelectedIndex, a Tag string (channel
+            // II), a CheckBox's bool and NumberConverter's "float" text (with a '.' it stays text).
+            configuration["LoggerInterval"].Value = "120";
+            configuration["TimeFormat"].Value = 1;
+            configuration.Second["OxyMeasMedium"].Value = "1";
+            configuration["MemoTag"].Value = true;
+            configuration["LoggerDiffValue"].Value = "1.5";
             _device.WriteConfiguration();
-            configuration["LoggerInterval"].Value = (ushort)0;
+            foreach (var item in new[] { configuration["LoggerInterval"], configuration["TimeFormat"],
+                         configuration.Second["OxyMeasMedium"], configuration["MemoTag"], configuration["LoggerDiffValue"] })
+                item.Value = null;
             _device.ReadConfiguration();
             Assert.Equal((ushort)120, configuration["LoggerInterval"].Value);
+            Assert.Equal(1, configuration["TimeFormat"].Value);
+            Assert.Equal(1, configuration.Second["OxyMeasMedium"].Value);
+            Assert.Equal(1, configuration["MemoTag"].Value);
+            Assert.Equal(1.5f, configuration["LoggerDiffValue"].Value);
 
             var file = Path.GetTempFileName();
             try

@@ -770,7 +770,7 @@ namespace Landezo.Devices
 
         /// <summary>
         /// Sends one item. A multi-value item is sent as its ordered sub-values. String input for
-        /// int, uint or ushort items is parsed with en-US rules and stored back onto the item as
+        /// int, uint, ushort or float items is parsed with en-US rules and stored back onto the item as
         /// that type. A string that does not parse is sent unchanged.
         /// </summary>
         private void WriteConfigurationItem(DeviceConfigurationItem item, byte kbusAddress)
@@ -826,6 +826,16 @@ namespace Landezo.Devices
                     {
                         value = us_rslt;
                         item.Value = us_rslt;
+                    }
+                }
+
+                if (type == typeof(float) && value.GetType() == typeof(string))
+                {
+                    float f_rslt = 0;
+                    if (float.TryParse((string)value, NumberStyles.Float, CultureInfo.GetCultureInfoByIetfLanguageTag("en-US"), out f_rslt))
+                    {
+                        value = f_rslt;
+                        item.Value = f_rslt;
                     }
                 }
 
