@@ -160,7 +160,10 @@ namespace Landezo.Panels
             var cb = sender as ComboBox;
 
             //Ranges should be reset when selecting other base units
-            if (DeviceModel.Instance.Configuration != null)
+            // The box is bound to CondUnit, so a read of the device or a file selects too: only the user's choice,
+            // which the binding stores, resets them.
+            var source = DeviceModel.Instance.Configuration?["CondUnit"].PropertyChangedSource;
+            if (source == "InvokeMethod" || source == "_InvokeMethodFast")
             {
                 if (DeviceModel.Instance.Configuration.First != null)
                     DeviceModel.Instance.Configuration.First["CondUnitRange"].Value = 0;
