@@ -6,7 +6,7 @@ namespace Landezo.DeviceCommunication
     /// <summary>
     /// Packs a command argument into the bytes of a KBUS field: the mirror of KbusCommandResult.GetValueAs.
     /// Integers little-endian, float as IEEE single, DateTime as uint seconds since 2000-01-01, strings
-    /// as ASCII padded with zeros; the result is cut or zero-padded to length.
+    /// as UTF-8 padded with zeros; the result is cut or zero-padded to length.
     /// </summary>
     public static class ByteArrayConverter
     {
@@ -28,7 +28,7 @@ namespace Landezo.DeviceCommunication
                 case float f: bytes = BitConverter.GetBytes(f); break;
                 case double d: bytes = BitConverter.GetBytes((float)d); break;
                 case Enum e: bytes = BitConverter.GetBytes(Convert.ToInt64(e)); break;
-                case string str: bytes = Encoding.ASCII.GetBytes(str); break;
+                case string str: bytes = Encoding.UTF8.GetBytes(str); break;
                 case DateTime dt: bytes = BitConverter.GetBytes((uint)(dt - new DateTime(2000, 1, 1)).TotalSeconds); break;
                 default:
                     throw new ArgumentException(string.Format("Cannot pack a value of type {0}.", value == null ? "null" : value.GetType().Name));

@@ -355,7 +355,7 @@ namespace DeviceEmulator
         private static string Field(KbusCommand command, byte[] record, string field)
         {
             var row = command.Args.First(r => (string) r[2] == field);
-            return Encoding.ASCII.GetString(record, Convert.ToInt32(row[0]), Convert.ToInt32(row[1])).TrimEnd('\0');
+            return Encoding.UTF8.GetString(record, Convert.ToInt32(row[0]), Convert.ToInt32(row[1])).TrimEnd('\0');
         }
 
         private static uint Number(KbusCommand command, byte[] record, string field)

@@ -1,7 +1,7 @@
 // Stand-in for Microsoft.Office.Interop.Excel: Excel is a host program that cannot be had here, so this is a plain
 // stand-in with the members DataGridExcelPresenter and ParameterReport call. Starting Excel fails as it does on a
-// machine where Excel is not installed (class not registered); the program asks DataBinder.IsExcelAvailable first
-// and takes its own XLS writer instead.
+// machine where Excel is not installed (class not registered): the Excel report of ParameterReport fails (its caller
+// traces it); grids are exported by the program's own XLS writer.
 using System.Collections;
 using System.Runtime.InteropServices;
 

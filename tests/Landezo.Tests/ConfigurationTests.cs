@@ -51,7 +51,7 @@ namespace Landezo.Tests
       <ns0:PmvClassId>PH</ns0:PmvClassId><ns0:pmv-File>Pmv.xml</ns0:pmv-File><ns0:VCard>" + ModuleVCard + @"</ns0:VCard></ns0:Member>
     <ns0:Member><ns0:Label>SENSOR_PH</ns0:Label><ns0:ClassId>0x0102</ns0:ClassId><ns0:MemberType>Sensor</ns0:MemberType>
       <ns0:VCard>" + SensorVCard + @"</ns0:VCard></ns0:Member>
-    <ns0:Member><ns0:Label>SYSTEM</ns0:Label><ns0:ClassId>0x0001</ns0:ClassId><ns0:MemberType>Modul</ns0:MemberType></ns0:Member>
+    <ns0:Member><ns0:Label>SYSTEM</ns0:Label><ns0:ClassId>0x0001</ns0:ClassId><ns0:MemberType>Modul</ns0:MemberType><ns0:VCard>0x00</ns0:VCard></ns0:Member>
   </ns0:DeviceComposition>
   <ns0:Gui>
     <ns0:GuiObject><ns0:ObjectId>ParamMode</ns0:ObjectId><ns0:Label Level='1'>m</ns0:Label><ns0:ParameterId>P_MODE</ns0:ParameterId>
@@ -157,7 +157,7 @@ namespace Landezo.Tests
             Assert.Null(composition.GetMember(0x0999));
 
             var card = new ParamData.VCard(Utils.PTypeConverter.HexStringToByteArray(ModuleVCard));
-            // The card's module id and the class id must both match; members without a VCard are passed over.
+            // The card's module id and the class id must both match; members with a short VCard are passed over.
             Assert.Equal("MOD_PH", composition.GetMemberByVCard(card, 0x0102, "Protos").LabelKey);
             Assert.Null(composition.GetMemberByVCard(card, 0x0103, "Protos"));
             Assert.Equal("MOD_PH", composition.GetMemberByModuleId(card.ModuleID).LabelKey);

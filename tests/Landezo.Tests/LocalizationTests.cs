@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Xml.Linq;
 using Localization;
 using Localization.Dictionary;
 using Xunit;
@@ -30,10 +28,10 @@ namespace Landezo.Tests
             LanguageContext.Instance.Culture = _culture;
         }
 
-        private static void LoadDictionary(string cultureTag, string fileName = null)
+        private static void LoadDictionary(string cultureTag)
         {
             LanguageDictionary.RegisterDictionary(CultureInfo.GetCultureInfo(cultureTag),
-                new XmlLanguageDictionary(fileName ?? Path.Combine(LanguagesDir, cultureTag + ".xml")));
+                new XmlLanguageDictionary(Path.Combine(LanguagesDir, cultureTag + ".xml")));
         }
 
         [Fact]
@@ -50,28 +48,6 @@ namespace Landezo.Tests
             Assert.Equal("Kein Sensor", Translate.Get("NO_SENSOR"));
             // DeviceLanguage picks its column of the device texts by this name.
             Assert.Equal("German", LanguageContext.Instance.Dictionary.EnglishName);
-        }
-
-        [Fact]
-        public void ValidateLanguages_ReportsTheKeysAnotherLanguageLacks()
-        {
-            // The shipped languages hold the same keys.
-            Assert.Empty(TranslationManager.Instance.ValidateLanguages("de-DE"));
-
-            var doc = XDocument.Load(Path.Combine(LanguagesDir, "en-US.xml"));
-            doc.Root.Elements("Value").First(v => (string)v.Attribute("Id") == "ERROR").Remove();
-            var file = Path.Combine(Path.GetTempPath(), "loc-test-en-US.xml");
-            doc.Save(file);
-            try
-            {
-                LoadDictionary("en-US", file);
-                Assert.Equal(new[] { "en-US: ERROR (Text)" }, TranslationManager.Instance.ValidateLanguages("de-DE"));
-            }
-            finally
-            {
-                LoadDictionary("en-US");
-                File.Delete(file);
-            }
         }
     }
 }

@@ -134,9 +134,9 @@ namespace Landezo.Tests
             var tags = _device.ReadIndexList("ReadLoggerTag");
             Assert.Equal(new[] { "0 Line A", "1 Line B" }, tags.Select(t => t.Index + " " + t.Value));
 
-            // What ListEditor hands on when "Line B" is deleted and "Line C" added; then ModifyList's write worker.
+            // What ListEditor hands on when "Line B" is deleted and "Zähler Süd" added; then ModifyList's write worker.
             var delList = new IndexList(100) { new IndexEntry { Index = 1, Value = "" } };
-            var newList = new IndexList(100) { tags[0], new IndexEntry { Index = 2, Value = "Line C" } };
+            var newList = new IndexList(100) { tags[0], new IndexEntry { Index = 2, Value = "Zähler Süd" } };
             DeviceLoggerModel.Instance.LoggerMeasType = DeviceConstants.LoggerType.ALL;
             DeviceLoggerModel.Instance.UseTimeFilter = false;
             DeviceLoggerModel.Instance.SelectedLoggerTagList = delList;
@@ -144,7 +144,7 @@ namespace Landezo.Tests
             _device.WriteIndexList(delList, "WriteLoggerTag");
             _device.WriteIndexList(newList, "WriteLoggerTag");
 
-            Assert.Equal(new[] { "0 Line A", "2 Line C" }, _device.ReadIndexList("ReadLoggerTag").Select(t => t.Index + " " + t.Value));
+            Assert.Equal(new[] { "0 Line A", "2 Zähler Süd" }, _device.ReadIndexList("ReadLoggerTag").Select(t => t.Index + " " + t.Value));
             Assert.Equal(3, LoggerUsed());
         }
 

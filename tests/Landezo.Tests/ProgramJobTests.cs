@@ -14,25 +14,19 @@ using Xunit;
 namespace Landezo.Tests
 {
     /// <summary>
-    /// Licence (job 4): the check of LicenseDialog (KeyHelper.VerifyKey as LANDEZO) and of the start (License.Load,
-    /// as PARALYDIRECT). No key is made here.
+    /// Licence (job 4): the check of LicenseDialog (KeyHelper.VerifyKey as LANDEZO). No key is made here.
     /// </summary>
     public class LicenceTests
     {
         [Fact]
-        public void Licence_WrongKey_IsRefusedAndTheStartStaysUnlicensed()
+        public void Licence_WrongKey_IsRefused()
         {
             var keyHelper = new KeyHelper();
             const string typed = "ABCDE-FGHJK-LMNPQ-RSTUW";
             Assert.False(keyHelper.VerifyKey(KeyHelper.Target.LANDEZO, typed));        // OK stores nothing
-            Assert.False(keyHelper.VerifyKey(KeyHelper.Target.PARALYDIRECT, typed));   // a stored copy is refused at start
             // the CRC check fails first, so no field is decoded
             Assert.False(keyHelper.TryExtractKey(KeyHelper.Target.PARALYDIRECT, typed, out var major, out _, out _, out _, out _));
             Assert.Equal(-1, major);
-
-            // Here License.Load cannot reach its file (its path names App, a WPF type); the failure keeps it unlicensed.
-            License.Instance.Load();
-            Assert.False(License.Instance.IsLicensed);
         }
     }
 

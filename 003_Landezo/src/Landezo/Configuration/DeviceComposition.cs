@@ -110,7 +110,7 @@ namespace Landezo.Configuration
                     byte.TryParse(ModulId, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out moduleId);
 
                     // The VCard stays as raw bytes; card lookups need at least 24 bytes.
-                    byte[] vcard = VCard != null ? PTypeConverter.HexStringToByteArray(VCard) : new byte[0];
+                    byte[] vcard = VCard.HexStringToByteArray();
 
                     byte NmvIdAByte = 0x00;
                     byte NmvIdBByte = 0x00;

@@ -791,8 +791,8 @@ namespace Landezo.Devices
             if (e.State == DeviceConnectionState.DISCONNECTED && !(_lastConnectionState == DeviceConnectionState.CONNECTED))
                 return;
             // Only CONNECTING, CONNECTED, DISCONNECTED and IDLE are remembered as the last state.
-            // Other states such as CHANGED, FAILED, UNSUPPORTED, DISCOVERED and FOUND_DEVICES are
-            // raised without touching it, so they are never dropped as repeats by the check above.
+            // Other states such as CHANGED, DISCOVERED and FOUND_DEVICES are raised without touching
+            // it, so they are never dropped as repeats by the check above; FAILED and UNSUPPORTED reset it to IDLE below.
             if (!(e.State != DeviceConnectionState.CONNECTING && e.State != DeviceConnectionState.CONNECTED && e.State != DeviceConnectionState.DISCONNECTED) || e.State == DeviceConnectionState.IDLE)
                 _lastConnectionState = e.State;
             // A failed connect ends the connecting, so the CONNECTING of a retry is raised again.

@@ -534,7 +534,7 @@ namespace Landezo.Devices
             if (data == null)
                 return false;
             var values = ident.ParameterList.ToDictionary(p => p.ParameterId, p => Decode(data, p).ToString().Trim('\0', ' '));
-            var deviceType = new DeviceTypeIndex().GetByProjectId(values["ProjektID"], false, DeviceType.STRATOS_IF4000);
+            var deviceType = new DeviceTypeIndex().GetByProjectId(values["ProjektID"], values["ExKennung"] != "0", ushort.Parse(values["Versionskennung"]));
             if (deviceType == null)
                 throw new UnsupportedDeviceException("Unknown project " + values["ProjektID"], values["ProjektID"]);
             string fwVersion = values["FirmwareVersion"];

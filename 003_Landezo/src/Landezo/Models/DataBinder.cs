@@ -67,6 +67,6 @@ namespace Landezo.Models
         /// <summary>
         /// Returns true if excel is installed on this machine
         /// </summary>
-        public static bool IsExcelAvailable => false; // the Excel interop is a stand-in (stubs/Microsoft.Office.Interop.Excel); exports take the XLS writer
+        public static bool IsExcelAvailable => DataGridExcelPresenter.IsExcelAvailable();
     }
 }
