@@ -86,8 +86,9 @@ namespace DeviceEmulator
             {
                 {"TurnOffTimeAdvanced", 30}, {"TurnOffDisplayTimeAdvanced", 60}, {"DisplayBrightnessAdvanced", 3},
                 {"PhCalTimer", 30}, {"PhCalPoints", 2}, {"PhSopCalPoints", 2}, {"PhSOPCalCheckDelta", 0.05f},
-                {"PhSOPCalBufferSet", new byte[] {1, 0, 2, 0, 3, 0, 4, 0}},
-                {"PhSOPCalBufferNominal", new[] {4.01f, 7f, 9.21f, 0f}.SelectMany(BitConverter.GetBytes).ToArray()},
+                // Buffer sets as numbered in the program's BufferSets.xml, each nominal one of its set's buffers.
+                {"PhBufferSet", 4}, {"PhSOPCalBufferSet", new byte[] {3, 0, 3, 0, 4, 0, 4, 0}},
+                {"PhSOPCalBufferNominal", new[] {4.01f, 7f, 9.21f, 2f}.SelectMany(BitConverter.GetBytes).ToArray()},
                 {"PhUserBufferSet", new byte[] {0xAA, 0x0F, 0x58, 0x1B, 0x1A, 0x27, 0xFF, 0xFF}},
                 {"CondTk", 2.1f}, {"CondTkTemperature", 25f}, {"CondTdsFactor", 0.5f}, {"OxyCalTimer", 30},
                 {"OxyPressureManual", 1013f}, {"LoggerInterval", 60}, {"LoggerDiffValue", 0.5f},
