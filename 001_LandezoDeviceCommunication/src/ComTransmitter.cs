@@ -163,6 +163,8 @@ namespace Landezo.DeviceCommunication
 
                 if (_processQueue != null) _processQueue.Stop();
 
+                if (disposing && _comPort != null) _comPort.Dispose();
+
                 _disposed = true;
             }
         }
