@@ -85,7 +85,7 @@ namespace Landezo.DeviceCommunication
                 catch (ArgumentException e)
                 {
                     Trace.TraceError(cmd + ": " + e.Message);
-
+                    result.IsErrorResult = true;
                     return result;
                 }
             }
