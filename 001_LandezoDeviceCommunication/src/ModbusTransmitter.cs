@@ -171,6 +171,7 @@ namespace Landezo.DeviceCommunication {
         private void Dispose (bool disposing) {
             if(!_disposed) {
                 if(_processQueue != null) _processQueue.Stop();
+                if(_comPort != null) _comPort.Dispose();
                 _disposed = true;
             }
 
