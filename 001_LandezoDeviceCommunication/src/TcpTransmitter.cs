@@ -235,6 +235,7 @@ namespace Landezo.DeviceCommunication
             if (_disposed) return;
             if (disposing)
             {
+                Disconnect();
             }
 
             // Indicate that the instance has been disposed.
