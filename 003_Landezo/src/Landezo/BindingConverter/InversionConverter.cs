@@ -26,7 +26,7 @@ namespace Landezo.BindingConverter
             {
                 if (targetType == typeof(Visibility))
                     return ((string)value).Equals("0") ? Visibility.Visible : Visibility.Collapsed;
-                return ((string)value).Equals("0") ? false : true;
+                return ((string)value).Equals("0") ? true : false;
             }
             if (value is ValidationError)
             {
