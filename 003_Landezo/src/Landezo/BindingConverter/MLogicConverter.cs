@@ -19,9 +19,10 @@ namespace Landezo.BindingConverter
                 if (parameter.Equals("OR"))
                 {
                     // In OR mode, any int except -1 counts as true; doubles and other types are
-                    // ignored. A null element throws on GetType.
+                    // ignored. A null element is skipped.
                     foreach (object v in values)
                     {
+                        if (v == null) continue;
                         if (v.GetType() == typeof(bool))
                         {
                             if (v.Equals(true))
@@ -45,6 +46,7 @@ namespace Landezo.BindingConverter
             // be Visible.
             foreach (object v in values)
             {
+                if (v == null) return ReturnValue(targetType, false);
                 if (v.GetType() == typeof(double))
                 {
                     if ((double)v == 0 || double.IsNaN((double)v)) return ReturnValue(targetType, false);
