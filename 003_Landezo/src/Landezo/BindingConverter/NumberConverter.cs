@@ -11,9 +11,9 @@ namespace Landezo.BindingConverter
             {
                 if (value == null) return false;
                 if (value.GetType() == typeof(bool)) return value;
-                // Equals on a boxed value also compares its type, so only a boxed int 0 maps to
-                // false.
-                return !value.Equals(0) ? true : false;
+                // Equals on a boxed value also compares its type, so only a boxed int, uint or
+                // float 0 maps to false.
+                return !(value.Equals(0) || value.Equals(0u) || value.Equals(0f)) ? true : false;
             }
             if (value != null)
                 return value.ToString();
