@@ -79,7 +79,7 @@ namespace Landezo.BindingConverter
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // This reverses Convert for the Celsius and conductance codes; every other code
+            // This reverses Convert for the Celsius, Fahrenheit and conductance codes; every other code
             // returns the value as it came.
             if (value is float)
                 value = System.Convert.ToDouble(value);
@@ -112,6 +112,17 @@ namespace Landezo.BindingConverter
                     return UnitToStandardLoggerUnitConverter.Fahrenheit2Celsius((double)value);
                 }
             } 
+            if (unitCode == (int)UnitCodes.TemperatureFahrenheit)
+            {
+                if (unitCode2 == 0)
+                {
+                    unitCode2 = IsTemperatureUnitFahrenheit ? (int)UnitCodes.TemperatureFahrenheit : (int)UnitCodes.TemperatureCelsius;
+                }
+                if (unitCode2 == (int)UnitCodes.TemperatureCelsius)
+                {
+                    return UnitToStandardLoggerUnitConverter.Celsius2Fahrenheit((double)value);
+                }
+            }
             if (unitCode == (int)UnitCodes.ConductanceUsCm)
             {
                 if (!IsConductanceCm)
