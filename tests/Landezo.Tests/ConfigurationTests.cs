@@ -265,5 +265,25 @@ namespace Landezo.Tests
             mode.ParameterSetValue = (byte)4;
             Assert.False(isVisible());
         }
+
+        [Fact]
+        public void Conditions_OnAParameterWithoutType_AreDroppedAndTheOthersStillCompile()
+        {
+            Member member = AddPhModule();
+            var count = new Parameter { ObjectId = "ParamCount" };
+            member.Add("ParamCount", count);
+            _parameters.DeviceMenu.GuiParam["MenuUntyped"] = new GuiParameter { ObjId = "MenuUntyped" };   // a GuiObject without Type
+
+            ConditionHelper.AddConditionString("ParamOnUntyped_IsVisible", "ParamOnUntyped", "MenuUntyped > 2");
+            ConditionHelper.AddConditionString("ParamOnCount_IsVisible", "ParamOnCount", "ParamCount > 2");
+            ConditionHelper.Compile(Spec);
+            ConditionHelper.Instantiate(member);
+            var conditions = (ConditionBasics)member.ConditionsInstance;
+            conditions.Config = member;
+
+            Assert.Null(conditions.GetType().GetMethod("Condition_ParamOnUntyped_IsVisible_Func"));
+            count.ParameterSetValue = (byte)5;
+            Assert.True((bool)conditions.GetType().GetMethod("Condition_ParamOnCount_IsVisible_Func").Invoke(conditions, null));
+        }
     }
 }

@@ -387,6 +387,13 @@ using DUR32 = System.UInt32; using I16 = System.Int16; using I32 = System.Int32;
                     }
                     else
                     {
+                        // A parameter without a declared type cannot be cast, so the whole
+                        // condition is discarded like an unknown token.
+                        if (type == null)
+                        {
+                            Trace.TraceError("Unknown Condition Item: " + part);
+                            return null;
+                        }
                         // Other parameters are cast to their declared type name, so that name must
                         // be a valid C# type in the generated code.
                         src = "(" + type +
