@@ -164,6 +164,15 @@ namespace Landezo.Tests
         }
 
         [Fact]
+        public void DeviceComposition_MemberWithoutNodeAddrRange_KeepsTheDefaultRange()
+        {
+            var module = LoadComposition().GetMember(0x0102);
+
+            Assert.Equal(0xFFFFFF00u, module.NodeAddrRangeMin);
+            Assert.Equal(0xFFFFFFFFu, module.NodeAddrRangeMax);
+        }
+
+        [Fact]
         public void DeviceEnumerations_GiveTheMembersEnumItemsWithTheirConditions()
         {
             var enumerations = _parameters.DeviceEnumerations.AddMember(LoadComposition().GetMember(0x0102), 4);

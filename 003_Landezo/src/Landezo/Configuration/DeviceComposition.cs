@@ -51,10 +51,9 @@ namespace Landezo.Configuration
             foreach (XmlElement xmlDefine in xmlDefines)
             {
                 string Device = xGenerator.XmlHelper.GetValue(xmlDefine, "ns0:Device");
-                // Skips the entry when the stored name matches the given casing exactly, so only
-                // entries whose case differs are read. Example: "Stratos" skips "Stratos" but
-                // reads "STRATOS".
-                if (Device == deviceClass)
+                // Skips the entry when the stored name does not match the device class, ignoring
+                // case. Example: "Stratos" reads both "Stratos" and "STRATOS".
+                if (!String.Equals(Device, deviceClass, StringComparison.OrdinalIgnoreCase))
                     continue;
                 XmlNodeList xmlMemberDefines = xGenerator.XmlHelper.SelectNodes(xmlDefine, "ns0:Member");
                 foreach (XmlNode xmlMember in xmlMemberDefines)
@@ -120,15 +119,16 @@ namespace Landezo.Configuration
                     int.TryParse(sMaxOccur, out maxOccur);
 
                     // Default range when none is given: 0xFFFFFF00 to 0xFFFFFFFF. A single value
-                    // gives min = max; "A-B" gives two bounds. A failed TryParse resets its bound
-                    // to 0.
+                    // gives min = max; "A-B" gives two bounds. In the "A-B" form a failed TryParse
+                    // resets its bound to 0.
                     UInt32 nodeAddrRangeMin = 0xFFFFFF00;
                     UInt32 nodeAddrRangeMax = 0xFFFFFFFF;
                     string[] nodeAddr = sNodeAddrRange.Split('-');
                     if (nodeAddr.Length == 1)
                     {
-                        if(UInt32.TryParse(nodeAddr[0], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out nodeAddrRangeMin ))
-                            nodeAddrRangeMax = nodeAddrRangeMin;
+                        UInt32 nodeAddrSingle;
+                        if(UInt32.TryParse(nodeAddr[0], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out nodeAddrSingle ))
+                            nodeAddrRangeMin = nodeAddrRangeMax = nodeAddrSingle;
                     }
                     else if(nodeAddr.Length == 2)
                     {
