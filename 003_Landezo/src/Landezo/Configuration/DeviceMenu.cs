@@ -493,6 +493,9 @@ namespace Landezo.Configuration
                     guip.IsEnabled = null;
                 }
 
+                if (guip.ObjId == null)
+                    continue;
+
                 if ((class_id != null) && (xlock != null))
                     dLock.Add(guip.ObjId.Replace("&", ""), class_id,  xlock, guip.IsVisible);
                 if ((class_id != null) && (xfav != null))
