@@ -508,8 +508,9 @@ namespace Landezo.Configuration
                 {
                     _WrvTypes.Add(paramId, DeviceModel.Instance.DeviceParameters.DeviceLanguage[objectId]);
                 }
-                // Add throws on a repeated parameter id, unlike the guarded tables around it.
-                _FormatTypes.Add(paramId, range);
+                // The first range for a parameter id wins, as with the labels.
+                if (!_FormatTypes.ContainsKey(paramId))
+                    _FormatTypes.Add(paramId, range);
                 if (shortId != null)
                 {
                     uint sid = 0;
