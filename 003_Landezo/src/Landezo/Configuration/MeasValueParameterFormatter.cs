@@ -194,7 +194,7 @@ namespace Landezo.Configuration {
       float floatValue = float.NaN;
 
       // der parametexwert muss erst ins Feld übernommen werden bevor das format gelesen werden kann (u% Formatierung)
-      if (float.TryParse(value.ToString(), out floatValue)) {
+      if (float.TryParse(value.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, culture ?? CultureInfo.CurrentCulture, out floatValue)) {
         if (_FormatFetcher != null) {
           string parameterRangeString = _Parameter.Range;
           string unitDefineString = UnitCodeId;
@@ -217,7 +217,8 @@ namespace Landezo.Configuration {
             floatValue = rtn.Value;
           }
         }
-      }
+      } else
+        return DependencyProperty.UnsetValue;
 
       if (_Parameter != null && _Parameter.ValueType == typeof(float)) {
         return floatValue;
