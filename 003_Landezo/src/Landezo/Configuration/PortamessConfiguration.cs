@@ -27,7 +27,7 @@ namespace Landezo.Configuration {
 			Add("CalTimer", new DeviceConfigurationItem { CommandName = "PCATI", IsVisible = DeviceModelId.EndsWith("pH"), IsEnabled = true, Value = 0, ValueType = typeof(int) });
 			// Calimatic and CondCalMethod both use PCAA, and BufferSet and CondCalSolution both
 			// use PCASA. Which one is shown depends on the model suffix.
-			Add("Calimatic", new DeviceConfigurationItem { CommandName = "PCAA", IsVisible = true, IsEnabled = true, Value = "0", ValueType = typeof(string) });
+			Add("Calimatic", new DeviceConfigurationItem { CommandName = "PCAA", IsVisible = !DeviceModelId.EndsWith("Cond"), IsEnabled = true, Value = "0", ValueType = typeof(string) });
 			Add("BufferSet", new DeviceConfigurationItem { CommandName = "PCASA", IsVisible = DeviceModelId.EndsWith("pH"), IsEnabled = true, Value = "0", ValueType = typeof(string) });
 
 			// OxyMeasType also uses POMA, but it defaults to "-1" where this one defaults to "0".
