@@ -46,19 +46,22 @@ namespace Landezo.Controls
             // The overlay is hidden before the callbacks run, so they see IsBusy as false.
             IsBusy = false;
 
+            var completed = Completed;
+            var exceptionThrown = ExceptionThrown;
+
+            // This runs before the callbacks, so the caller must assign the handlers again before
+            // every Run.
+            ClearEventHandlers();
+
             // A cancelled job with no error is reported through Completed.
             if (e.Error != null)
             {
-                OnExceptionThrown(e);
+                exceptionThrown?.Invoke(this, e);
             }
             else
             {
-                OnCompleted(e);
+                completed?.Invoke(this, e);
             }
-
-            // This runs after the callbacks, so the caller must assign the handlers again before
-            // every Run.
-            ClearEventHandlers();
         }
 
 
