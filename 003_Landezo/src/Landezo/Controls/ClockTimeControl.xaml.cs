@@ -145,8 +145,8 @@ namespace Landezo.Controls
                 {
                     // The allowed range is 00:00:00 to 23:59:59. An entry outside it marks the
                     // binding invalid and leaves Value unchanged.
-                    if (!((h <= 23) && (m <= 59)) ||
-                         (s > 59))
+                    if (!((h >= 0) && (h <= 23) && (m >= 0) && (m <= 59)) ||
+                         (s < 0) || (s > 59))
                     {
                         ParameterValidationRule pvr = new ParameterValidationRule
                         {
@@ -176,7 +176,7 @@ namespace Landezo.Controls
                             // For UInt16 the top is 65535 s, that is 18:12:15, and anything later
                             // throws OverflowException and is flagged instead. Other types are
                             // only logged.
-                            switch (Value.GetType().Name)
+                            switch (Value?.GetType().Name)
                             {
                                 case "UInt16":
                                     SetValue(ValueProperty, Convert.ToUInt16(seconds));
@@ -185,7 +185,7 @@ namespace Landezo.Controls
                                     SetValue(ValueProperty, Convert.ToUInt32(seconds));
                                     break;
                                 default:
-                                    Trace.TraceError("Unhandled Value Type: " + Value.GetType().Name);
+                                    Trace.TraceError("Unhandled Value Type: " + Value?.GetType().Name);
                                     break;
                             }
                         }
@@ -249,7 +249,7 @@ namespace Landezo.Controls
                 }
                 // Tab and Return send focus onward from the seconds box, past the last box, which
                 // commits the entry in the lost-focus handler.
-                if ((e.Key == Key.Tab) || (e.Key == Key.Return))
+                if (!e.Handled && ((e.Key == Key.Tab) || (e.Key == Key.Return)))
                 {
                     TraversalRequest request = new TraversalRequest(FocusNavigationDirection.Next);
                     SecondsTb.MoveFocus(request);
