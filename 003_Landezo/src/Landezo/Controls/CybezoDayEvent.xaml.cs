@@ -42,6 +42,8 @@ namespace Landezo.Controls
             if (e.Property == ParameterProperty)
             {
                 cybezoDayEvent.Parameter = e.NewValue as Configuration.Parameter;
+                if (cybezoDayEvent.Parameter == null)
+                    return;
 
                 Configuration.Member member = Models.DeviceModel.Instance.DeviceParameters.GetMember(cybezoDayEvent.Parameter.InstanceId);
 

@@ -52,6 +52,8 @@ namespace Landezo.Controls
       if (e.Property == ParameterProperty)
       {
         me.Parameter = e.NewValue as Parameter;
+        if (me.Parameter == null)
+          return;
 
         Member member = DeviceModel.Instance.DeviceParameters.GetMember(me.Parameter.InstanceId);
 
