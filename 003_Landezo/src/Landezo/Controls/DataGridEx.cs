@@ -270,9 +270,10 @@ namespace Landezo.Controls
                 {
                     //Add all elements into Graph on load
                     NewItemsAdded(new NewItemsEventArgs(Items));
-                    // A Reset with rows, such as a fresh load, is sent to the chart as one Add of
-                    // all rows.
-                    InvokeCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, Items));
+                    // A Reset with rows, such as a fresh load, is sent to the chart as a Reset
+                    // followed by one Add of all rows, or of the selected rows in selected-only mode.
+                    InvokeCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset, null));
+                    InvokeCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, IsSelectedOnly ? SelectedItems : (IList)Items));
                 }
                 else if (e.Action == NotifyCollectionChangedAction.Add)
                 {
