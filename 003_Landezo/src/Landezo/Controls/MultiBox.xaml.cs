@@ -36,7 +36,11 @@ namespace Landezo.Controls
         #endregion
 
         // Setter and getter
-        public int Count { get; set; }
+        public int Count
+        {
+            get { return (int)GetValue(CountProperty); }
+            set { SetValue(CountProperty, value); }
+        }
         /// <summary>
         /// These wrappers are auto-properties fed by the callbacks below; they do not read the
         /// dependency properties.
