@@ -191,6 +191,8 @@ namespace Landezo.Controls
                 // These editors are built in code and placed in column 1 with a left margin of
                 // -200, so they reach over column 0. They report edits through
                 // ParameterSourceUpdated like the XAML editors.
+                foreach (UIElement oldEditor in LayoutRoot.Children.OfType<UIElement>().Where(c => c is CybezoProgramm || c is CybezoDayProgram).ToList())
+                    LayoutRoot.Children.Remove(oldEditor);
                 if (_parameterType == typeof(CybezoProgramm))
                 {
                     CybezoProgramm cybezoProgramm = new CybezoProgramm()
@@ -466,6 +468,11 @@ namespace Landezo.Controls
                 // The caret is read before the selection is removed, and the upper-case text goes
                 // there. Setting e.Handled keeps the original text from being added as well.
                 int caretIndex = tb.CaretIndex;
+                if (tb.MaxLength > 0 && tb.Text.Length - tb.SelectionLength >= tb.MaxLength)
+                {
+                    e.Handled = true;
+                    return;
+                }
                 tb.Text = tb.Text.Remove(tb.SelectionStart, tb.SelectionLength);
                 tb.Text = tb.Text.Insert(caretIndex, e.Text.ToUpper());
                 tb.CaretIndex = caretIndex + 1;
