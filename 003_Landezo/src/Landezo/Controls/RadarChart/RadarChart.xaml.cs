@@ -54,7 +54,21 @@ namespace Landezo.Controls.RadarChart
         {
             var curr = (RadarChart)o;
             var value = e.NewValue;
-            if (value != null)
+            if (value != null && !(value is RadarChartAxes))
+            {
+                // A plain collection is copied into a RadarChartAxes with the default appearance.
+                var axes = new RadarChartAxes {
+                                                  DataContext = curr.DataContext,
+                                                  Background = Brushes.Transparent,
+                                                  Foreground = Brushes.Black,
+                                                  BorderBrush = Brushes.Gray,
+                                                  BorderThickness = new Thickness(1)
+                                              };
+                foreach (var axis in (ObservableCollection<RadarChartAxis>)value)
+                    axes.Add(axis);
+                curr.SetCurrentValue(AxesProperty, axes);
+            }
+            else if (value != null)
                 curr.Axes = (RadarChartAxes)e.NewValue;
         }
 
