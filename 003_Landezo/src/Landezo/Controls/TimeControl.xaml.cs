@@ -165,7 +165,7 @@ namespace Landezo.Controls
                     Validation.ClearInvalid(GetBindingExpression(ValueProperty));
                     // Writing only on a real change keeps an unchanged entry from pushing to the
                     // source.
-                    if (Convert.ToUInt32(seconds) != Convert.ToUInt32(Value))
+                    if (seconds != Convert.ToDouble(Value))
                     {                
                         try
                         {
@@ -173,7 +173,7 @@ namespace Landezo.Controls
                             // at 65535 s (18 h 12 min 15 s), and larger totals throw
                             // OverflowException and are flagged instead. Other types are only
                             // logged.
-                            switch (Value.GetType().Name)
+                            switch (Value?.GetType().Name)
                             {
                                 case "UInt16":
                                     SetValue(ValueProperty, Convert.ToUInt16(seconds));
@@ -182,7 +182,7 @@ namespace Landezo.Controls
                                     SetValue(ValueProperty, Convert.ToUInt32(seconds));
                                     break;
                                 default:
-                                    Trace.TraceError("Unhandled Value Type: " + Value.GetType().Name);
+                                    Trace.TraceError("Unhandled Value Type: " + Value?.GetType().Name);
                                     break;
                             }
                             // Reached only after a successful write, so the red border is hidden
@@ -249,7 +249,7 @@ namespace Landezo.Controls
                 }
                 // Tab and Return send focus onward from the seconds box, out of the control, which
                 // triggers the commit in the lost-focus handler.
-                if ((e.Key == Key.Tab) || (e.Key == Key.Return))
+                if (!e.Handled && ((e.Key == Key.Tab) || (e.Key == Key.Return)))
                 {
                     TraversalRequest request = new TraversalRequest(FocusNavigationDirection.Next);
                     SecondsTb.MoveFocus(request);
