@@ -301,7 +301,7 @@ namespace Landezo.Controls.TimingDiagram
                 if(!_isHooked)
                     diagram.HighlightCursorCoordinateGraph(!MathHelper.IsNaN(nanAssignment));
                 
-                if (!MathHelper.IsNaN(yValue) && !string.IsNullOrEmpty(diagram.LocalizedLabel))
+                if (!MathHelper.IsNaN(yValue) && !string.IsNullOrEmpty(diagram.LocalizedLabel) && diagram.CursorFormat != null)
                 {
                     var label = diagram.LocalizedLabel;
                     // Slow, but no need to be real time, or can improve by using Caliburn.Micro
