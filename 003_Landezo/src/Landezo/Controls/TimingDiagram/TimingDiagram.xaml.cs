@@ -722,14 +722,14 @@ namespace Landezo.Controls.TimingDiagram
                             if (row[ValueY].GetType() == typeof(double) && !((double)row[ValueY]).IsNaN())
                             {
                                 // Out-of-range raw values are clamped to Maximum/Minimum. The
-                                // clamped value is stored without going through the Converter.
+                                // clamped value goes through the Converter like any other value.
                                 if ((double)row[ValueY] > Maximum)
                                 {
-                                    _sorted.Add((DateTime)row["Timestamp"], Maximum);
+                                    _sorted.Add((DateTime)row["Timestamp"], Converter != null ? (double)Converter.Convert(Maximum, typeof(double), ConverterParameter, null) : Maximum);
                                 }
                                 else if ((double)row[ValueY] < Minimum)
                                 {
-                                    _sorted.Add((DateTime)row["Timestamp"], Minimum);
+                                    _sorted.Add((DateTime)row["Timestamp"], Converter != null ? (double)Converter.Convert(Minimum, typeof(double), ConverterParameter, null) : Minimum);
                                 }
                                 else
                                 {
