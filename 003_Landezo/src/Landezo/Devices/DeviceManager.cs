@@ -519,7 +519,7 @@ namespace Landezo.Devices
                     }
 
                     // Remove non existing USB devices
-                    foreach (IMeasurementDevice device in DiscoveredDevices)
+                    foreach (IMeasurementDevice device in new List<IMeasurementDevice>(DiscoveredDevices))
                     {
                         // A USB device missing from this scan counts as unplugged. The null device
                         // and non-USB devices are never removed here.
@@ -662,7 +662,7 @@ namespace Landezo.Devices
                         // interval of 1000 and an update that took 300 ms, the next sleep is 700
                         // ms, which keeps updates about one interval apart. Any update taking 700
                         // ms or more is followed by a fixed 500 ms sleep.
-                        sleeptime = executionTimeDelta < 700 ? (int)(intervall - executionTimeDelta) : (int)(500);
+                        sleeptime = executionTimeDelta < 700 ? Math.Max(0, (int)(intervall - executionTimeDelta)) : (int)(500);
                         if (isTraceEnabled)
                             Trace.WriteLine(string.Format("Update Duration (ms): {0}, Sleeptime (ms): {1}", (int)executionTimeDelta, sleeptime));
                     }
@@ -677,6 +677,7 @@ namespace Landezo.Devices
                     catch (ThreadInterruptedException)
                     {
                         Trace.WriteLine("Device update stopped: interrupt received.");
+                        return;
                     }
                     catch (Exception e)
                     {
