@@ -215,5 +215,13 @@ namespace Landezo.Tests
             if (ex.Reason == InvalidDeviceTypeException.ReasonType.WrongModelVersion)
                 Assert.Equal("V990000", ex.FirmwareVersion);
         }
+
+        [Fact]
+        public void GetModelVersion_ExactEntryWinsOverItsBaseVersion()
+        {
+            var type = new DeviceType { HistoricalVersions = new Dictionary<string, string> { { "02.01.00", "1" }, { "02.01.05", "3" } } };
+            Assert.Equal("3", DeviceTypeIndex.GetModelVersion(type, 20105));
+            Assert.Equal("1", DeviceTypeIndex.GetModelVersion(type, 20107));
+        }
     }
 }

@@ -141,7 +141,7 @@ namespace Landezo.Devices
                 else if ((tmpFwNumber / (uint)100) * 100 == PTypeConverter.VersionToVersionNumber(tmpVerNums.Key))
                 {
                     modelVersion = tmpVerNums.Value;
-                    break;
+                    continue;
                 }
             }
             // Null when no historical version matches.
