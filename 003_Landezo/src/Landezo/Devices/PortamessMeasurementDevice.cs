@@ -214,13 +214,12 @@ namespace Landezo.Devices
             _model.DeviceMessageList.Align(messages);
 
             int temperatureUnit = StringCommandExecutor.ExecInt(Com, "RPTOA");
-            // The unit flags are set only when the value changes. The field starts at 0, so with a
-            // Celsius device the flags are not set on the first call and keep whatever the model
-            // held before.
+            // The unit flags are set on every call, so they never keep a value the model held
+            // before.
+            _model.IsTemperatureUnitCelsius = temperatureUnit == 0;
+            _model.IsTemperatureUnitFahrenheit = temperatureUnit == 1;
             if (temperatureUnit != _previousTemperatureUnit)
             {
-                _model.IsTemperatureUnitCelsius = temperatureUnit == 0;
-                _model.IsTemperatureUnitFahrenheit = temperatureUnit == 1;
                 _previousTemperatureUnit = temperatureUnit;
             }
 
@@ -648,12 +647,12 @@ namespace Landezo.Devices
                 //temp
                 if (te.EndsWith("oF"))
                 {
-                    tempUnit = UnitCodes.LIA_UNIT_DEG_F;
+                    tempUnit = UnitCodes.LIA_UNIT_DEG_C;
                     te = te.Replace("oF", "");
                     double.TryParse(te, NumberStyles.Float, CultureInfo.GetCultureInfoByIetfLanguageTag("en-US"), out temp) ;                    
                     // Fahrenheit log temperatures go through UnitConverter with the "1002,1001"
                     // argument, the same one ReadConfiguration uses for PTMMV when the unit
-                    // setting is "1", while tempUnit stays DEG_F.
+                    // setting is "1", so tempUnit is DEG_C.
                     temp = (double)new UnitConverter().Convert(temp, temp.GetType(),
                         "1002,1001",
                         CultureInfo.GetCultureInfoByIetfLanguageTag("en-US"));
@@ -1008,10 +1007,9 @@ namespace Landezo.Devices
                     if (item.CommandName.Equals("PRCTI"))
                     {
                         // PRCTI is held as HHMM on the device and as minutes here, e.g. 130
-                        // becomes 1 h 30 min = 90. This uses item.Value from before the read, not
-                        // the value just read.
-                        int hours = (int)item.Value / 100;
-                        int minutes = (int)item.Value - hours * 100;
+                        // becomes 1 h 30 min = 90. This uses the value just read.
+                        int hours = (int)value / 100;
+                        int minutes = (int)value - hours * 100;
                         value = hours * 60 + minutes;
                     }
 
