@@ -316,5 +316,18 @@ namespace Landezo.Tests
             Assert.Contains("7.05", table("_CalibrationInfoPh"));
             Assert.Contains("EMU0001", table("_DeviceInfo"));
         }
+
+        [Fact]
+        public void SensorSwitchFromOpticalToMemosensOxygenClearsIsLdo()
+        {
+            var sensor = DeviceModel.Instance.Sensor1;
+            var readStaticData = typeof(PortavoMeasurementDevice).GetMethod("ReadSensorStaticData", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (var mode in new[] { 3, 6 })
+            {
+                sensor.OperatingMode = mode;
+                readStaticData.Invoke(_device, new object[] { sensor });
+            }
+            Assert.False(sensor.IsLdo);
+        }
     }
 }

@@ -1429,6 +1429,7 @@ namespace Landezo.Devices
 
             sensor.IsV1 = false;
             sensor.IsCondiV1 = false;
+            sensor.IsLdo = false;
             switch (sensor.OperatingMode)
             {
                 case 0x0:
