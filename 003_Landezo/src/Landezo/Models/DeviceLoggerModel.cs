@@ -144,12 +144,13 @@ namespace Landezo.Models
 
                             // check filter status, as long as not finished
                             int itemCount = 0;
+                            int state = 0;
                             while (!LoggerRetrievalStopImmediately && device.IsActive)
                             {
 
                                 // get filter status
                                 KbusCommandResult result = device.LoggerGetFilterStatus();
-                                int state = result.GetValueAsInt32("State");
+                                state = result.GetValueAsInt32("State");
 
                                 itemCount = result.GetValueAsInt32("FilteredItems");
 
@@ -170,7 +171,7 @@ namespace Landezo.Models
                             }
 
                             if (filterAction == FilterAction.FilteredRetrieve) Retrieve(itemCount);
-                            if (filterAction == FilterAction.FilteredDelete) Delete(itemCount);
+                            if (filterAction == FilterAction.FilteredDelete && state == 3) Delete(itemCount);
 
                             // all done?
                             if (ReadCount >= MaxCount)
