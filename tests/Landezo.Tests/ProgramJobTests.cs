@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using DeviceEmulator;
 using DORRIRIO.KeyModul;
 using Landezo.DeviceCommunication;
@@ -93,6 +95,24 @@ namespace Landezo.Tests
             // The ident and the update info are read from the meter; the native flasher is not here.
             Assert.Throws<DllNotFoundException>(() => model.LoadImageFile(_hexFile));
             Assert.False(model.IsImageLoaded);
+        }
+
+        [Fact]
+        public void FirmwareUpgrade_RestartWaitPolledTwiceASecond_CountsDown()
+        {
+            // RefreshStatus's countdown of the restart wait (its status poll needs the native flasher, not here).
+            var model = FirmwareUpgradeModel.Instance;
+            model.Init();
+            var decrease = typeof(FirmwareUpgradeModel).GetMethod("DecreaseTime", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<int, int> poll = secs => (int)decrease.Invoke(model, new object[] { secs, KBusFlasherTypes.ReturnCode.KBF_STATUS_RESET_TRANSMITTER });
+
+            var wait = poll(20);
+            for (var i = 0; i < 5; i++)
+            {
+                Thread.Sleep(500);
+                wait = poll(wait);
+            }
+            Assert.InRange(wait, 16, 17);
         }
 
         [Fact]

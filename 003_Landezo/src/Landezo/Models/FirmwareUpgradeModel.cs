@@ -392,7 +392,7 @@ namespace Landezo.Models
 
         /// <summary>
         /// Counts a wait down by real time per phase. The first call for a phase subtracts 1 s and
-        /// stores a timestamp. Later calls subtract the whole seconds since the previous call,
+        /// stores a timestamp. Later calls subtract the whole seconds not yet counted since then,
         /// never going below 0.
         /// </summary>
         private int DecreaseTime(int inSecs, KBusFlasherTypes.ReturnCode status)
@@ -404,8 +404,8 @@ namespace Landezo.Models
             }
             // One tick is 100 ns, so 10,000,000 ticks make one second. The result is truncated to
             // whole seconds.
-            var secsPassed = (int)(DateTime.Now.Ticks - _lastTime[status].Ticks) / 10000000;
-            _lastTime[status] = DateTime.Now;
+            var secsPassed = (int)((DateTime.Now.Ticks - _lastTime[status].Ticks) / 10000000);
+            _lastTime[status] = _lastTime[status].AddSeconds(secsPassed);
             return inSecs - secsPassed > 0 ? inSecs - secsPassed : 0;
         }
 
