@@ -286,6 +286,12 @@ namespace Landezo.Pages
                 // hide busy indicator while editing
                 BusyIndicator.IsBusy = false;
 
+                if (ea.Error != null)
+                {
+                    MessageBox.Show(Translate.Get("MSG_CONFIGURATION_TRANSFER_FAILED") + "\n\n" + ea.Error.Message, Translate.Get("ERROR"), MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
+
                 var editor = new ListEditor(listType.Equals("LoggerTag"))
                 {
                     Owner = MainWindow.Wnd,
@@ -314,6 +320,8 @@ namespace Landezo.Pages
             writeWorker.RunWorkerCompleted += (o, ea) =>
             {
                 BusyIndicator.IsBusy = false;
+                if (ea.Error != null)
+                    MessageBox.Show(Translate.Get("MSG_CONFIGURATION_TRANSFER_FAILED") + "\n\n" + ea.Error.Message, Translate.Get("ERROR"), MessageBoxButton.OK, MessageBoxImage.Error);
             };
 
             BusyIndicator.IsBusy = true;
