@@ -375,7 +375,7 @@ namespace Landezo.Pages
                            continue;
 
                        // some columns have no binding path
-                       path = bind.Path.Path;
+                       path = (bind.Path != null) ? bind.Path.Path : null;
                        
                        // if data bound to gui needs to be converted, apply the (inverse) converstion now
                        converter = bind.Converter;
