@@ -132,7 +132,7 @@ namespace Landezo.Pages
                 {
                     // Only exceptions thrown while starting the worker are caught here; a
                     // CommandException from ResetConfiguration is raised inside DoWork and
-                    // surfaces in RunWorkerCompleted's Error, which is not inspected.
+                    // surfaces in RunWorkerCompleted's Error, which is shown there.
                     try
                     {
                         BackgroundWorker bw = new BackgroundWorker();
@@ -157,6 +157,8 @@ namespace Landezo.Pages
                         bw.RunWorkerCompleted += (o, ea) =>
                         {
                             Cursor = null;
+                            if (ea.Error != null)
+                                MessageBox.Show(ea.Error.Message, Localization.Translate.Get("ERROR"), MessageBoxButton.OK, MessageBoxImage.Error);
                         };
 
                     }
