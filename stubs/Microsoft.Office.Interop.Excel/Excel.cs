@@ -46,7 +46,6 @@ namespace Microsoft.Office.Interop.Excel
         Range Cells { get; }
         Range Range { get; }
         Range Columns { get; }
-        dynamic this[object cell1, object cell2] { get; }
     }
 
     public class Worksheet : _Worksheet
@@ -55,7 +54,7 @@ namespace Microsoft.Office.Interop.Excel
         public Range Cells { get; }
         public Range Range { get; }
         public Range Columns { get; }
-        public dynamic this[object cell1, object cell2] => null;
+        public int Index { get; }
         public void Delete() { }
         public void Activate() { }
     }
@@ -66,8 +65,8 @@ namespace Microsoft.Office.Interop.Excel
         public void AutoFit() { }
     }
 
-    public enum XlVAlign
+    public enum XlHAlign
     {
-        xlVAlignCenter = -4108
+        xlHAlignCenter = -4108
     }
 }

@@ -236,7 +236,7 @@ namespace Landezo.Utils
             try
             {
                 // A1 to Z1 are centred, so a header beyond column 26 is left out.
-                sheet["A1", "Z1"].HorizontalAlignment = XlVAlign.xlVAlignCenter;
+                sheet.Range["A1", "Z1"].HorizontalAlignment = XlHAlign.xlHAlignCenter;
 
                 // autofit the colom width.
                 sheet.Columns.AutoFit();
