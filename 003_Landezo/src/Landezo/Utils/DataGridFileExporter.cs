@@ -310,7 +310,8 @@ namespace Landezo.Utils
                         // date and long time pattern. The cast needs the value to be a DateTime.
                         if (currColumn.ExcelFormat.Equals("TT.MM.JJJJ hh:mm:ss"))
                         {
-                            doc.Cell(nRow, nColumn).Value = ((DateTime)value).ToOADate();
+                            if (value is DateTime)
+                                doc.Cell(nRow, nColumn).Value = ((DateTime)value).ToOADate();
                             doc.Cell(nRow, nColumn).Format = CultureInfo.InstalledUICulture.DateTimeFormat.ShortDatePattern + " "
                                                              + CultureInfo.InstalledUICulture.DateTimeFormat.LongTimePattern;
                         }
@@ -327,7 +328,7 @@ namespace Landezo.Utils
 
             // save the xls file
             FileStream oFile;
-            // The stream is not closed or disposed here.
+            // ExcelDocument.Save closes the stream.
             oFile = new FileStream(fileName, System.IO.FileMode.Create);
             doc.Save(oFile);
             MainWindow.Wnd.Cursor = null;
