@@ -153,7 +153,7 @@ namespace Landezo.Utils
                             newRow[columnName] = value;
                         }
                     }
-                    if(newRow["Timestamp"] != null)
+                    if(!newRow.IsNull("Timestamp"))
                         table.Rows.Add(newRow);
 
                 }
