@@ -79,15 +79,18 @@ namespace Landezo.Utils
 
         public new bool Remove(TKey key)
         {
-            // Reads the value and index before removing. A missing key throws KeyNotFoundException
-            // here, so false is never returned.
-            var value = this[key];
+            // Reads the value and index before removing. A missing key returns false.
+            TValue value;
+            if (!TryGetValue(key, out value))
+            {
+                return false;
+            }
             var index = Index(key);
             var flg = base.Remove(key);
             if (flg)
             {
-                OnCollectionChanged(this, NotifyCollectionChangedAction.Remove, value,
-                  index);
+                OnCollectionChanged(this, NotifyCollectionChangedAction.Remove,
+                  new KeyValuePair<TKey, TValue>(key, value), index);
             }
             return flg;
         }
