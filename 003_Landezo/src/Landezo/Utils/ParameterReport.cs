@@ -188,8 +188,8 @@ namespace Landezo.Utils
                     xlsWorksheet.Columns[3].NumberFormat = "@";
                     // Square brackets and "/" are swapped out because Excel rejects them in sheet
                     // names. The other rules Excel has for names, such as length and uniqueness,
-                    // are not handled here, so such a name can make this call throw.
-                    xlsWorksheet.Name = txt.Replace("[", "(").Replace("]", ")").Replace("/", "|");
+                    // are applied by SheetName.
+                    xlsWorksheet.Name = SheetName(xlsWorksheet, txt.Replace("[", "(").Replace("]", ")").Replace("/", "|"));
                     break;
             }
         }
@@ -350,6 +350,20 @@ namespace Landezo.Utils
                     (_xlsWorkbook.Sheets[1] as Worksheet).Activate();
                     break;
             }
+        }
+
+        private string SheetName(Worksheet sheet, string name)
+        {
+            name = name.Replace("\\", "|").Replace("?", "").Replace("*", "").Replace(":", "").Trim('\'');
+            if (name.Length > 31) name = name.Substring(0, 31).TrimEnd('\'');
+            if (name.Length == 0) return sheet.Name;
+            string candidate = name;
+            for (int n = 2; _xlsWorkbook.Sheets.Cast<Worksheet>().Any(ws => ws.Index != sheet.Index && string.Equals(ws.Name, candidate, StringComparison.OrdinalIgnoreCase)); n++)
+            {
+                string suffix = " (" + n + ")";
+                candidate = (name.Length + suffix.Length > 31 ? name.Substring(0, 31 - suffix.Length) : name) + suffix;
+            }
+            return candidate;
         }
 
     }
