@@ -125,11 +125,11 @@ namespace Landezo.Utils
             // the string to ANSI text.
             pBytes = Marshal.StringToCoTaskMemAnsi(szString);
             // Send the converted ANSI string to the printer.
-            SendBytesToPrinter(szPrinterName, pBytes, dwCount);
+            bool bSuccess = SendBytesToPrinter(szPrinterName, pBytes, dwCount);
             // The unmanaged buffer must stay valid until the write call returns, so it is freed
             // only afterwards.
             Marshal.FreeCoTaskMem(pBytes);
-            return true;
+            return bSuccess;
         }
 
         /// <summary>
