@@ -49,11 +49,11 @@ namespace Landezo.Utils
         }
 
         /// <summary>
-        /// The failure message is the pattern text itself.
+        /// The failure message is the configured error message, or the pattern text when none is set.
         /// </summary>
         private string GetMessage()
         {
-            return string.Format("{0}", this.ValidRegEx);
+            return string.Format("{0}", string.IsNullOrEmpty(this.ValidationErrorMessage) ? this.ValidRegEx : this.ValidationErrorMessage);
         }
 
     }
