@@ -296,6 +296,14 @@ namespace Landezo.Tests
         }
 
         [Fact]
+        public void PcLoggerPerMetreUnitTakesTheConductanceInEveryUnitTheMeterReports()
+        {
+            // 1413 µS/cm is 141300 µS/m, the unit of the limits when conductance is set to per metre.
+            foreach (var (unit, value) in new[] { (MeasValueTypes.UnitCodes.LIA_UNIT_US_CM, 1413.0), (MeasValueTypes.UnitCodes.LIA_UNIT_MS_CM, 1.413), (MeasValueTypes.UnitCodes.LIA_UNIT_USM, 141300.0) })
+                Assert.Equal(141300.0, UnitToStandardLoggerUnitConverter.Convert(new MeasValue { Name = "CondConductance", Unit = unit, Value = value }, MeasValueTypes.UnitCodes.LIA_UNIT_USM), 6);
+        }
+
+        [Fact]
         public void SensorInformationExportTakesTheSensorsData()
         {
             // The update cycle on channel I's pH Memosens sensor (mode 4); Update itself calls App, so its WPF-free

@@ -16,8 +16,8 @@ namespace Landezo.Utils
                 return Fahrenheit2Celsius(meas);
 
             // µS/m <-> µS/cm
-            if (toUnit == MeasValueTypes.UnitCodes.LIA_UNIT_USM && meas.Unit == MeasValueTypes.UnitCodes.LIA_UNIT_US_CM)
-                return meas.Value * 100;
+            if (toUnit == MeasValueTypes.UnitCodes.LIA_UNIT_USM)
+                return Convert(meas) * 100;
 
             return Convert(meas);
         }
