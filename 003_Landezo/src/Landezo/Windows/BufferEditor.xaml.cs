@@ -99,11 +99,12 @@ namespace Landezo.Windows
                 var x = 0;
                 for (var i = 0; i < MvUnitController.MvUnit.BufferSetsCount; i++)
                 {
+                    if (i > 0 && ph[i].Equals(ph[i - 1])) continue;
                     foreach (var values in table)
                     {
                         // NaN never equals a sorted key, and the Equals test also keeps NaN
-                        // nominals out. Sets that share the same nominal are copied each time that
-                        // nominal comes up in the key list.
+                        // nominals out. Sets that share the same nominal are all copied when that
+                        // nominal first comes up in the key list, so each set is copied once.
                         if ((values[0] != ph[i]) || (values[0].Equals(double.NaN))) continue;
                         ret[x] = values;
                         x++;
@@ -237,7 +238,7 @@ namespace Landezo.Windows
             var col = BufferGrid.CurrentCell.Column.DisplayIndex;
             var pre = BufferTableValuePresenter(row, col);
             // Moving focus into the NumericTextBox lets the current cell be typed into at once.
-            pre.Focus();
+            pre?.Focus();
 
             ValidateAll(ValidationRules.PhMinMaxDifferenceRule05);
         }
@@ -444,6 +445,7 @@ namespace Landezo.Windows
 
         private void BufferGrid_PreviewKeyDown(object sender, KeyEventArgs e)
         {
+            if (BufferGrid.CurrentCell.Column == null) return;
             var row = BufferGrid.Items.IndexOf(BufferGrid.CurrentCell.Item);
             var col = BufferGrid.CurrentCell.Column.DisplayIndex;
 
