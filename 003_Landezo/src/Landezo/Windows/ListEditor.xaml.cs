@@ -177,6 +177,13 @@ namespace Landezo.Windows
                     MessageBoxButton.OK, 
                     MessageBoxImage.Error);
             }
+            catch (IOException e)
+            {
+                MessageBox.Show(Localization.Translate.Get("MSG_FILE_WRITE_FAILED") + e.Message, 
+                    Localization.Translate.Get("ERROR"), 
+                    MessageBoxButton.OK, 
+                    MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
@@ -186,12 +193,12 @@ namespace Landezo.Windows
         {
             try
             {
-                // The current list is cleared before the read, so a failed read still leaves the
-                // list empty.
-                _newIndexList.Clear();
                 // Carriage returns are dropped first, so files with CRLF and with LF line ends
                 // split the same way.
                 var lines = FileUtil.GetFileTextFromUtf8WithoutBomOrAnsiEncoding(filePath).Replace("\r", "").Split('\n');
+                // The current list is cleared only after the read succeeds, so a failed read
+                // leaves the list as it was.
+                _newIndexList.Clear();
                 foreach (var line in lines)
                 {
                     // Blank lines, including the one after a trailing line break, give no entry.
@@ -260,9 +267,8 @@ namespace Landezo.Windows
                     if (!_newIndexList.ContainsIndex(j))
                         break;
                 }
-                // j counts up from 0 and is never -1, so when the loop runs out j equals MaxItems
-                // and that value is assigned.
-                if (j != -1)
+                // When the loop runs out, j equals MaxItems and no number is free.
+                if (j < _newIndexList.MaxItems)
                     t.Index = j;
                 else
                     Trace.TraceError("no more indexes.");
