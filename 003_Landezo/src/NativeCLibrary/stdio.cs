@@ -43,9 +43,9 @@ namespace NativeCLibrary
         }
 
         /// <summary>
-        /// This builds a packed argument block for the va_list of the Microsoft x86/x64 C runtime.
-        /// Each item is written right after the previous one at its own size, with no padding. This
-        /// only matches the C va_list where each argument occupies exactly its own size.
+        /// This builds an argument block for the va_list of the Microsoft x86/x64 C runtime.
+        /// Each item is written at the start of its own slot, which is at least the size of a pointer,
+        /// matching the slot layout of the C va_list.
         /// </summary>
         private class VA_List : IDisposable
         {
@@ -57,16 +57,16 @@ namespace NativeCLibrary
             {
                 UnmanagedArrayItems = new List<VA_Item>();
 
-                // The buffer size is the sum of the item sizes. An empty args array would allocate
+                // The buffer size is the sum of the slot sizes. An empty args array would allocate
                 // zero bytes, but sprintf returns earlier in that case.
-                UnmanagedArray = Marshal.AllocHGlobal(args.Sum(item => item.NumOfBytes));
+                UnmanagedArray = Marshal.AllocHGlobal(args.Sum(item => Math.Max(item.NumOfBytes, IntPtr.Size)));
                 var destPtr = 0;
 
                 foreach (var arg in args)
                 {
                     arg.Write(UnmanagedArray + destPtr);
                     UnmanagedArrayItems.Add(arg);
-                    destPtr += arg.NumOfBytes;
+                    destPtr += Math.Max(arg.NumOfBytes, IntPtr.Size);
                 }
             }
 
@@ -117,12 +117,12 @@ namespace NativeCLibrary
             }
 
             /// <summary>
-            /// Narrow integers keep their own byte width here, while C variadic calls promote them
-            /// to int. Only float goes to double, matching the C promotion for "%f".
+            /// Narrow integers are promoted to int, and float goes to double, matching the C
+            /// promotions for variadic calls.
             /// </summary>
-            public static implicit operator VA_Item(byte value) => new VA_U8(value);
-            public static implicit operator VA_Item(ushort value) => new VA_UI16(value);
-            public static implicit operator VA_Item(short value) => new VA_I16(value);
+            public static implicit operator VA_Item(byte value) => new VA_I32(value);
+            public static implicit operator VA_Item(ushort value) => new VA_I32(value);
+            public static implicit operator VA_Item(short value) => new VA_I32(value);
             public static implicit operator VA_Item(uint value) => new VA_UI32(value);
             public static implicit operator VA_Item(int value) => new VA_I32(value);
             public static implicit operator VA_Item(float value) => new VA_F64(value);
