@@ -205,14 +205,22 @@ namespace ParamData
             return array[0];
         }
         /// <summary>
-        /// I8 and Bitfield inherit this 1-byte size and treat the value as a Byte, so a boxed sbyte
-        /// fails the cast in Encode.
+        /// I8 and Bitfield inherit this 1-byte size. Bitfield treats the value as a Byte, while I8
+        /// encodes an SByte or a Byte and decodes to an SByte.
         /// </summary>
         public override UInt32 NumOfBytes { get; } = 1;
     }
 
     public class ParameterDescriptionI8 : ParameterDescriptionU8
-    { }
+    {
+        public override Byte[] Encode(object value)
+        { return new Byte[] { value is SByte signedValue ? unchecked((Byte)signedValue) : (Byte)value }; }
+        public override object Decode(Byte[] array)
+        {
+            AssertCompatible(array);
+            return unchecked((SByte)array[0]);
+        }
+    }
 
     public class ParameterDescriptionU16 : ParameterDescription
     {
@@ -534,10 +542,13 @@ namespace ParamData
                         var paramId = param.SelectSingleNode("ns0:ParameterId", Nsmgr)?.InnerText;
                         if (paramId == null)
                             continue;
-                        // A duplicate id keeps its first address and does not take up a position,
-                        // so the parameters after it move up by one.
+                        // A duplicate id keeps its first address but still takes up a position,
+                        // so the parameters after it keep their places.
                         if (_Translation.ContainsKey(paramId))
+                        {
+                            paramStructPos += 1;
                             continue;
+                        }
                         // Each parameter takes the next position after the struct entry, so the
                         // first parameter of a block sits at position 1. Example: block 0 of
                         // "P_ADM" gives 0x20000001, 0x20000002, and so on.
