@@ -19,6 +19,7 @@ namespace ParamData
 		}
 
 		private List<ParamDataMember> _memberList = new List<ParamDataMember>();
+		private Dictionary<ParamDataMember, Byte[][]> _rawSets = new Dictionary<ParamDataMember, Byte[][]>();
 		private ParamDataFile (DeviceCompositionWrapper dc)
 		{
 			DCW = dc;
@@ -158,8 +159,8 @@ namespace ParamData
 
 			ParamDataSection cr (UInt16 size, UInt32 offset)
 			{
-				// Without a section description a parameter set is dropped even when its size is
-				// nonzero, so Write will later leave those bytes out.
+				// Without a section description no section is built; the raw set bytes are kept
+				// separately so Write can still emit them.
 				if (size == 0) return null;
 				else if (sd == null) return null;
 				else if ((UInt64)offset + size > (UInt64)fileBytes.Length)
@@ -173,8 +174,22 @@ namespace ParamData
 			// "Einfügen" statt "Hinteranhängen"
 			var mbrIdx = _memberList.Count;
 			_memberList.Insert(mbrIdx, new ParamDataMember(memberHeader, pdsA, pdsB));
+			if (sd == null)
+				_rawSets[_memberList[mbrIdx]] = new[] {
+					RawSet(fileBytes, (UInt16)memberHeader["SizeParaA"], (UInt32)memberHeader["OffsetParaA"]),
+					RawSet(fileBytes, (UInt16)memberHeader["SizeParaB"], (UInt32)memberHeader["OffsetParaB"]) };
 
 			return _memberList[mbrIdx];
+		}
+
+		private static Byte[] RawSet (Byte[] fileBytes, UInt16 size, UInt32 offset)
+		{
+			if (size == 0) return new Byte[0];
+			if ((UInt64)offset + size > (UInt64)fileBytes.Length)
+				throw new ArgumentException("Datei enthält einen ungültigen Parameter-Offset und kann nicht geparst werden");
+			var raw = new Byte[size];
+			Array.Copy(fileBytes, offset, raw, 0, size);
+			return raw;
 		}
 
 		private UInt32 ComputeNextMemberOffset ()
@@ -254,6 +269,11 @@ namespace ParamData
 				allBytes.InsertRange(allBytes.Count, mbr.Header.Bytes);
 				if (mbr.ParaSetA != null) allBytes.InsertRange(allBytes.Count, mbr.ParaSetA.Bytes);
 				if (mbr.ParaSetB != null) allBytes.InsertRange(allBytes.Count, mbr.ParaSetB.Bytes);
+				if (_rawSets.TryGetValue(mbr, out var raw))
+				{
+					allBytes.InsertRange(allBytes.Count, raw[0]);
+					allBytes.InsertRange(allBytes.Count, raw[1]);
+				}
 			}
 			File.WriteAllBytes(filePath, allBytes.ToArray());
 		}
