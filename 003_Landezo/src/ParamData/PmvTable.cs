@@ -367,9 +367,10 @@ namespace ParamData
 					if (byte.TryParse(defaultStr, numberStyle, null, out byte i1))      { defaultBytes = bitfield.Encode(i1); return true; }
 					break;
 				case ParameterDescriptionI8 i8:
-					// The signed 8-bit type is parsed as an unsigned byte, so only 0 to 255 is
-					// accepted and a negative text falls through as not parsed.
+					// The signed 8-bit type is parsed as an unsigned byte first. A negative text is
+					// then parsed as a signed byte and stored in two's complement.
 					if (byte.TryParse(defaultStr, numberStyle, null, out byte i2))        { defaultBytes = i8.Encode(i2); return true; }
+					if (sbyte.TryParse(defaultStr, numberStyle, null, out sbyte i2s))     { defaultBytes = i8.Encode(unchecked((byte)i2s)); return true; }
 					break;
 				case ParameterDescriptionI16 i16:
 					if (short.TryParse(defaultStr, numberStyle, null, out Int16 i4)) { defaultBytes = i16.Encode(i4); return true; }
@@ -393,7 +394,7 @@ namespace ParamData
 					// Anscheinend akzeptiert Float.TryParse DE-Schreibweise.
 					// (Gibt es Überschneidungen in unseren Commen-Separated-Values?)
 					// => Als Gegenmaßname halten wir mal die alte Schreibweise fest (erstmal nur protokolarisch).
-					if (Regex.IsMatch(defaultStr, @"^-?[\d.]+,[\d]+e-?[\d]+$")) { throw new Exception("DE-Schreibweise bei Kommazahl vorgefunden"); }
+					if (Regex.IsMatch(defaultStr, @"^-?[\d.]+,[\d]+(e-?[\d]+)?$")) { throw new Exception("DE-Schreibweise bei Kommazahl vorgefunden"); }
 					// NumberStyles.Any also allows thousands separators and currency symbols. The
 					// regex check above is therefore the only guard against German notation.
 					if (float.TryParse(defaultStr, System.Globalization.NumberStyles.Any, ci, out float f32_))          { defaultBytes = f32.Encode(f32_); return true; }
