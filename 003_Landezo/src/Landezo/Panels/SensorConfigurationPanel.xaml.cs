@@ -158,8 +158,8 @@ namespace Landezo.Panels
 
         private void PreventNonAscii_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            int code = Convert.ToChar(e.TextComposition.Text);
-            if (code > 127) e.Handled = true;
+            foreach (int code in e.TextComposition.Text)
+                if (code > 127) e.Handled = true;
         }
 
 
