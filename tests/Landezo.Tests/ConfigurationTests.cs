@@ -164,6 +164,15 @@ namespace Landezo.Tests
         }
 
         [Fact]
+        public void DeviceComposition_MemberWithoutNodeAddrRange_KeepsTheDefaultRange()
+        {
+            var module = LoadComposition().GetMember(0x0102);
+
+            Assert.Equal(0xFFFFFF00u, module.NodeAddrRangeMin);
+            Assert.Equal(0xFFFFFFFFu, module.NodeAddrRangeMax);
+        }
+
+        [Fact]
         public void DeviceEnumerations_GiveTheMembersEnumItemsWithTheirConditions()
         {
             var enumerations = _parameters.DeviceEnumerations.AddMember(LoadComposition().GetMember(0x0102), 4);
@@ -264,6 +273,26 @@ namespace Landezo.Tests
             count.ParameterSetValue = (byte)5;
             mode.ParameterSetValue = (byte)4;
             Assert.False(isVisible());
+        }
+
+        [Fact]
+        public void Conditions_OnAParameterWithoutType_AreDroppedAndTheOthersStillCompile()
+        {
+            Member member = AddPhModule();
+            var count = new Parameter { ObjectId = "ParamCount" };
+            member.Add("ParamCount", count);
+            _parameters.DeviceMenu.GuiParam["MenuUntyped"] = new GuiParameter { ObjId = "MenuUntyped" };   // a GuiObject without Type
+
+            ConditionHelper.AddConditionString("ParamOnUntyped_IsVisible", "ParamOnUntyped", "MenuUntyped > 2");
+            ConditionHelper.AddConditionString("ParamOnCount_IsVisible", "ParamOnCount", "ParamCount > 2");
+            ConditionHelper.Compile(Spec);
+            ConditionHelper.Instantiate(member);
+            var conditions = (ConditionBasics)member.ConditionsInstance;
+            conditions.Config = member;
+
+            Assert.Null(conditions.GetType().GetMethod("Condition_ParamOnUntyped_IsVisible_Func"));
+            count.ParameterSetValue = (byte)5;
+            Assert.True((bool)conditions.GetType().GetMethod("Condition_ParamOnCount_IsVisible_Func").Invoke(conditions, null));
         }
     }
 }
