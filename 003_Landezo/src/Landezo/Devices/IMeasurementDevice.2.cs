@@ -20,7 +20,7 @@ namespace Landezo.Devices
         byte[] GetBootloaderIdent();
         #endregion
 
-        #region Device initialilzation
+        #region Device initialization
         void LoggerDeleteAll();
         bool ReadMasterData();
         void ReadConfiguration();
@@ -44,7 +44,7 @@ namespace Landezo.Devices
         #endregion
 
         #region lower level commands
-        #region Eureka
+        #region Device time
         void SetDeviceTime(DateTime dateTime);
         DateTime GetDeviceTime();
         #endregion

@@ -403,7 +403,7 @@ namespace Landezo.Pages
 
         }
 
-        #region Colorful
+        #region Configuration export
 
 
 

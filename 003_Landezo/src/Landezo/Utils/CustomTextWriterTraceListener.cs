@@ -11,7 +11,7 @@ namespace Landezo.Utils
     /// </summary>
     class CustomTextWriterTraceListener : TextWriterTraceListener
     {
-        #region Parable
+        #region Constructors
         readonly static string ProcessName = Process.GetCurrentProcess().MainModule.ModuleName;
         string _path;
 
