@@ -14,7 +14,7 @@ namespace Landezo.DeviceCommunication
             new object[] {1, 1, "Minute"}
         };
 
-        public int GetByteLengthOfParamater(int index)
+        public int GetByteLengthOfParameter(int index)
         {
             // Index past the end and rows without a length both give -1.
             if (index > Args.Length-1) return -1;

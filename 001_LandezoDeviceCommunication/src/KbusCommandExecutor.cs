@@ -9,31 +9,31 @@ namespace Landezo.DeviceCommunication
         private static readonly KbusCommandList KbusCommands = KbusCommandList.Get;
 
 
-        public static KbusCommandResult Exec(ITransmitter communication, byte kbusAdress, string cmd)
+        public static KbusCommandResult Exec(ITransmitter communication, byte kbusAddress, string cmd)
         {
-            return Exec(communication, kbusAdress, cmd, new byte[0], false);
+            return Exec(communication, kbusAddress, cmd, new byte[0], false);
         }
 
 
-        public static KbusCommandResult Exec(ITransmitter communication, byte kbusAdress, 
+        public static KbusCommandResult Exec(ITransmitter communication, byte kbusAddress, 
             string cmd, byte[] args, bool writeAccess)
         {
             if (communication == null) return null;
 
             // Args gives null for an unknown command name; the transmitter decides what Command
             // does with null.
-            var commandBytes = communication.Command(KbusCommands.Args(cmd, args, kbusAdress), writeAccess);
+            var commandBytes = communication.Command(KbusCommands.Args(cmd, args, kbusAddress), writeAccess);
 
             // A null reply becomes an error result.
             return BuildKbusCommandResult(commandBytes, cmd);
         }
 
-        public static byte[] ExecRaw(ITransmitter communication, byte kbusAdress,
+        public static byte[] ExecRaw(ITransmitter communication, byte kbusAddress,
             string cmd, byte[] args, bool writeAccess)
         {
             if (communication == null) return null;
 
-            var commandBytes = communication.Command(KbusCommands.Args(cmd, args, kbusAdress), writeAccess);
+            var commandBytes = communication.Command(KbusCommands.Args(cmd, args, kbusAddress), writeAccess);
 
             return commandBytes;
         }
@@ -43,7 +43,7 @@ namespace Landezo.DeviceCommunication
         /// Packs each object argument into its defined byte length, in row order. With the default
         /// GetTime rows (lengths 1 and 1), two arguments become 2 data bytes.
         /// </summary>
-        public static KbusCommandResult Exec(ITransmitter communication, byte kbusAdress, 
+        public static KbusCommandResult Exec(ITransmitter communication, byte kbusAddress, 
             string cmd, object[] args, bool writeAccess)
         {
             var sensorCommand = KbusCommands.GetByName(cmd);
@@ -64,7 +64,7 @@ namespace Landezo.DeviceCommunication
             byte[] data = new byte[0];
             for (int i = 0; i < sensorCommand.Args.Length; i++)
             {
-                int len = sensorCommand.GetByteLengthOfParamater(i);
+                int len = sensorCommand.GetByteLengthOfParameter(i);
                 if (len == -1)
                 {
                     Trace.TraceError("Byte length of kbus command could not be determined.");
@@ -90,7 +90,7 @@ namespace Landezo.DeviceCommunication
                 }
             }
 
-            return Exec(communication, kbusAdress, cmd, data, writeAccess);
+            return Exec(communication, kbusAddress, cmd, data, writeAccess);
         }
 
 

@@ -114,7 +114,7 @@ namespace Landezo.DeviceCommunication
         /// Telegram is [address, slot, index, args...]. Address 5, slot 1, index 1 and args {0x1E}
         /// give {5, 1, 1, 0x1E}.
         /// </summary>
-        public byte[] Args(string commandName, byte[] commandArgs, byte kbusAdress)
+        public byte[] Args(string commandName, byte[] commandArgs, byte kbusAddress)
         {
             var slotIndex = _SlotIndexByName(commandName);
 
@@ -126,7 +126,7 @@ namespace Landezo.DeviceCommunication
 
             var commandLengthArgs = commandArgs == null ? 0 : commandArgs.Length;
             var command = new byte[3 + commandLengthArgs];
-            command[0] = kbusAdress;
+            command[0] = kbusAddress;
             slotIndex.CopyTo(command, 1);
             if (commandArgs != null)
             {

@@ -35,7 +35,7 @@ namespace Landezo.DeviceCommunication
         /// Ten slots. A slot is marked used by GetNextUsbHandle and cleared by FreeUsedHandle. This
         /// state is static and has no locking.
         /// </summary>
-        private static readonly Boolean[] UsedHandes = new Boolean[10];
+        private static readonly Boolean[] UsedHandles = new Boolean[10];
         private static Boolean _dllInitialized;
 
         /// <summary>
@@ -105,17 +105,17 @@ namespace Landezo.DeviceCommunication
         internal static byte GetNextUsbHandle()
         {
             
-            for (byte i = 0; i < UsedHandes.Length; i++)
+            for (byte i = 0; i < UsedHandles.Length; i++)
             {
-                if (!UsedHandes[i])
+                if (!UsedHandles[i])
                 {
-                    UsedHandes[i] = true;
+                    UsedHandles[i] = true;
                     Trace.TraceInformation("Alloc Handle: " + i);
                     return i;
                 }
             }
 
-            Trace.TraceError(string.Format("Maximum of {0} Kbus handles exceeded.",UsedHandes.Length));
+            Trace.TraceError(string.Format("Maximum of {0} Kbus handles exceeded.",UsedHandles.Length));
             return 255;
         }
 
@@ -124,7 +124,7 @@ namespace Landezo.DeviceCommunication
         /// </summary>
         internal static void FreeUsedHandle(uint handle)
         {
-            UsedHandes[handle] = false;
+            UsedHandles[handle] = false;
             Trace.TraceInformation("Free Handle: " + handle);
         }
 

@@ -24,7 +24,7 @@ namespace Landezo
     /// </summary>
     public partial class MainWindow
     {
-        private bool _shutdownImmidately;
+        private bool _shutdownImmediately;
         public static Window Wnd;
         private DeviceListDialog _deviceChooser;
         private IMeasurementDevice _selectedDevice;
@@ -408,7 +408,7 @@ namespace Landezo
         {
             // The flag is set in Window_IsVisibleChanged when reading settings fails. That event
             // runs before Loaded, so a bad settings file closes the window here.
-            if (_shutdownImmidately)
+            if (_shutdownImmediately)
             {
                 Trace.TraceError("Fatal error(s) on startup >> shutting down immediately.");
                 this.Close();
@@ -465,7 +465,7 @@ namespace Landezo
             catch (System.Configuration.ConfigurationException ex)
             {
                 Trace.TraceError($"Get window position and location from Settings failed:\r\n   {ex.Message}");
-                _shutdownImmidately = true;
+                _shutdownImmediately = true;
             }
 
             // A left edge beyond the virtual screen width would put the window off screen, so it

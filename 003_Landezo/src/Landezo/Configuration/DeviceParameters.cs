@@ -285,8 +285,8 @@ namespace Landezo.Configuration
         public List<Member> GetMembersSortedByNodeAddress()
         {
             List<Member> items = new List<Member>();
-            List<UInt32> nodeAddrSortetList = MatmosDevice.GetSortedNodeAddr();
-            foreach (UInt32 nodeAddr in nodeAddrSortetList)
+            List<UInt32> nodeAddrSortedList = MatmosDevice.GetSortedNodeAddr();
+            foreach (UInt32 nodeAddr in nodeAddrSortedList)
             {
                 var member = GetMemberByNodeAddr(nodeAddr);
                 if (member != null) items.Add(member);
@@ -298,12 +298,12 @@ namespace Landezo.Configuration
         public List<Member> GetMembersSortedByNodeAddress2()
         {
             List<Member> items = new List<Member>();
-            List<UInt32> nodeAddrSortetList = new List<UInt32>();
+            List<UInt32> nodeAddrSortedList = new List<UInt32>();
             foreach (var keyVal in MatmosDevice.NodeAddr2Txt)
             {
-                nodeAddrSortetList.Add(keyVal.Key);
+                nodeAddrSortedList.Add(keyVal.Key);
             }
-            foreach (UInt32 nodeAddr in nodeAddrSortetList)
+            foreach (UInt32 nodeAddr in nodeAddrSortedList)
             {
                 var member = GetMemberByNodeAddr(nodeAddr);
                 if (member != null) items.Add(member);

@@ -522,7 +522,7 @@ namespace Landezo.Configuration
                             _ShortIds.Add(sid, val);
                 }
 
-                List<string> useInPossibilty = new List<string>();
+                List<string> useInPossibility = new List<string>();
                 foreach (string possibility in possibilities)
                 {
                     string oz = XmlHelper.GetValue(measurementValue, "ns0:Possibility/ns0:OZ[@F='" + possibility + "']");
@@ -531,11 +531,11 @@ namespace Landezo.Configuration
                     string format = string.Format("{{0,{0}}}", possibility.Length);
                     if (!string.IsNullOrEmpty(oz))
                     {
-                        useInPossibilty.Add(string.Format(format, possibility));
+                        useInPossibility.Add(string.Format(format, possibility));
                     }
                     else
                     {
-                        useInPossibilty.Add(string.Format(format, "0"));
+                        useInPossibility.Add(string.Format(format, "0"));
                     }
                 }
                 XmlNodeList sensorTypes = XmlHelper.SelectNodes(measurementValue, "ns0:SensorType/*");
@@ -554,7 +554,7 @@ namespace Landezo.Configuration
                             _SensorTypes.Add(sensorTypeName, new Dictionary<string, string>());
                         }
                         if (!_SensorTypes[sensorTypeName].ContainsKey(paramId))
-                            _SensorTypes[sensorTypeName].Add(paramId, string.Join(" + ", useInPossibilty.ToArray()));
+                            _SensorTypes[sensorTypeName].Add(paramId, string.Join(" + ", useInPossibility.ToArray()));
                     }
                 }
             }

@@ -39,7 +39,7 @@ namespace Landezo.Controls
                     if (p == null) return;
 
                     DayEvent devent = new DayEvent();
-                    int availbleIndex = -1;
+                    int availableIndex = -1;
                     int i;
 
                     for (i = 0; i < 10; i++)
@@ -48,9 +48,9 @@ namespace Landezo.Controls
 
                         // The first free slot gets defaults written into the array and marks where
                         // the shown list ends.
-                        if (devent.ProgramNumber == 0 && availbleIndex == -1)
+                        if (devent.ProgramNumber == 0 && availableIndex == -1)
                         {
-                            availbleIndex = i;
+                            availableIndex = i;
 
                             // Defaults eintragen
                             devent.SetDefaults();
@@ -59,9 +59,9 @@ namespace Landezo.Controls
                         }
                         // With no free slot all ten entries are in use, so the last index is the
                         // limit.
-                        if (i==9 && availbleIndex == -1)
+                        if (i==9 && availableIndex == -1)
                         { 
-                            availbleIndex = i;
+                            availableIndex = i;
                         }
                         // Rows are created once per slot and then reused; Refresh reloads them
                         // from the array.
@@ -75,7 +75,7 @@ namespace Landezo.Controls
                     }
 
                     // remove free uniEvents
-                    for (i = Events.Children.Count; i > availbleIndex; i--)
+                    for (i = Events.Children.Count; i > availableIndex; i--)
                     {
                         // Removes rows past the first free slot, keeping that free slot visible as
                         // the place to add the next entry.

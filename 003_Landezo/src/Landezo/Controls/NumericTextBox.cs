@@ -19,7 +19,7 @@ namespace Landezo.Controls
         /// Set once a digit, minus or navigation key passes OnPreviewKeyDown and cleared on lost
         /// focus. While set, OnValueChanged leaves the typed text alone.
         /// </summary>
-        private bool _startetEditing;
+        private bool _startedEditing;
 
         public NumericTextBox()
         {
@@ -106,7 +106,7 @@ namespace Landezo.Controls
                 {
                     // While typing, reformatting would undo the input. "12," would become
                     // "12,000", and a whole number would gain decimals.
-                    if (numTextBox._startetEditing)
+                    if (numTextBox._startedEditing)
                     {
                         if (numTextBox.Text.EndsWith(DecimalSeparator) || !txt.Contains(DecimalSeparator))
                         {
@@ -121,7 +121,7 @@ namespace Landezo.Controls
 
         protected override void OnLostFocus(RoutedEventArgs e)
         {
-            _startetEditing = false;
+            _startedEditing = false;
             // Editing ends here. NumericStringFormat, if set, overrides the fixed-decimal format.
             Text = string.Format(StringFormat, Value);
             if (!string.IsNullOrEmpty(NumericStringFormat))
@@ -300,7 +300,7 @@ namespace Landezo.Controls
                     }
                     else
                     {
-                        _startetEditing = true;
+                        _startedEditing = true;
                         base.OnPreviewKeyDown(e);
                     }
                 }
@@ -385,7 +385,7 @@ namespace Landezo.Controls
 
                         // Only ushort values are reformatted with NumericStringFormat here, and
                         // only when not editing.
-                        if (!_startetEditing && !string.IsNullOrEmpty(NumericStringFormat))
+                        if (!_startedEditing && !string.IsNullOrEmpty(NumericStringFormat))
                         {
                             Text = string.Format("{" + NumericStringFormat + "}", Value);
                         }

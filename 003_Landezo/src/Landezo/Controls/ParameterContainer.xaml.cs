@@ -98,7 +98,7 @@ namespace Landezo.Controls
                 // Label is a plain property without change notification, so the label binding has
                 // to be told to read it again. The binding is set in the XAML, so the expression
                 // exists.
-                var binding = ParmaterLabel.GetBindingExpression(ContentProperty);
+                var binding = ParameterLabel.GetBindingExpression(ContentProperty);
                 binding.UpdateTarget();
             }
             // This is logged on every call, also when the label did not change.

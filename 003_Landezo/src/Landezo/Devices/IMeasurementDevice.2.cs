@@ -52,7 +52,7 @@ namespace Landezo.Devices
         /// <summary>
         /// index selects the entry position and currLoggerTagIndex the logger tag it is read from.
         /// </summary>
-        LogEntry[] LogggerGetEntries(int index, int currLoggerTagIndex);
+        LogEntry[] LoggerGetEntries(int index, int currLoggerTagIndex);
         /// <summary>
         /// Sets the filter that LoggerGetFilterStatus and LoggerDeleteFiltered act on, so it has to
         /// be set before either is called.

@@ -678,7 +678,7 @@ namespace Landezo.Devices
             return DateTime.MinValue;
         }
 
-        public LogEntry[] LogggerGetEntries(int index, int currLoggerTagIndex)
+        public LogEntry[] LoggerGetEntries(int index, int currLoggerTagIndex)
         {
             return null;
         }

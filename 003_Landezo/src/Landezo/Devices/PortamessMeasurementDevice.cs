@@ -490,7 +490,7 @@ namespace Landezo.Devices
             return null;
         }
 
-        public LogEntry[] LogggerGetEntries(int index, int amount, int currLoggerTagIndex)
+        public LogEntry[] LoggerGetEntries(int index, int amount, int currLoggerTagIndex)
         {
             // The current RPINP value is read first so it can be written back after the download.
             int loginp = StringCommandExecutor.ExecInt(Com, "RPINP");

@@ -2184,7 +2184,7 @@ namespace Landezo.Devices
         /// start and the count, each as a 2-byte little-endian value. Slots that hold empty entries
         /// stay null in the returned array.
         /// </summary>
-        public LogEntry[] LogggerGetEntries(int index, int loggerTagIndex)
+        public LogEntry[] LoggerGetEntries(int index, int loggerTagIndex)
         {
             int maxLogEntries = 0;
             string CommandName = "";

@@ -231,7 +231,7 @@ namespace Landezo.Models
                 if (LoggerRetrievalStopImmediately) return;
                 if (!device.IsActive) return;
 
-                LogEntry[] logEntries = device.LogggerGetEntries(index, _currLoggerTagIndex);
+                LogEntry[] logEntries = device.LoggerGetEntries(index, _currLoggerTagIndex);
                 if (logEntries == null)  continue;             
                     foreach (LogEntry logEntry in logEntries)
                     {

@@ -55,7 +55,7 @@ namespace Landezo.Models
         /// <summary>The unit the PC logger records this value in, as the settings of the device select it.</summary>
         public MeasValueTypes.UnitCodes StandardLoggerUnit
         {
-            get { return UnitToStandardLoggerUnitConverter.StandadLoggerUnit(this); }
+            get { return UnitToStandardLoggerUnitConverter.StandardLoggerUnit(this); }
         }
     }
 }

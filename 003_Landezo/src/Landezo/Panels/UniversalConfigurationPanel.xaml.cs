@@ -308,7 +308,7 @@ namespace Landezo.Panels
             DeviceModel.Instance.DeviceParameters.ValidateAll();
         }
 
-        private void CollpaseAll_Click(object sender, RoutedEventArgs e)
+        private void CollapseAll_Click(object sender, RoutedEventArgs e)
         {
             MenuTree.Tag = false;
         }
@@ -343,7 +343,7 @@ namespace Landezo.Panels
                 MenuTree_SelectedItemChanged(MenuTree.SelectedItem, new RoutedPropertyChangedEventArgs<object>(null, MenuTree.SelectedItem));
             DeviceModel.Instance.DeviceParameters.ValidateAll();
         }
-        private void ErrosTb_MouseDown(object sender, MouseButtonEventArgs e)
+        private void ErrorsTb_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // The whole tree is expanded first, so that the container of the first error item
             // exists and can be selected and scrolled to.
@@ -523,7 +523,7 @@ namespace Landezo.Panels
             SetExpandedRecurse(tvi, true);
         }
 
-        private void Collpase_Click(object sender, RoutedEventArgs e)
+        private void Collapse_Click(object sender, RoutedEventArgs e)
         {
             ParameterMenuItem tvi = MenuTree.SelectedItem as ParameterMenuItem;
 

@@ -90,7 +90,7 @@ namespace Landezo.Utils
             return dt;
         }
 
-        private ObservableCollection<DataGridTextColumnEx> _DataGridExCollumns = new ObservableCollection<DataGridTextColumnEx>();
+        private ObservableCollection<DataGridTextColumnEx> _DataGridExColumns = new ObservableCollection<DataGridTextColumnEx>();
 
         /// <summary>
         /// Xml'den DataGrid header column olusturma.
@@ -173,7 +173,7 @@ namespace Landezo.Utils
                         // its data context and can read Title, Unit and Channel from it.
                         _DataGridTextColumnEx.Header = _DataGridTextColumnEx;
 
-                        _DataGridExCollumns.Add(_DataGridTextColumnEx);
+                        _DataGridExColumns.Add(_DataGridTextColumnEx);
 
 
                     }
@@ -203,18 +203,18 @@ namespace Landezo.Utils
                         if (!String.IsNullOrEmpty(Column))
                         {
                             /// Eğer belirtilen sıraya bir degeri yerlestirmek istersek
-                            _DataGridExCollumns.Insert(Int32.Parse(Column), _DataGridTextColumnEx);
+                            _DataGridExColumns.Insert(Int32.Parse(Column), _DataGridTextColumnEx);
                         }
                         else
                         {
-                            _DataGridExCollumns.Add(_DataGridTextColumnEx);
+                            _DataGridExColumns.Add(_DataGridTextColumnEx);
                         }
 
                     }
                 }
             }
 
-            return _DataGridExCollumns;
+            return _DataGridExColumns;
         }
 
         // DataGrid'e resource'lardan ulasmak için kullanıldı

@@ -331,12 +331,12 @@ namespace Landezo.Utils
         public static bool StringParse<T>(string valueStr, ref T value)
         {
             bool hex = valueStr.ToUpper().StartsWith("0X");
-            System.Globalization.NumberStyles numberStlyes = System.Globalization.NumberStyles.None;
+            System.Globalization.NumberStyles numberStyles = System.Globalization.NumberStyles.None;
 
             if (hex)
             {
                 valueStr = valueStr.Substring(2);
-                numberStlyes = System.Globalization.NumberStyles.AllowHexSpecifier;
+                numberStyles = System.Globalization.NumberStyles.AllowHexSpecifier;
             }
 
             var name = typeof(T).Name;
@@ -346,11 +346,11 @@ namespace Landezo.Utils
                     double doubleValue = 0;
                     // Floating types always parse with Float style and en-US culture, so "." is
                     // the decimal separator whatever the UI culture is.
-                    numberStlyes = NumberStyles.Float;
+                    numberStyles = NumberStyles.Float;
 
                     // Try to convert the number to a double.
 
-                    if (Double.TryParse(valueStr, numberStlyes, (System.Globalization.CultureInfo)System.Globalization.CultureInfo.GetCultureInfoByIetfLanguageTag("en-US"), out doubleValue))
+                    if (Double.TryParse(valueStr, numberStyles, (System.Globalization.CultureInfo)System.Globalization.CultureInfo.GetCultureInfoByIetfLanguageTag("en-US"), out doubleValue))
                     {
                         value = (T)Convert.ChangeType(doubleValue, typeof(T));
 
@@ -360,9 +360,9 @@ namespace Landezo.Utils
 
                 case "Single":
                     float floatValue = 0;
-                    numberStlyes = NumberStyles.Float;
+                    numberStyles = NumberStyles.Float;
 
-                    if (Single.TryParse(valueStr, numberStlyes, (System.Globalization.CultureInfo)System.Globalization.CultureInfo.GetCultureInfoByIetfLanguageTag("en-US"), out floatValue))
+                    if (Single.TryParse(valueStr, numberStyles, (System.Globalization.CultureInfo)System.Globalization.CultureInfo.GetCultureInfoByIetfLanguageTag("en-US"), out floatValue))
                     {
                         value = (T)Convert.ChangeType(floatValue, typeof(T));
 
@@ -374,7 +374,7 @@ namespace Landezo.Utils
                 case "UInt64":
                     UInt64 uint64Value = 0;
 
-                    if (UInt64.TryParse(valueStr, numberStlyes, null, out uint64Value))
+                    if (UInt64.TryParse(valueStr, numberStyles, null, out uint64Value))
                     {
                         value = (T)Convert.ChangeType(uint64Value, typeof(T));
 
@@ -389,7 +389,7 @@ namespace Landezo.Utils
                 case "UInt32":
                     UInt32 uintValue = 0;
 
-                    if (UInt32.TryParse(valueStr, numberStlyes, null, out uintValue))
+                    if (UInt32.TryParse(valueStr, numberStyles, null, out uintValue))
                     {
                         value = (T)Convert.ChangeType(uintValue, typeof(T));
 
@@ -403,7 +403,7 @@ namespace Landezo.Utils
                 case "UInt16":
                     UInt16 ushortValue = 0;
 
-                    if (UInt16.TryParse(valueStr, numberStlyes, null, out ushortValue))
+                    if (UInt16.TryParse(valueStr, numberStyles, null, out ushortValue))
                     {
                         value = (T)Convert.ChangeType(ushortValue, typeof(T));
 
@@ -415,7 +415,7 @@ namespace Landezo.Utils
                 case "Int32":
                     int intValue = 0;
 
-                    if (Int32.TryParse(valueStr, numberStlyes, null, out intValue))
+                    if (Int32.TryParse(valueStr, numberStyles, null, out intValue))
                     {
                         value = (T)Convert.ChangeType(intValue, typeof(T));
                         return true;
@@ -428,7 +428,7 @@ namespace Landezo.Utils
                     // As the other integers: no sign; hex "0xFFF6" gives -10.
                     Int16 shortValue = 0;
 
-                    if (Int16.TryParse(valueStr, numberStlyes, null, out shortValue))
+                    if (Int16.TryParse(valueStr, numberStyles, null, out shortValue))
                     {
                         value = (T)Convert.ChangeType(shortValue, typeof(T));
                         return true;
@@ -440,7 +440,7 @@ namespace Landezo.Utils
                 case "Byte":
                     byte byteValue = 0;
 
-                    if (Byte.TryParse(valueStr, numberStlyes, null, out byteValue))
+                    if (Byte.TryParse(valueStr, numberStyles, null, out byteValue))
                     {
                         value = (T)Convert.ChangeType(byteValue, typeof(T));
 

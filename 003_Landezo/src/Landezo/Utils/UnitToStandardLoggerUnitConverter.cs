@@ -132,7 +132,7 @@ namespace Landezo.Utils
 
 
         // Gets the standard logger unit (as enabled in settings) for a measure value
-        public static MeasValueTypes.UnitCodes StandadLoggerUnit(MeasValue meas)
+        public static MeasValueTypes.UnitCodes StandardLoggerUnit(MeasValue meas)
         {
             switch (meas.Name)
             {

@@ -33,12 +33,12 @@ namespace Landezo.Windows
         {
             get
             {
-                int visbleChildren = 0;
+                int visibleChildren = 0;
                 foreach (UIElement child in LayoutRoot.Children)
                     if (child.Visibility == Visibility.Visible)
-                        visbleChildren++;
+                        visibleChildren++;
 
-                return visbleChildren;
+                return visibleChildren;
             }
         }
 
