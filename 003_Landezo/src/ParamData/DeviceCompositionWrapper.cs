@@ -103,8 +103,8 @@ namespace ParamData
             dcw._gc = GeneratedCodes.LoadFromResource(doc, directoryPath);
             dcw._to = TanOptionsWrapper.LoadFromResource(doc, directoryPath, deviceLabel);
             dcw._parameterIdValues = new ParameterIdValues();
-            dcw._parameterIdValues.AddFromRessources(directoryPath + ".Pmv");
-            dcw._parameterIdValues.AddFromRessources(directoryPath + ".Wrv");
+            dcw._parameterIdValues.AddFromResources(directoryPath + ".Pmv");
+            dcw._parameterIdValues.AddFromResources(directoryPath + ".Wrv");
             dcw.ExtractEntries(doc, directoryPath, true, deviceLabel);
             return dcw;
         }
@@ -147,8 +147,8 @@ namespace ParamData
                 {
                     if (resourceMode)
                     {
-                        string pmvFileRessourcePath = baseDirPath + "." + pmvFileRefPath.Replace('/', '.').Replace('\\', '.');
-                        pmvTable = PmvTable.LoadFromResource(pmvFileRessourcePath, pmvClassIdStr, deviceLabel, _gc);
+                        string pmvFileResourcePath = baseDirPath + "." + pmvFileRefPath.Replace('/', '.').Replace('\\', '.');
+                        pmvTable = PmvTable.LoadFromResource(pmvFileResourcePath, pmvClassIdStr, deviceLabel, _gc);
                     }
                     else
                     {

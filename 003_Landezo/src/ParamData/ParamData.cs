@@ -406,17 +406,17 @@ namespace ParamData
                 }
             }
         }
-        public void AddFromRessources(string xmlRessourcePath)
+        public void AddFromResources(string xmlResourcePath)
         {
-            var xmlRessourceStreams = new List<String>();
+            var xmlResourceStreams = new List<String>();
             var _assembly = Assembly.GetExecutingAssembly();
-            foreach (var ressource in _assembly.GetManifestResourceNames())
-                if (ressource.StartsWith(xmlRessourcePath) && ((ressource.EndsWith(".xml")) || (ressource.EndsWith(".XML"))))
-                    xmlRessourceStreams.Add(ressource);
+            foreach (var resource in _assembly.GetManifestResourceNames())
+                if (resource.StartsWith(xmlResourcePath) && ((resource.EndsWith(".xml")) || (resource.EndsWith(".XML"))))
+                    xmlResourceStreams.Add(resource);
 
-            foreach (var ressourceName in xmlRessourceStreams)
+            foreach (var resourceName in xmlResourceStreams)
             {
-                var rn = ressourceName;
+                var rn = resourceName;
                 if (rn is null)
                     continue;       // whatever: this never happens, just NULLrefcheck since it is never the case
                 try

@@ -40,7 +40,7 @@ namespace xGenerator
             return doc;
         }
 
-        public static XmlDocument LoadXmlRessource(string resKey)
+        public static XmlDocument LoadXmlResource(string resKey)
         {
             // Manifest resource names separate folders with dots, so "Data/Dev.xml" is looked up
             // as "Data.Dev.xml".

@@ -53,12 +53,12 @@ namespace Landezo.Configuration
         /// Strips the last two dot-separated segments from the resource name and appends the codes
         /// file name. Example: "A.B.Spec.xml" becomes "A.B.GeneratedCodes.xml".
         /// </summary>
-        public void LoadFromRessource(string resKey) {
+        public void LoadFromResource(string resKey) {
             // Datei liegt im selben Verzeichnis wie die Spec-Datei drin
             resKey = resKey.Remove(resKey.LastIndexOf("."));
             resKey = resKey.Remove(resKey.LastIndexOf("."));
             resKey += ".GeneratedCodes.xml";
-            _xmlCodes = xGenerator.XmlHelper.LoadXmlRessource(resKey).DocumentElement;
+            _xmlCodes = xGenerator.XmlHelper.LoadXmlResource(resKey).DocumentElement;
 
             InitializeCodes();      // Texte zu Werten aus _xmlCodes lesen
             AddAliasesAndAddons();  // Aliase und Zusatztexte hinzufügen

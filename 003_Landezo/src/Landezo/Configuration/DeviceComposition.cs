@@ -26,9 +26,9 @@ namespace Landezo.Configuration
             InitializeDeviceComposition(deviceClass);
         }
 
-        public void LoadFromRessource(string resKey, String deviceClass)
+        public void LoadFromResource(string resKey, String deviceClass)
         {
-            xml = xGenerator.XmlHelper.LoadXmlRessource(resKey).DocumentElement;
+            xml = xGenerator.XmlHelper.LoadXmlResource(resKey).DocumentElement;
             InitializeDeviceComposition(deviceClass);
         }
 

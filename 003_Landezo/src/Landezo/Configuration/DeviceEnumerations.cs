@@ -23,9 +23,9 @@ namespace Landezo.Configuration
             xml = xGenerator.XmlHelper.LoadXmlFile(xmlSpecFilePath).DocumentElement;
         }
 
-        public void LoadFromRessource(string resKey)
+        public void LoadFromResource(string resKey)
         {
-            xml = xGenerator.XmlHelper.LoadXmlRessource(resKey).DocumentElement;
+            xml = xGenerator.XmlHelper.LoadXmlResource(resKey).DocumentElement;
         }
 
         /// <summary>

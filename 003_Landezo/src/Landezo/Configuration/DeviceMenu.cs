@@ -45,9 +45,9 @@ namespace Landezo.Configuration
             _menuParentChildHash = CreateMenuParentChildHash(xml, "ns0:DataSet/ns0:Gui/ns0:GuiObject");
         }
         
-        public void LoadFromRessource(string resKey)
+        public void LoadFromResource(string resKey)
         {
-            xml = XmlHelper.LoadXmlRessource(resKey).DocumentElement;
+            xml = XmlHelper.LoadXmlResource(resKey).DocumentElement;
             _menuParentChildHash = CreateMenuParentChildHash(xml, "ns0:DataSet/ns0:Gui/ns0:GuiObject");
         }
 

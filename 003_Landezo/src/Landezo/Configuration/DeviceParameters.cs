@@ -117,12 +117,12 @@ namespace Landezo.Configuration
         /// "a.b"; PMV resources are looked up under that prefix. A key with fewer than two dots
         /// throws.
         /// </summary>
-        public void LoadFromRessource(string resKey)
+        public void LoadFromResource(string resKey)
         {
             loadFromRes = resKey;
             loadFromRes = loadFromRes.Remove(loadFromRes.LastIndexOf("."));
             loadFromRes = loadFromRes.Remove(loadFromRes.LastIndexOf("."));
-            xml = XmlHelper.LoadXmlRessource(resKey).DocumentElement;
+            xml = XmlHelper.LoadXmlResource(resKey).DocumentElement;
         }
 
         public ParameterSet ParameterSetCurrent
@@ -470,7 +470,7 @@ namespace Landezo.Configuration
             if (loadFromDir != null)
                 xmlPMV = XmlHelper.LoadCachedXmlFile(Path.Combine(loadFromDir, memberInfo.PmvFile));
             else if (loadFromRes != null)
-                xmlPMV = XmlHelper.LoadXmlRessource(loadFromRes + "\\" + memberInfo.PmvFile);
+                xmlPMV = XmlHelper.LoadXmlResource(loadFromRes + "\\" + memberInfo.PmvFile);
             if (xmlPMV == null)
                 return;
 
