@@ -553,13 +553,13 @@ namespace Landezo
 
         private void PrinterPropertiesBt_Click(object sender, RoutedEventArgs ev)
         {
-            var prev2025 = Settings.Default.IsLinePrinting;
+            var isLinePrinting = Settings.Default.IsLinePrinting;
 
             var wnd = new PrinterPropertiesDialog
             {
                 Owner = this,
                 PrinterSelection = {SelectedItem = Settings.Default.SelectedPrinterName},
-                PrintLinesCb = {IsChecked = prev2025},
+                PrintLinesCb = {IsChecked = isLinePrinting},
             };
 
             var dialogResult = wnd.ShowDialog();

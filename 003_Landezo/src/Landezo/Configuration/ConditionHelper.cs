@@ -302,10 +302,10 @@ using DUR32 = System.UInt32; using I16 = System.Int16; using I32 = System.Int32;
                 
                 // The keys are copied first, because the loop writes into the same dictionary it
                 // reads from.
-                string[] squeezes = new string[((IDictionary<string, object>)condObj.Conditions).Keys.Count];
-                ((IDictionary<string, object>)condObj.Conditions).Keys.CopyTo(squeezes, 0);
+                string[] paths = new string[((IDictionary<string, object>)condObj.Conditions).Keys.Count];
+                ((IDictionary<string, object>)condObj.Conditions).Keys.CopyTo(paths, 0);
 
-                foreach (string path in squeezes)
+                foreach (string path in paths)
                 {
                     var method = config.ConditionsInstance.GetType().GetMethod(path + "_Func");
 

@@ -280,7 +280,7 @@ namespace Landezo.Controls
                     NewItemsAdded(new NewItemsEventArgs(e.NewItems));
                     // Only the last of the new rows is scrolled to, which is enough to keep the
                     // bottom in view.
-                    ScrollIntoViewWhenBeatUp(e.NewItems[e.NewItems.Count - 1]);
+                    ScrollIntoViewWhenAtBottom(e.NewItems[e.NewItems.Count - 1]);
                     // In selected-only mode new rows are not forwarded, so the chart keeps showing
                     // just the selection.
                     if (!IsSelectedOnly) InvokeCollectionChanged(e);
@@ -293,7 +293,7 @@ namespace Landezo.Controls
         /// Scroll item into view if user has show that bottom part of dataGirdEx or don't if user look at mid
         /// </summary>
         /// <param name="item"></param>
-        public void ScrollIntoViewWhenBeatUp(object item)
+        public void ScrollIntoViewWhenAtBottom(object item)
         {
             ScrollViewer scrollViewer = Globals.FindVisualChild<ScrollViewer>(this);
 

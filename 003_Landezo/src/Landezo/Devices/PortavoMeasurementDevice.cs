@@ -1613,11 +1613,11 @@ namespace Landezo.Devices
                 _previousTemperatureUnit = unit;
             }
 
-            var ndunit = KbusCommandExecutor.Exec(this.Communication, 0x0f, "CondUnit").GetValueAsInt32("Unit");
-            if (ndunit != _previousConductanceUnit)
+            var condUnit = KbusCommandExecutor.Exec(this.Communication, 0x0f, "CondUnit").GetValueAsInt32("Unit");
+            if (condUnit != _previousConductanceUnit)
             {
-                _model.IsConductanceCm = (ndunit == 0);
-                _previousConductanceUnit = ndunit;
+                _model.IsConductanceCm = (condUnit == 0);
+                _previousConductanceUnit = condUnit;
             }
 
             if (_model.Configuration != null)

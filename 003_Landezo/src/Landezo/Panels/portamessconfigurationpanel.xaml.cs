@@ -122,13 +122,13 @@ namespace Landezo.Panels
         #endregion
 
         /// <summary>
-        /// Toggle Part1 Visibility.
+        /// Toggle ShowGeneral Visibility.
         /// </summary>
-        public bool Part1
+        public bool ShowGeneral
         {
             set
             {
-                // Part1 to Part3 are write-only; false collapses the section, so it takes no
+                // ShowGeneral to ShowLogging are write-only; false collapses the section, so it takes no
                 // layout space.
                 if (value.Equals(true))
                     this.ExpanderGeneral.Visibility = Visibility.Visible;
@@ -138,9 +138,9 @@ namespace Landezo.Panels
         }
 
         /// <summary>
-        /// Toggle Part2 Visibility.
+        /// Toggle ShowMeasurement Visibility.
         /// </summary>
-        public bool Part2
+        public bool ShowMeasurement
         {
             set
             {
@@ -152,9 +152,9 @@ namespace Landezo.Panels
         }
 
         /// <summary>
-        /// Toggle Part3 Visibility.
+        /// Toggle ShowLogging Visibility.
         /// </summary>
-        public bool Part3
+        public bool ShowLogging
         {
             set
             {

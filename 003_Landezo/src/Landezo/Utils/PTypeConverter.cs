@@ -307,10 +307,10 @@ namespace Landezo.Utils
 
             string outString = "";
 
-            int misc = inString.Length % 4;
-            if (misc > 0)
+            int remainder = inString.Length % 4;
+            if (remainder > 0)
             {
-                inString = inString.PadRight(inString.Length + 4 - misc, '0');
+                inString = inString.PadRight(inString.Length + 4 - remainder, '0');
             }
 
             for (int i = 0; i < inString.Length; i += 4)

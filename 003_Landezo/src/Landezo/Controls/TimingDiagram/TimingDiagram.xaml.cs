@@ -796,9 +796,9 @@ namespace Landezo.Controls.TimingDiagram
             {
                 if (i < list.Count - 1 && list[i].X <= x && list[i + 1].X >= x)
                 {
-                    double pertivity = (list[i + 1].Y - list[i].Y) / (list[i + 1].X - list[i].X);
-                    double b = pertivity * list[i].X - list[i].Y;
-                    y = x * pertivity - b;
+                    double slope = (list[i + 1].Y - list[i].Y) / (list[i + 1].X - list[i].X);
+                    double b = slope * list[i].X - list[i].Y;
+                    y = x * slope - b;
                 }
             }
 
