@@ -471,30 +471,12 @@ namespace Landezo.Utils
                 case "Int16":
                     return BitConverter.GetBytes((Int16)value);
                 case "UInt32":
-                    var xdummy = BitConverter.GetBytes((UInt32)value);
-                    byte[] xxdummy = new byte[4];
-                    xxdummy[0] = xdummy[0];
-                    xxdummy[1] = xdummy[1];
-                    xxdummy[2] = xdummy[2];
-                    xxdummy[3] = xdummy[3];
-                    return xxdummy;                    
+                    return BitConverter.GetBytes((UInt32)value);
                 case "Int32":
-                    var dummy = BitConverter.GetBytes((Int32)value);
-                    byte[] dummy2 = new byte[4];
-                    dummy2[0] = dummy[0];
-                    dummy2[1] = dummy[1];
-                    dummy2[2] = dummy[2];
-                    dummy2[3] = dummy[3];
-                    return dummy2;
+                    return BitConverter.GetBytes((Int32)value);
                 case "Single":
                 case "float":
-                    var val = BitConverter.GetBytes((float)value);
-                    byte[] val1 = new byte[4];
-                    val1[0] = val[0];
-                    val1[1] = val[1];
-                    val1[2] = val[2];
-                    val1[3] = val[3];
-                    return val1;
+                    return BitConverter.GetBytes((float)value);
                 case "UInt64":
                     // The two 32-bit halves are exchanged. 0x1122334455667788 becomes 44 33 22 11
                     // 88 77 66 55, and ModbusToTargetType undoes this.
