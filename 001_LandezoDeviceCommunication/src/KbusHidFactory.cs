@@ -276,7 +276,7 @@ namespace Landezo.DeviceCommunication
                     // The read-back value is taken from outputBuffer, which is cleared first. A
                     // value of 0 therefore means nothing was written back into it.
                     Array.Clear(outputBuffer,0,outputBuffer.Length);
-                    ret = Kbus_u32Command(thisHandle, KBUS_STARTUP_ADDRESS, 1, 200, 0, outputBuffer, (ushort)0, inputBuffer, (ushort)inputBuffer.Length, readLength);
+                    ret = Kbus_u32Command(thisHandle, KBUS_STARTUP_ADDRESS, 1, 200, 0, outputBuffer, 0, inputBuffer, (ushort)inputBuffer.Length, readLength);
                     Int32 validValue = BitConverter.ToInt32(outputBuffer, 0);
                     // Goes to the else branch only when the read-back value is 0 or less and the
                     // return code is not 1010 (unknown slot/index). In that case the link is

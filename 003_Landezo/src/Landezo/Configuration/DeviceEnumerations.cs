@@ -97,7 +97,7 @@ namespace Landezo.Configuration
                     // define X, value Y gives the label "X_Y".
                     strLabel = key + "_" + strValue; // bequemere Zuordnung in DeviceLanguage
 
-                    enumer.Add(new EnumItem((object)value, strLabel, strIsVisible, enumList.MemberInstance));
+                    enumer.Add(new EnumItem(value, strLabel, strIsVisible, enumList.MemberInstance));
                 }
             }
         }

@@ -1285,7 +1285,7 @@ namespace Landezo.Configuration
                     {
                         if (param.Range != null)
                         {
-                            float val = (float)Convert.ToSingle(value);
+                            float val = Convert.ToSingle(value);
                             if (val.Equals(float.NaN))
                                 return false;
 

@@ -49,7 +49,7 @@ namespace Landezo.Utils
 
         public static object GetVisibility(DependencyObject obj)
         {
-            return (object)obj.GetValue(VisibilityProperty);
+            return obj.GetValue(VisibilityProperty);
         }
 
         public static void SetVisibility(DependencyObject obj, object value)
@@ -59,7 +59,7 @@ namespace Landezo.Utils
 
         public static object GetEnabled(DependencyObject obj)
         {
-            return (object)obj.GetValue(EnabledProperty);
+            return obj.GetValue(EnabledProperty);
         }
 
         public static void SetEnabled(DependencyObject obj, object value)
