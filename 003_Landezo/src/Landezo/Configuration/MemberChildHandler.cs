@@ -902,7 +902,6 @@ namespace Landezo.Configuration
                     break;
                 case 0x0000010D: // Stratos_MB010047_INSTANTIATION
                     uint stringNextNodeAddr = (parentNodeAddr & 0xffff00ff) + 0x00000100;
-                    Member strstringParent = DeviceModel.Instance.DeviceParameters.GetMember(parentInstanceId);
                     DeviceMemberInfo mit = DeviceManager.Instance.CurrentDevice.GetDeviceComposition().GetMember(0x10000403);
                     DeviceManager.Instance.CurrentDevice.AddMember(mit, stringNextNodeAddr);
                     break;
