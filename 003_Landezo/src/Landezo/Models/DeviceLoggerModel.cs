@@ -56,7 +56,7 @@ namespace Landezo.Models
 
         public int LoggerMeasType
         {
-            get { return (int)(GetValue() ?? 65535); }
+            get { return (int)(GetValue() ?? DeviceConstants.LoggerType.ALL); }
             set { SetValue(value); }
         }
 
