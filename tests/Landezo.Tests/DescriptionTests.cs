@@ -7,13 +7,13 @@ using Xunit;
 namespace Landezo.Tests
 {
     /// <summary>
-    /// Faults mended by the audit of the foundation and the configuration model, on the description
-    /// shipped in Spec/.
+    /// Reading the device description: MeasValueEnumerationProvider on the description shipped in
+    /// Spec/, and XmlHelper on a small layout file.
     /// </summary>
     [Collection("DeviceModel")]
-    public class CoreAuditTests
+    public class DescriptionTests
     {
-        public CoreAuditTests()
+        public DescriptionTests()
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); // as App registers it
         }
@@ -30,7 +30,7 @@ namespace Landezo.Tests
         public void XmlHelper_SetValue_ReplacesTheValueOfTheElementTheMenuReads()
         {
             // DeviceMenu writes the IsVisible of a "&" reference into the GuiObject it refers to.
-            string file = Path.Combine(Path.GetTempPath(), "auditcore_gui.xml");
+            string file = Path.Combine(Path.GetTempPath(), "landezo_gui.xml");
             File.WriteAllText(file, "<?xml version='1.0' encoding='utf-8'?><ns0:root xmlns:ns0='http://vendor.example/ModbusLayout'>" +
                                     "<ns0:GuiObject><ns0:IsVisible>GG_AUTO</ns0:IsVisible></ns0:GuiObject></ns0:root>");
             var guiObject = xGenerator.XmlHelper.LoadXmlFile(file).DocumentElement.FirstChild;
