@@ -16,7 +16,7 @@ using Xunit;
 namespace Landezo.Tests
 {
     /// <summary>
-    /// Licence (job 4): the check of LicenseDialog (KeyHelper.VerifyKey as LANDEZO). No key is made here.
+    /// Licence: the check of LicenseDialog (KeyHelper.VerifyKey as LANDEZO). No key is made here.
     /// </summary>
     public class LicenceTests
     {
@@ -33,7 +33,7 @@ namespace Landezo.Tests
     }
 
     /// <summary>
-    /// Sensor configuration (job 15) and firmware upgrade (job 16) against the device emulator, connected as
+    /// Sensor configuration and firmware upgrade against the device emulator, connected as
     /// DeviceListDialog connects a meter.
     /// </summary>
     [Collection("DeviceModel")]
@@ -41,7 +41,7 @@ namespace Landezo.Tests
     {
         private readonly Emulator _emulator = new Emulator(Path.Combine(AppContext.BaseDirectory, "KbusCommands.xml")).Start(0);
         private readonly PortavoMeasurementDevice _device;
-        private readonly string _hexFile = Path.Combine(Path.GetTempPath(), "jobs2-" + Guid.NewGuid() + ".hex");
+        private readonly string _hexFile = Path.Combine(Path.GetTempPath(), "landezo-" + Guid.NewGuid() + ".hex");
 
         public MeterPanelTests()
         {
@@ -137,7 +137,7 @@ namespace Landezo.Tests
     }
 
     /// <summary>
-    /// XLS export (jobs 12 and 14): DataGridFileExporter.ExportXls reads a WPF DataGrid and sets the main window's cursor;
+    /// XLS export: DataGridFileExporter.ExportXls reads a WPF DataGrid and sets the main window's cursor;
     /// below it, the workbook is written through ExcelDocument with the calls ExportXls makes.
     /// </summary>
     public class XlsExportTests
@@ -145,7 +145,7 @@ namespace Landezo.Tests
         [Fact]
         public void XlsExport_WorkbookWritten_OpensWithTheCellsWritten()
         {
-            var file = Path.Combine(Path.GetTempPath(), "jobs2-" + Guid.NewGuid() + ".xls");
+            var file = Path.Combine(Path.GetTempPath(), "landezo-" + Guid.NewGuid() + ".xls");
             var time = new DateTime(2024, 3, 1, 12, 30, 15);
             try
             {
