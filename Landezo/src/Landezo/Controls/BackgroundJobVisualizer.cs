@@ -71,10 +71,6 @@ namespace Landezo.Controls
         public ProgressChangedEventHandler ProgressChanged;
 
 
-        private void OnCompleted(RunWorkerCompletedEventArgs e) => Completed?.Invoke(this, e);
-        private void OnExceptionThrown(RunWorkerCompletedEventArgs e) => ExceptionThrown?.Invoke(this, e);
-
-
         private void ClearEventHandlers()
         {
             // One by one: handlers added by a Run ignored while busy are in Worker too, and removing
