@@ -12,7 +12,8 @@ namespace Landezo.DeviceCommunication
         public static byte[] Read(ITransmitter communication, byte SlaveAddress, ushort RegisterAddress,
             ushort Quantity, out bool successful)
         {
-            // Returns null with successful=false only when communication is null.
+            // Returns null with successful=false when communication is null or Command gives no data
+            // (a closed port).
             successful = false;
             if (communication == null)
                 return null;
@@ -26,8 +27,7 @@ namespace Landezo.DeviceCommunication
 
             byte[] result = communication.Command(commandList.ToArray(), false);
 
-            // successful is set to true whenever Command returns, even if the result is null.
-            successful = true;
+            successful = result != null;
             return result;
         }
 

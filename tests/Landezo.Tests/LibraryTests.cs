@@ -333,6 +333,10 @@ namespace Landezo.Tests
 
                 tr.Disconnect();
                 Assert.True(slave.Wait(TimeSpan.FromSeconds(10)));
+
+                // a closed port gives no data, and the read says so
+                Assert.Null(ModbusCommandExecutor.Read(tr, Slave, 2, 2, out var successful));
+                Assert.False(successful);
             }
         }
     }
