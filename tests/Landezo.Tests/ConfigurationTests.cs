@@ -198,6 +198,7 @@ namespace Landezo.Tests
             Parameter favourite = member.GetByParameterId("P_PH_HERZ");
             Assert.Equal("P_PH_HERZ", member.FavoriteParameterId);
             Assert.Equal(ParamData.HCDC.GeneratedCodesHardEntries["&FRO_ARRAY_HERZ"], Utils.PTypeConverter.ToByteArray(favourite.ParameterSetValue));
+            Assert.Equal(new byte[4], Utils.PTypeConverter.ToByteArray((object)0));   // an Int32 is four bytes, zero too
 
             // Back to the default: the marker bytes are restored in place.
             var value = (object[])favourite.ParameterSetValue;

@@ -593,10 +593,10 @@ namespace Landezo.Utils
                 return (byte[])value;
             if (type == typeof(object[]))
                 return ((object[])value).Cast<byte>().ToArray();
-            // Only a boxed Int32 zero equals 0, so it returns one byte while any other Int32
-            // returns four. Other zero types go through the switch.
+            // Only a boxed Int32 zero equals 0; it gives four bytes like any other Int32. Other
+            // zero types go through the switch.
             if (value.Equals(0))
-                return new byte[1] { 0 };
+                return new byte[4];
             var typeName = type.Name;
             switch (typeName)
             {
