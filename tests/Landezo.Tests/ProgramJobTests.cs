@@ -139,6 +139,7 @@ namespace Landezo.Tests
     /// <summary>
     /// XLS export: DataGridFileExporter.ExportXls reads a WPF DataGrid and sets the main window's cursor;
     /// below it, the workbook is written through ExcelDocument with the calls ExportXls makes.
+    /// CSV import into a table: DataGridFileImporter.CsvImportToDataTable.
     /// </summary>
     public class XlsExportTests
     {
@@ -176,6 +177,26 @@ namespace Landezo.Tests
                     Assert.Equal("0.00", sheet.GetRow(1).GetCell(1).CellStyle.GetDataFormatString());
                     Assert.Equal(NPOI.SS.UserModel.CellType.Blank, sheet.GetRow(2).GetCell(1).CellType);
                 }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void CsvImport_MalformedDate_IsReportedNotDropped()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "landezo-" + Guid.NewGuid() + ".csv");
+            var separator = System.Globalization.CultureInfo.InstalledUICulture.TextInfo.ListSeparator[0];
+            File.WriteAllText(file, "Timestamp" + separator + "Value\r\n\r\n2024-03-01 12:30:15" + separator + "1\r\nno date" + separator + "2\r\n");
+            var table = new System.Data.DataTable();
+            table.Columns.Add("Timestamp", typeof(DateTime));
+            table.Columns.Add("Value", typeof(int));
+            try
+            {
+                Assert.Throws<FormatException>(() => new Utils.DataGridFileImporter().CsvImportToDataTable(table, file));
+                Assert.Single(table.Rows);
             }
             finally
             {

@@ -161,6 +161,7 @@ namespace Landezo.Utils
             catch (Exception)
             {
                 sr.Close();
+                throw;
             }
                 
             sr.Close();
