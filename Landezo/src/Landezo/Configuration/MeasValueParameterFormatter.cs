@@ -168,9 +168,8 @@ namespace Landezo.Configuration {
       if ((_Parameter != null) && ((_Parameter.ValueType == typeof(uint)) || (_Parameter.ValueType == typeof(ushort)) || (_Parameter.ValueType == typeof(byte)))) {
         if (_Parameter.IsCrypt) {
           retVal = stdio.sprintf(_PrintFormatString, floatValue);
-          // Protected values keep their length and layout but every zero digit is masked; other
-          // digits are left as printed.
-          retVal = retVal.Replace("0", "*");
+          // Protected values keep their length and layout but every digit is masked.
+          retVal = System.Text.RegularExpressions.Regex.Replace(retVal, "[0-9]", "*");
         } else if (_PrintFormatString.Contains("u")) {
           // A "u" anywhere in the format prints the value as an unsigned integer; the cast
           // truncates, so 12.9 shows as "12".
